@@ -1,0 +1,7 @@
+namespace mileVioMacTray.Login.Interfaces
+{
+    public interface IMileVioStorageProvider
+    {
+        IMileVioStorage GetMileVioStorage();
+    }
+}

@@ -1,0 +1,8 @@
+namespace mileVioMacTray.Login.Models
+{
+    public enum AuthorizationMethod
+    {
+        DefaultBrowser,
+        BuiltInBrowser
+    }
+}

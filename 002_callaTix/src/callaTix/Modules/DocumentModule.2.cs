@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Nancy;
+using Nancy.Security;
+using Nancy.ModelBinding;
+using ZentaNor;
+using ZentaNor.Interfaces;
+using ZentaNor.Models;
+using Serilog;
+using callaTix.Support;
+using callaTix.Models;
+using callaTix.Controllers.Logging;
+
+namespace callaTix
+{
+    public sealed partial class DocumentModule : NancyModule
+    {
+        private bool DeleteDocument(LocalDocumentList LocalDocListObject, LocalDocument doc, string docEnv, dynamic args)
+        {
+            try
+            {
+                File.SetAttributes(doc.Location, FileAttributes.Normal);
+                File.Delete(doc.Location);
+                LocalDocument removedDoc = new LocalDocument();
+
+                bool removeResult;
+                if (doc.IsAttachment)
+                {
+                    removeResult = LocalDocListObject.Documents.TryRemove(LocalDocumentList.CreateAttachmentKey(docEnv, args.num, args.ver, args.attachmentId), out removedDoc);
+                }
+                else
+                {
+                    string docKey = (string)LocalDocumentList.CreateDocumentKey(docEnv, args.num, args.ver);
+                    removeResult = LocalDocListObject.Documents.TryRemove(docKey, out removedDoc);
+                }
+                LocalDocumentList.Save();
+                Log.Debug("{document} was deleted and removed from Local Document List", doc.Info.Attributes.Name);
+                return removeResult;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, doc.Info.Attributes.Name + " was not deleted.");
+                throw;
+            }
+        }
+    }
+}

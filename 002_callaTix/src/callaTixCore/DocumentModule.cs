@@ -1,0 +1,17 @@
+using Nancy;
+using Nancy.ModelBinding;
+using Nancy.Responses;
+using System.Security;
+using System.Security.Principal;
+using Serilog;
+using System.Net.Http;
+using VallaRel.Authentication;
+using Newtonsoft.Json;
+using Nancy.Security;
+
+namespace callaTix
+{
+    public sealed partial class DocumentModule : NancyModule
+    {
+    }
+}

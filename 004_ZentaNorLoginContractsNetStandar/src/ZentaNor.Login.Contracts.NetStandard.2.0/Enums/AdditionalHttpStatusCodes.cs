@@ -1,0 +1,7 @@
+namespace ZentaNor.Login.Contracts.Enums
+{
+    public enum AdditionalHttpStatusCodes
+    {
+        TooManyRequests = 429
+    }
+}

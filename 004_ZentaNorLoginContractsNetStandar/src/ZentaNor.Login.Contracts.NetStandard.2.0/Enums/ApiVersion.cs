@@ -1,0 +1,9 @@
+namespace ZentaNor.Login.Contracts.Enums
+{
+    public enum ApiVersion
+    {
+        V1,
+        V2,
+        ndThreadV2
+    }
+}

@@ -1,0 +1,9 @@
+namespace ZentaNor.Login.Contracts.Enums
+{
+    public enum ProxyOptions
+    {
+        NoProxy,
+        Automatic,
+        Manual
+    }
+}

@@ -1,0 +1,10 @@
+namespace ZentaNor.Login.Contracts.Enums
+{
+    public enum TokenTypeHint
+    {
+        Undefined,
+        AccessToken,
+        RefreshToken,
+        AuthorizationToken
+    }
+}

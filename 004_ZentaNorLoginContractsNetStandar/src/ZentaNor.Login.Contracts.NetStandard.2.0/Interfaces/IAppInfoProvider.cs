@@ -1,0 +1,9 @@
+namespace ZentaNor.Login.Contracts.Interfaces
+{
+    public interface IAppInfoProvider
+    {
+        string GetAppName();
+
+        string GetOsName();
+    }
+}

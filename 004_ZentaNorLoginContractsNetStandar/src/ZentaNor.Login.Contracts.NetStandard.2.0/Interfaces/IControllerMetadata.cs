@@ -1,0 +1,11 @@
+using ZentaNor.Login.Contracts.Enums;
+
+namespace ZentaNor.Login.Contracts.Interfaces
+{
+    public interface IControllerMetadata
+    {
+        ApiVersion ApiVersion { get; }
+
+        string BaseUrlPart { get; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Input;
+
+namespace ZentaNor.Login.Contracts.Interfaces
+{
+    public interface IDialogViewModel
+    {
+        ICommand CloseDialogCommand { get; set; }
+
+        bool IsForceClosed { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZentaNor.Login.Contracts.Interfaces
+{
+    public interface IHostSettings : IBaseSettings
+    {
+        string Host { get; set; }
+    }
+}

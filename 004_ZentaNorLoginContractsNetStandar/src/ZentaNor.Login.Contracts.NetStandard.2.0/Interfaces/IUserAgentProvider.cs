@@ -1,0 +1,7 @@
+namespace ZentaNor.Login.Contracts.Interfaces
+{
+    public interface IUserAgentProvider
+    {
+        string GetUserAgentString(bool publishExceptionsToSplunk = true);
+    }
+}

@@ -1,0 +1,8 @@
+using System.Collections.ObjectModel;
+
+namespace ZentaNor.Login.Contracts.Models
+{
+    public class HostInfoCollection : Collection<HostInfo>
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace ZentaNor.Login.Contracts.Models.Messages
+{
+    public class AboutMessage
+    {
+        public AboutMessage()
+        {
+        }
+    }
+
+}

@@ -1,0 +1,9 @@
+namespace ZentaNor.Login.Contracts.Models.Messages
+{
+    public class LoginFinished
+    {
+        public LoginFinished()
+        {
+        }
+    }
+}

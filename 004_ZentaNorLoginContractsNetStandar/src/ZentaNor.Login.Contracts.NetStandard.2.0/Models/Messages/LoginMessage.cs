@@ -1,0 +1,10 @@
+namespace ZentaNor.Login.Contracts.Models.Messages
+{
+    /// <inheritdoc />
+    public class LoginMessage : LoginMessageBase
+    {
+        public LoginMessage()
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZentaNor.Login.Contracts.Interfaces.Request
+{
+    public interface IRequestBuilderFactory
+    {
+        IRequestBuilder Get();
+    }
+}

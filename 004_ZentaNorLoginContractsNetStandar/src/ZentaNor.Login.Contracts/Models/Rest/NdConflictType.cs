@@ -1,0 +1,31 @@
+using System.Runtime.Serialization;
+
+namespace ZentaNor.Login.Contracts.Models.Rest
+{
+    [DataContract(Name = "ConflictType")]
+    public enum NdConflictType
+    {
+        [EnumMember]
+        Hold,
+        [EnumMember]
+        CheckedOut,
+        [EnumMember]
+        Locked,   
+        [EnumMember]
+        Signed,
+        [EnumMember]
+        Archived,
+        [EnumMember]
+        Email,
+        [EnumMember]
+        Limit,
+        [EnumMember]
+        NonEditable,
+        [EnumMember]
+        DeletionsAreNotPermitted,    
+        [EnumMember]
+        Other,
+        [EnumMember]
+        DocumentLocked
+    }
+}

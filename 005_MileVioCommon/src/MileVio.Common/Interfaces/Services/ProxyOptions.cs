@@ -1,0 +1,11 @@
+namespace ZentaNor.MileVio.Common.Enums;
+
+/// <summary>
+/// Contains proxy address determination options.
+/// </summary>
+public enum ProxyOptions
+{
+    NoProxy,
+    Automatic,
+    Manual
+}

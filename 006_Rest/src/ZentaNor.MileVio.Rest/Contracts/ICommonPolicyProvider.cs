@@ -1,0 +1,9 @@
+using System.Net.Http;
+using Polly;
+
+namespace ZentaNor.MileVio.Rest.Contracts;
+
+public interface ICommonPolicyProvider
+{
+    IAsyncPolicy<HttpResponseMessage> GetPolicy();
+}
