@@ -8,8 +8,6 @@ namespace callaTix
 {
     public sealed partial class DocumentModule : NancyModule
     {
-        public LocalDocumentList LocalDocList { get; }
-
 
         private dynamic Size(dynamic args)
         {

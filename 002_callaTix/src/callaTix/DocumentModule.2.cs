@@ -110,7 +110,7 @@ namespace callaTix
         {
             dynamic args = new
             {
-                docNumber = document.DocNum,
+                num = document.DocNum,
                 ver = document.Version
             };
 

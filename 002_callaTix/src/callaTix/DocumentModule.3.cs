@@ -10,16 +10,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using Serilog;
-using ZentaNor.API;
-using ZentaNor.API.Models.Transients;
-using ZentaNor.API.Constants.QueryParameters;
-using ZentaNor.API.Models.DTOs;
-using ZentaNor.API.Models.RequestParameters;
-using ZentaNor.Exceptions;
 using callaTix.Models;
 using callaTix.Infrastructure;
-using callaTix.Internals;
-using callaTix.Authentication;
 
 
 namespace callaTix

@@ -14,7 +14,6 @@ using VallaRel;
 using System.Collections.Specialized;
 using System.Security.Cryptography;
 using Microsoft.Extensions.DependencyInjection;
-using VallaRel.Interfaces;
 using VallaRel.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -25,7 +24,7 @@ namespace callaTix
     public sealed partial class DocumentModule : NancyModule
     {
         // Upload a document to ZentaNor
-        private async Task<object> UploadDocument(dynamic args)
+        private async Task<object> UploadDocument(string docID, dynamic args)
         {
             Log.Debug("Document Upload call was received");
 

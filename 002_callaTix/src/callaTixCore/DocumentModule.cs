@@ -5,7 +5,6 @@ using System.Security;
 using System.Security.Principal;
 using Serilog;
 using System.Net.Http;
-using VallaRel.Authentication;
 using Newtonsoft.Json;
 using Nancy.Security;
 

@@ -1,9 +1,6 @@
-using Nancy.Cryptography;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Nancy.Serialization.JsonNet;
-using Nancy.Json.Simple;
-using Nancy.Json;
 
 namespace callaTix
 {

@@ -57,6 +57,7 @@ namespace callaTix
             {
                 Version = ver,
                 Info = info,
+                DocNum = info.DocNum,
                 EnvId = doc
             };
 

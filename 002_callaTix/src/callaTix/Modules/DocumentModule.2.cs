@@ -6,13 +6,8 @@ using Newtonsoft.Json.Linq;
 using Nancy;
 using Nancy.Security;
 using Nancy.ModelBinding;
-using ZentaNor;
-using ZentaNor.Interfaces;
-using ZentaNor.Models;
 using Serilog;
-using callaTix.Support;
 using callaTix.Models;
-using callaTix.Controllers.Logging;
 
 namespace callaTix
 {

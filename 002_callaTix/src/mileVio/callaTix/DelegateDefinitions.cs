@@ -1,9 +1,35 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography.X509Certificates;
+using callaTix.Models;
 
 namespace callaTix
 {
 
+    public enum NdOfficeAction
+    {
+        Open,
+        Edit
+    }
+
+    public delegate bool CheckLogin(string user);
+    public delegate bool CheckMileVioLogin(string user);
+    public delegate string CourtFile(string browserAgent);
+    public delegate IEnumerable<string> CourtMultipleFiles(string browserAgent, bool allowMultiSelection);
+    public delegate string CreateFile(string extension, string name, string user, string host);
+    public delegate int EchoRetention();
+    public delegate bool Echoing();
+    public delegate object Email(List<EmailAttachment> files, string to, string subject, string html, string plain);
+    public delegate X509Certificate2 GetCert();
+    public delegate DateTime GetCreatedTime(string filePath);
+    public delegate string GetFileStorageLocation();
+    public delegate IEnumerable<Tuple<string, string>> GetFileTypes();
+    public delegate string GetNdOfficeUserName();
+    public delegate string GetStoredAccessToken();
+    public delegate string GetStoredMileVioUserId();
+    public delegate bool GetUseMapi();
+    public delegate bool IsOpen(string filePath);
+    public delegate bool IsSessionLocked();
     public delegate bool OpenWithNdOffice(string envelope, int docNum, int version, NdOfficeAction action);
     public delegate object PrintFile(string filepath, int copies, string batch);
     public delegate List<object> SelectForImport(bool selectFolder, bool jsonFormat);

@@ -1,0 +1,8 @@
+namespace VallaRel.Models
+{
+    public enum AttachmentType
+    {
+        Document = 0,
+        Email = 1
+    }
+}
