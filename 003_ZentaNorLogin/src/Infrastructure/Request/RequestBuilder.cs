@@ -128,7 +128,7 @@ namespace ZentaNor.Login.Infrastructure.Request
 
         public IRequest<T> Build<T>()
         {
-            StringBuilder sb = null;
+            StringBuilder sb = new StringBuilder();
             switch (version)
             {
                 case Contracts.Enums.ApiVersion.V1_1:

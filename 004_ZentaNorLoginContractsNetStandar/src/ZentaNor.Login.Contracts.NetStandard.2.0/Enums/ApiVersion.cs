@@ -4,6 +4,9 @@ namespace ZentaNor.Login.Contracts.Enums
     {
         V1,
         V2,
-        ndThreadV2
+        ndThreadV2,
+        None,
+        V1_1,
+        V1_3
     }
 }

@@ -30,5 +30,24 @@ namespace ZentaNor.Login.Contracts.Enums
         [EnumMember] ConflictDocumentLocked,
         [EnumMember] ConflictModifyAccess,
         [EnumMember] ZeroBytesFile,
+        [EnumMember] GeneralError,
+        [EnumMember] ClientError,
+        [EnumMember] MasterPreconditionFailed,
+        [EnumMember] RenameManually,
+        [EnumMember] RecycledFolder,
+        [EnumMember] IncomingFolder,
+        [EnumMember] PrivateFolder,
+        [EnumMember] FilterExcludes,
+        [EnumMember] UserTemplatesFolder,
+        [EnumMember] UnsupportedFileType,
+        [EnumMember] OtherErrorReadFile,
+        [EnumMember] IllegalPolicyDocumentType,
+        [EnumMember] UnrelatedAddedFileToDocument,
+
+        // Other names of the statuses above
+        Success = Successful,
+        AuthenticationError = Unauthenticated,
+        ServerNotResponding = ConnectionIssue,
+        NotFound = EntityNotFound,
     }
 }

@@ -4,6 +4,8 @@ namespace ZentaNor.Login.Contracts.Enums
     {
         NoProxy,
         Automatic,
-        Manual
+        Manual,
+        Default = Automatic,
+        Custom = Manual
     }
 }

@@ -22,7 +22,7 @@ namespace ZentaNor.Login.Contracts.Interfaces
 
         NdRefreshTokenResponse ObtainTokenByRefreshToken(string refreshToken, string clientId, string clientSecret);
 
-        NdRevokeTokenResponse RevokeToken(string accessToken, string tokenToRevoke, bool isRefreshToken, string host);
+        NdRevokeTokenResponse RevokeToken(string accessToken, string tokenToRevoke, bool isRefreshTokenRevoked, string host);
 
         ActualTokensInfo GetActualTokens();
     }

@@ -1,4 +1,5 @@
 using System;
+using ZentaNor.Login.Contracts.Helpers;
 
 namespace ZentaNor.Login.Contracts.Models
 {
@@ -12,5 +13,10 @@ namespace ZentaNor.Login.Contracts.Models
         public string ClientId { get; set; }
 
         public string ClientSecret { get; set; }
+
+        /// <summary>
+        /// The API address of the host (https://api.{Name}), without the trailing slash.
+        /// </summary>
+        public string GetApiUrl() => NdApiUrlFormatHelper.GetApiUrlForHost(Name).TrimEnd('/');
     }
 }

@@ -6,7 +6,7 @@ using Polly;
 using Polly.Retry;
 using Pathoschild.Http.Client;
 using ZentaNor.MileVio.Common;
-using ZentaNor.MileVio.Common.Models;
+using ZentaNor.Login.Contracts.Models;
 
 namespace ZentaNor.MileVio.Rest.Infrastructure.Resilience;
 

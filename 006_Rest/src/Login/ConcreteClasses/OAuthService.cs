@@ -2,9 +2,10 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using ZentaNor.MileVio.Common;
 using ZentaNor.MileVio.Common.Extensions;
+using ZentaNor.Login.Contracts.Models;
 using ZentaNor.MileVio.Common.Models;
 using ZentaNor.MileVio.Rest.Contracts;
-using ZentaNor.Rest.Contracts.Models.V1;
+using ZentaNor.Login.Contracts.Models.Rest;
 using Newtonsoft.Json;
 using Microsoft.Extensions.Logging;
 using Pathoschild.Http.Client;
@@ -232,7 +233,7 @@ public class OAuthService : IOAuthService
             return refreshTokenResponse is not null;
         }
         /*Client should re-login if Unauthorized.*/
-        catch (ApiException aex) when (aex.Status is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized)
+        catch (HttpRequestException aex) when (aex.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized)
         {
             tokenStorage.SaveTokens(null);
             logger.LogDebug("Refresh session token failed. Refresh token removed: " + aex.Message);

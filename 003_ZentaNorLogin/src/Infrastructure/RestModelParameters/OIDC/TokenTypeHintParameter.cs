@@ -6,7 +6,7 @@ namespace ZentaNor.Login.Infrastructure.Crypto
 {
     public class TokenTypeHintParameter : RequestParameter<TokenTypeHint>
     {
-        public TokenTypeHintParameter() : base("toke_type_hint", TokenTypeHint.Undefined, false)
+        public TokenTypeHintParameter() : base("token_type_hint", TokenTypeHint.Undefined, false)
         {
         }
 

@@ -26,6 +26,26 @@ namespace ZentaNor.Login.Contracts.Models.Rest
         [EnumMember]
         Other,
         [EnumMember]
-        DocumentLocked
+        DocumentLocked,
+        [EnumMember]
+        RenameManually,
+        [EnumMember]
+        RecycledFolder,
+        [EnumMember]
+        IncomingFolder,
+        [EnumMember]
+        PrivateFolder,
+        [EnumMember]
+        FilterExcludes,
+        [EnumMember]
+        UserTemplatesFolder,
+        [EnumMember]
+        UnsupportedFileType,
+        [EnumMember]
+        OtherErrorReadFile,
+        [EnumMember]
+        IllegalPolicyDocumentType,
+        [EnumMember]
+        UnrelatedAddedFileToDocument
     }
 }

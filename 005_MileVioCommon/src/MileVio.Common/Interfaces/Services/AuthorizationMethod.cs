@@ -13,5 +13,10 @@ public enum AuthorizationMethod
     /// <summary>
     /// Launches login using a built-in browser control.
     /// </summary>
-    BuiltInBrowser
+    BuiltInBrowser,
+
+    /// <summary>
+    /// Other name of <see cref="DefaultBrowser"/>.
+    /// </summary>
+    OpenBrowserAutomatically = DefaultBrowser
 }

@@ -1,3 +1,4 @@
+using ZentaNor.Login.Contracts.Models;
 using ZentaNor.MileVio.Common.Models;
 
 namespace ZentaNor.MileVio.Common;

@@ -1,5 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
-using ZentaNor.MileVio.Common.Models;
+using ZentaNor.Login.Contracts.Models;
 
 namespace ZentaNor.MileVio.Common;
 
