@@ -106,8 +106,12 @@ public sealed partial class ServiceState
         AccessTokenLifetime = TimeSpan.FromSeconds(data.AccessTokenLifetimeSeconds);
         CodeLifetime = TimeSpan.FromSeconds(data.CodeLifetimeSeconds);
         SignInUserId = data.SignInUser;
+        InitializeMore();
         Current = this;
     }
+
+    /// <summary>Hook for other files (e.g. DocumentState.cs) to read their sections of the data file.</summary>
+    partial void InitializeMore();
 
     /// <summary>Reads the data file (comments allowed).</summary>
     public static ServiceState Load(string dataFilePath)

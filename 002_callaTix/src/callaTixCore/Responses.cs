@@ -34,13 +34,21 @@ namespace callaTix
         public T value { get; }
     }
 
-    public class DefaultJsonResponse<T> : ValueResponse<T>
+    /// <summary>
+    /// A response whose body is the value itself written as JSON with Json.NET.
+    /// </summary>
+    public class JsonNetResponse<T> : Nancy.Response
     {
-        public DefaultJsonResponse(T value) : base(value) { }
+        public JsonNetResponse(T value)
+        {
+            ContentType = "application/json; charset=utf-8";
+            byte[] body = System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(value));
+            Contents = stream => stream.Write(body, 0, body.Length);
+        }
     }
 
-    public class JsonNetResponse<T> : ValueResponse<T>
+    public class DefaultJsonResponse<T> : JsonNetResponse<T>
     {
-        public JsonNetResponse(T value) : base(value) { }
+        public DefaultJsonResponse(T value) : base(value) { }
     }
 }
