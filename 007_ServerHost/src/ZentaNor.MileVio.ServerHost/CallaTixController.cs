@@ -5,10 +5,10 @@ namespace ZentaNor.MileVio.ServerHost
     using Microsoft.Extensions.Logging;
     using ZentaNor.MileVio.Common;
     using ZentaNor.MileVio.Common.Extensions;
-    using ZentaNor.MileVio.Common.Models;
+    using ZentaNor.Login.Contracts.Models;
     using ZentaNor.MileVio.Contracts.Infrastructure.IoC;
     using ZentaNor.MileVio.ServerHost.Helpers.Interfaces;
-    using ZentaNor.CallaTix;
+    using callaTix;
     using ZentaNor.IoC.Interfaces;
     using ZentaNor.IoC.SimpleInjector;
     using System;
@@ -177,8 +177,9 @@ namespace ZentaNor.MileVio.ServerHost
 
             try
             {
+                CallaTixDelegates.Configure(this.containerWrapper, CertificatePath);
                 this.callaTix = this.containerWrapper.Resolve<Server>();
-                this.callaTix.StartServer(CertificatePath);
+                this.callaTix.StartServer();
             }
             catch (Exception ex)
             {

@@ -1,4 +1,4 @@
-using ZentaNor.MileVio.Common.Models;
+using ZentaNor.Login.Contracts.Models;
 using System;
 
 namespace ZentaNor.MileVio.ServerHost

@@ -13,10 +13,5 @@ public enum AuthorizationMethod
     /// <summary>
     /// Launches login using a built-in browser control.
     /// </summary>
-    BuiltInBrowser,
-
-    /// <summary>
-    /// Other name of <see cref="DefaultBrowser"/>.
-    /// </summary>
-    OpenBrowserAutomatically = DefaultBrowser
+    BuiltInBrowser
 }

@@ -15,7 +15,7 @@ using ZentaNor.MileVio.ServerHost.Resources.Texts;
 using ZentaNor.MileVio.Rest.Contracts;
 using ZentaNor.MileVio.Common.Models;
 using ZentaNor.MileVio.Common.Enums;
-using ZentaNor.MileVio.Contracts.Models;
+using callaTix.Models;
 using System.Collections.Generic;
 
 namespace ZentaNor.MileVio.ServerHost.ServerImplementations

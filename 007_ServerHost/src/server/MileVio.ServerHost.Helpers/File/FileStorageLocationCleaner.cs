@@ -1,7 +1,7 @@
 using Microsoft.Extensions.Logging;
 using ZentaNor.MileVio.Common;
 using ZentaNor.MileVio.Contracts.Interfaces;
-using ZentaNor.MileVio.Contracts.Models;
+using callaTix.Models;
 using ZentaNor.MileVio.ServerHost.Helpers.Interfaces;
 using System;
 using System.Collections.Concurrent;

@@ -1,4 +1,4 @@
-using ZentaNor.MileVio.Contracts.Models;
+using callaTix.Models;
 using System;
 using System.Collections.Generic;
 

@@ -78,7 +78,7 @@ namespace ZentaNor.MileVio.Client.Common
             bool loginformResult;
             var authorizationMethod = settingsManager.GetAuthorizationMethod();
 
-            if (authorizationMethod == AuthorizationMethod.OpenBrowserAutomatically)
+            if (authorizationMethod == AuthorizationMethod.DefaultBrowser)
             {
                 loginformResult = await LoginUsingSystemBrowser(oAuthService, hostInfo, state);
             }

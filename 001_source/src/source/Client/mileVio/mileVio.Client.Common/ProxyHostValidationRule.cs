@@ -9,7 +9,7 @@ namespace ZentaNor.MileVio.Client.Common
     {
         private const int HostMaxLength = 255;
 
-        public string ValidationErrorMessage => Resources.ProxyHostIsInvalidErrorMessage;
+        public string ValidationErrorMessage => Resources.Texts.Resources.ProxyHostIsInvalidErrorMessage;
 
         public bool Validate(string value)
         {

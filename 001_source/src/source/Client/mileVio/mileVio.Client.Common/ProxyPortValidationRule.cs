@@ -7,7 +7,7 @@ namespace ZentaNor.MileVio.Client.Common
     {
         private const int MaxPortNumber = 65535;
 
-        public string ValidationErrorMessage => Resources.ProxyPortIsInvalidErrorMessage;
+        public string ValidationErrorMessage => Resources.Texts.Resources.ProxyPortIsInvalidErrorMessage;
 
         public bool Validate(int value) => value >= 0 && value <= MaxPortNumber;
     }

@@ -44,7 +44,7 @@ namespace ZentaNor.MileVio.Client.Common
         private const ProxyOptions ProxyOptionsDefaultValue = ProxyOptions.NoProxy;
         private const string LanguageDefaultValue = "EN";
         private const bool OpenBrowserAutomaticallyDefaultValue = false;
-        private const AuthorizationMethod AuthorizationMethodDefaultValue = AuthorizationMethod.OpenBrowserAutomatically;
+        private const AuthorizationMethod AuthorizationMethodDefaultValue = AuthorizationMethod.DefaultBrowser;
         private const bool EchoingDefaultValue = true;
         private const int EchoDaysDefaultValue = 7;
 

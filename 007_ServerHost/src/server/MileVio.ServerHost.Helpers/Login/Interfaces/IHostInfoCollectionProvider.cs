@@ -1,4 +1,4 @@
-using ZentaNor.MileVio.ServerHost.Login.ConcreteClasses;
+using ZentaNor.Login.Contracts.Models;
 
 namespace ZentaNor.MileVio.ServerHost.Login.Interfaces
 {

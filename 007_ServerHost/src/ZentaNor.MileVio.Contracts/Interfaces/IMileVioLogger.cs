@@ -1,0 +1,7 @@
+namespace ZentaNor.MileVio.Contracts.Interfaces
+{
+    public interface IMileVioLogger
+    {
+        void Debug(string message);
+    }
+}

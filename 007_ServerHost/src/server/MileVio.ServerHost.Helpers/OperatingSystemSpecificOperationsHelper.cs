@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using callaTix.Models;
+using MacHost;
+using Microsoft.Extensions.Logging;
+using ZentaNor.MileVio.Common;
+using ZentaNor.MileVio.ServerHost.Helpers.Interfaces;
+
+namespace ZentaNor.MileVio.ServerHost.Helpers
+{
+    /// <summary>
+    /// What .NET does on every OS is done here; the macOS programs and devices (mail app, printer, file dialog,
+    /// login items, extended attributes) are driven through the MacHost stand-ins.
+    /// </summary>
+    public class OperatingSystemSpecificOperationsHelper : IOperatingSystemSpecificOperationsHelper
+    {
+        private const string IndexPart = "({0})";
+
+        private readonly ILogger logger;
+
+        public OperatingSystemSpecificOperationsHelper(ILogger logger)
+        {
+            this.logger = logger;
+        }
+
+        public object Email(List<EmailAttachment> documents, string addresses, string subject, string html, string plainText)
+        {
+            try
+            {
+                MailApp.Compose((documents ?? new List<EmailAttachment>()).Select(d => (d.Path, d.DisplayName)), addresses, subject, html, plainText);
+                return new { success = true };
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, "An error occured while emailing.");
+                return new { success = false, message = ex.Message };
+            }
+        }
+
+        public void WriteAttributeToFile(Dictionary<string, string> attributes, string filePath)
+        {
+            ExtendedAttributes.Write(filePath, attributes);
+        }
+
+        public DateTime GetFileCreatedTime(string filePath)
+        {
+            return File.GetCreationTimeUtc(filePath);
+        }
+
+        /// <summary>
+        /// A file is open when it cannot be opened exclusively.
+        /// </summary>
+        public bool CheckFileIsOpened(string filePath, string fileStorageLocation)
+        {
+            if (!File.Exists(filePath))
+            {
+                return false;
+            }
+
+            try
+            {
+                using (new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    return false;
+                }
+            }
+            catch (IOException)
+            {
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Copies the blank template of the extension (Templates/Blank.{ext} beside the program) to {fileStorageLocation}/{fileName}{ext}.
+        /// </summary>
+        public string CreateFile(string extension, string fileName, string fileStorageLocation)
+        {
+            extension = extension.StartsWith('.') ? extension : "." + extension;
+            string template = Path.Combine(AppContext.BaseDirectory, "Templates", "Blank" + extension);
+            if (!File.Exists(template))
+            {
+                logger.LogError($"There is no blank template for {extension} files.");
+                return null;
+            }
+
+            Directory.CreateDirectory(fileStorageLocation);
+            string filePath = Path.Combine(fileStorageLocation, fileName + extension);
+            for (int i = 1; File.Exists(filePath); i++)
+            {
+                filePath = Path.Combine(fileStorageLocation, fileName + string.Format(IndexPart, i) + extension);
+            }
+
+            File.WriteAllBytes(filePath, File.ReadAllBytes(template));
+            return filePath;
+        }
+
+        public object PrintFile(string filePath, int copies)
+        {
+            try
+            {
+                Printer.Print(filePath, copies);
+                return new { success = true };
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, $"{filePath} failed to print.");
+                return new { success = false, message = ex.Message };
+            }
+        }
+
+        public List<object> ShowFileSelectionDialog(bool selectFolder, bool jsonFormat)
+        {
+            return FileDialog.Run()
+                .Select(path => jsonFormat ? new { path, fileSize = File.Exists(path) ? new FileInfo(path).Length : 0 } : (object)path)
+                .ToList();
+        }
+
+        public string GetApplicationVersion()
+        {
+            return EnvironmentHelper.AppVersion;
+        }
+
+        public void ConfigureAutoStartupForMileVio()
+        {
+            LoginItems.Add(Environment.ProcessPath);
+        }
+    }
+}
