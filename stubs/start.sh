@@ -17,5 +17,6 @@ values = json.load(open(path)) if os.path.exists(path) else {}
 values["activeHost"] = "localhost"
 json.dump(values, open(path, "w"), indent=2)
 PY
+PATH="$top/stubs/MacHost:$PATH"; export PATH
 cd "$top/001_source/src/source/Client/mileVio/mileVio.Start"
 dotnet run --no-build

@@ -9,7 +9,7 @@ namespace MacHost
         /// <summary>
         /// {application data}/mileVio/MacHost; each stand-in writes into a sub folder of its own.
         /// </summary>
-        public static string Root { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "mileVio", "MacHost");
+        public static string Root { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "mileVio", "MacHost");
 
         internal static string Get(string name) => Directory.CreateDirectory(Path.Combine(Root, name)).FullName;
     }

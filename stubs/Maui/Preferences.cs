@@ -11,7 +11,7 @@ namespace Microsoft.Maui.Storage
     {
         private static readonly object FileLock = new object();
 
-        private static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "mileVio", "preferences.json");
+        private static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "mileVio", "preferences.json");
 
         public static string Get(string key, string defaultValue) => Get<string>(key, defaultValue);
 

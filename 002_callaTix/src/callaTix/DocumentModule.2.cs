@@ -69,7 +69,7 @@ namespace callaTix
             {
                 try
                 {
-                    var info = new ProcessStartInfo { FileName = value.Location };
+                    var info = new ProcessStartInfo { FileName = value.Location, UseShellExecute = true };
 
                     // empty string opens the default program for the path
                     info.Verb = "";

@@ -61,7 +61,7 @@ namespace ZentaNor.MileVio.ServerHost.IoC
             container.RegisterInstance(messageBoxManager);
             container.RegisterInstance(callaTixController);
             container.RegisterInstance(logger);
-            container.RegisterInstance<IMileVioStorage>(new MileVioStorage(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "mileVio", "storage")));
+            container.RegisterInstance<IMileVioStorage>(new MileVioStorage(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "mileVio", "storage")));
 
             Register<IMileVioFunctionality, MileVioFunctionality>();
             Register<IFileManager, FileManager>();
