@@ -1,0 +1,96 @@
+using System;
+using System.IO;
+using Microsoft.Maui.Storage;
+using Xunit;
+using ZentaNor.MileVio.Client.Common;
+using ZentaNor.MileVio.Common.Enums;
+
+namespace BackEnd.Tests
+{
+    [Collection("mileVio")]
+    public class ClientSettingsTests
+    {
+        private const string HostMessage = "The proxy host is not valid.";
+        private const string PortMessage = "The proxy port must be a number from 0 to 65535.";
+
+        [Fact]
+        public void TheProxyRulesValidateHostAndPortAndTheObjectShowsTheirMessagesFromTheClientTexts()
+        {
+            var host = new ProxyHostValidationRule();
+            string longest = string.Join(".", new string('a', 63), new string('b', 63), new string('c', 63), new string('d', 63));
+            Assert.All(new[] { "proxy", "proxy.example.com", "10.0.0.1", longest }, value => Assert.True(host.Validate(value)));
+            Assert.All(new[] { null, " ", "proxy host", "-proxy.example.com", new string('a', 64) + ".b", longest + "e" }, value => Assert.False(host.Validate(value)));
+            var port = new ProxyPortValidationRule();
+            Assert.True(port.Validate(0) && port.Validate(65535));
+            Assert.False(port.Validate(-1) || port.Validate(65536));
+
+            var proxyHost = new ValidatableObject<string>();
+            proxyHost.RegisterValidationRule(host);
+            proxyHost.Value = "proxy host";
+            Assert.False(proxyHost.IsValid);
+            Assert.Equal(HostMessage, proxyHost.ValidationError);
+            proxyHost.ClearValidationResult();
+            Assert.True(proxyHost.IsValid);
+            Assert.Empty(proxyHost.ValidationError);
+            proxyHost.IsValidationEnabled = false;
+            Assert.True(proxyHost.Validate());
+
+            var proxyPort = new ValidatableObject<int>();
+            proxyPort.RegisterValidationRule(port);
+            proxyPort.Value = 70000;
+            Assert.Equal(PortMessage, proxyPort.ValidationError);
+            proxyPort.Value = 8080;
+            Assert.True(proxyPort.IsValid);
+            Assert.Empty(proxyPort.ValidationError);
+        }
+
+        [Fact]
+        public void EverySettingSetByOneSettingsManagerIsReadByANewOneAndUnsetOnesGiveTheDefaults()
+        {
+            var settings = new SettingsManager();
+            (string activeHost, bool launched) = (settings.GetActiveHost(), settings.GetMileVioHasBeenLaunched());
+            Assert.Equal(("US", false, "NoProxy", string.Empty, 0, "EN"), (settings.GetActiveHostShortName(), settings.GetSupportLogging(), settings.GetProxySettings(), settings.GetHTTPProxyHost(), settings.GetProxyPort(), settings.GetLanguage()));
+            Assert.Equal((false, AuthorizationMethod.DefaultBrowser, string.Empty, true, 7, 0), (settings.GetOpenBrowserAutomatically(), settings.GetAuthorizationMethod(), settings.GetLoginRepoId(), settings.GetEchoing(), settings.GetEchoDays(), settings.GetBackupEchoDays()));
+            Assert.Equal((false, 120), (settings.GetContentServerSupported(), settings.GetMaxRequestTimeoutSeconds()));
+            Assert.Equal(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Library", "mileVio"), settings.GetFileStorageLocation());
+            try
+            {
+                settings.SetActiveHost("eu.docvault.example");
+                settings.SetActiveHostShortName("UK");
+                settings.SetSupportLogging(true);
+                settings.SetProxySettings("Manual");
+                settings.SetHTTPProxyHost("proxy.example.com");
+                settings.SetProxyPort(8080);
+                settings.SetLanguage("DE");
+                settings.SetOpenBrowserAutomatically(true);
+                settings.SetLoginRepoId("repo");
+                settings.SetContentServerSupported(true);
+                settings.SetMaxRequestTimeoutSeconds(30);
+                settings.SetMileVioHasBeenLaunched(!launched);
+                Preferences.Set("authorizationMethod", "builtinbrowser");
+                Preferences.Set("echoing", false);
+                Preferences.Set("echoDays", 3);
+                Preferences.Set("backupEchoDays", 2);
+
+                var read = new SettingsManager();
+                Assert.Equal(("eu.docvault.example", "UK", true, "Manual", "proxy.example.com", 8080, "DE"), (read.GetActiveHost(), read.GetActiveHostShortName(), read.GetSupportLogging(), read.GetProxySettings(), read.GetHTTPProxyHost(), read.GetProxyPort(), read.GetLanguage()));
+                Assert.Equal((true, AuthorizationMethod.BuiltInBrowser, "repo", false, 3, 2), (read.GetOpenBrowserAutomatically(), read.GetAuthorizationMethod(), read.GetLoginRepoId(), read.GetEchoing(), read.GetEchoDays(), read.GetBackupEchoDays()));
+                Assert.Equal((true, 30, !launched), (read.GetContentServerSupported(), read.GetMaxRequestTimeoutSeconds(), read.GetMileVioHasBeenLaunched()));
+
+                read.RemoveHTTPProxyHostFromDefaults();
+                read.RemoveProxyPortFromDefaults();
+                Preferences.Set("authorizationMethod", "none of them");
+                Assert.Equal((string.Empty, 0, AuthorizationMethod.DefaultBrowser), (settings.GetHTTPProxyHost(), settings.GetProxyPort(), settings.GetAuthorizationMethod()));
+            }
+            finally
+            {
+                settings.SetActiveHost(activeHost);
+                settings.SetMileVioHasBeenLaunched(launched);
+                foreach (string key in new[] { "activeHostShortName", "supportLogging", "proxySettings", "language", "openBrowserAutomatically", "LoginRepoID", "contentserverSupported", "maxRequestTimeoutSeconds", "authorizationMethod", "echoing", "echoDays", "backupEchoDays" })
+                {
+                    Preferences.Remove(key);
+                }
+            }
+        }
+    }
+}
