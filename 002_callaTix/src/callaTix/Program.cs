@@ -202,7 +202,8 @@ namespace callaTix
                     {
                         try
                         {
-                            DateTime wtTime = File.GetLastWriteTime(location);
+                            // The file's own write time: a blank file made here was moved out of location into the list's folder.
+                            DateTime wtTime = File.GetLastWriteTime(localDoc.Location);
 
                             NdDocumentInformation modAttrs = new NdDocumentInformation();
                             modAttrs.DocInfo = new NdDocumentStat();
@@ -237,12 +238,6 @@ namespace callaTix
                 }
             }
 
-            // Download the document again after an unexpected new version
-            if (unexpectedNew)
-            {
-                await Api.document.Download(localDoc.Location, doc, num, ver, null, true);
-            }
-
             object x = "";
             //Update the TrackedDocument object with the newVersion if specified 
             if (resp.TryGetValue("newVer", out x))
@@ -258,6 +253,16 @@ namespace callaTix
                     localDoc.Location = null;
                     File.Move(original, LocalDocList.GetFileLocation(localDoc));
                     localDoc.Location = LocalDocList.GetFileLocation(localDoc);
+
+                    // Download the document again after an unexpected new version: the copy is now the new version's
+                    // (the version it was taken from holds the other change), so it is the new version that is fetched,
+                    // and its times are set as a download sets them (written when created: no changes to upload).
+                    if (unexpectedNew)
+                    {
+                        await Api.document.Download(localDoc.Location, doc, num, newId, null, true);
+                        File.SetLastWriteTimeUtc(localDoc.Location, Delegates.GetCreatedTime(localDoc.Location));
+                    }
+
                     LocalDocumentList.Save();
                     Log.Debug("Document Upload call succeeded for {document} to version {version}", localDoc.Info.Attributes.Name, newId);
                     return new { success = true, version = newId, newver = newver };

@@ -29,7 +29,10 @@ namespace callaTix
             return _userName;
         }
 
-        public static bool echo = Delegates.Echoing();
+        /// <summary>
+        /// Whether echoing is on: the setting as it is now (read on each use, so that a change counts from the next request).
+        /// </summary>
+        public static bool echo => Delegates.Echoing();
 
     }
 }

@@ -129,7 +129,8 @@ namespace callaTix
                     {
                         try
                         {
-                            var vi = Api.document.VersionInfo(localDoc.EnvId, "" + docObj.version)?.Result;
+                            // The version of the document (an attachment's EnvId is "{document}/{attachment id}").
+                            var vi = Api.document.VersionInfo(docObj.envID, "" + docObj.version)?.Result;
                             versionName = vi.VerName;
                             labelName = vi.versionLabel;
                         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using callaTix.Models;
 using MacHost;
 using Microsoft.Extensions.Logging;
@@ -44,9 +45,14 @@ namespace ZentaNor.MileVio.ServerHost.Helpers
             ExtendedAttributes.Write(filePath, attributes);
         }
 
+        /// <summary>
+        /// The file's creation (birth) time, as macOS answers it (NSFileManager's CreationDate): set when the file is made,
+        /// kept when it is written or renamed. .NET reads it on macOS; on Linux it answers the older of the last write and
+        /// the last status change instead, which every save moves, so the birth time is read with statx there.
+        /// </summary>
         public DateTime GetFileCreatedTime(string filePath)
         {
-            return File.GetCreationTimeUtc(filePath);
+            return (OperatingSystem.IsLinux() ? LinuxBirthTime(filePath) : null) ?? File.GetCreationTimeUtc(filePath);
         }
 
         /// <summary>
@@ -125,6 +131,37 @@ namespace ZentaNor.MileVio.ServerHost.Helpers
         public void ConfigureAutoStartupForMileVio()
         {
             LoginItems.Add(Environment.ProcessPath);
+        }
+
+        private const int AtFdCwd = -100;
+
+        private const uint StatxBirthTime = 0x800;
+
+        [DllImport("libc", EntryPoint = "statx", SetLastError = true)]
+        private static extern int Statx(int directory, string path, int flags, uint mask, byte[] buffer);
+
+        /// <summary>
+        /// stx_btime of statx (struct statx: 256 bytes, stx_mask at 0, stx_btime.tv_sec at 80 and .tv_nsec at 88),
+        /// or null when the call or the file system gives none.
+        /// </summary>
+        private static DateTime? LinuxBirthTime(string filePath)
+        {
+            try
+            {
+                var buffer = new byte[256];
+                if (Statx(AtFdCwd, filePath, 0, StatxBirthTime, buffer) != 0 || (BitConverter.ToUInt32(buffer, 0) & StatxBirthTime) == 0)
+                {
+                    return null;
+                }
+
+                long seconds = BitConverter.ToInt64(buffer, 80);
+                uint nanoseconds = BitConverter.ToUInt32(buffer, 88);
+                return DateTime.UnixEpoch.AddTicks(seconds * TimeSpan.TicksPerSecond + nanoseconds / 100);
+            }
+            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
+            {
+                return null;
+            }
         }
     }
 }
