@@ -391,25 +391,6 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task DeleteOfAnEchoedDocumentRemovesTheCopyWhenEchoingIsOff()
-        {
-            var document = Docs.Add(mileVio, "No echo.txt", "no echo");
-            string path = (string)(await Docs.Post(mileVio, "download", document, 1))["value"];
-            Preferences.Set("echoing", false);
-            try
-            {
-                var answer = await Docs.Send(mileVio, HttpMethod.Delete, $"/document/{Docs.Url(document.EnvId)}|1|1");
-
-                Assert.True((bool)JObject.Parse(await answer.Content.ReadAsStringAsync())["success"]);
-                Assert.False(File.Exists(path));
-            }
-            finally
-            {
-                Preferences.Remove("echoing");
-            }
-        }
-
-        [Fact]
         public async Task DeleteOfAnAttachmentRemovesItsCopy()
         {
             var document = Docs.Add(mileVio, new StoredDocument

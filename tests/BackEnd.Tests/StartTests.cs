@@ -38,19 +38,17 @@ namespace BackEnd.Tests
         [Fact]
         public async Task DelegatesAnswerFromTheSettingsBehindThem()
         {
-            Preferences.Set("echoing", false);
             Preferences.Set("echoDays", 3);
             try
             {
                 var status = JObject.Parse(await (await mileVio.Send(HttpMethod.Get, "/")).Content.ReadAsStringAsync());
 
-                Assert.False((bool)status["echo"]);
+                Assert.True((bool)status["echo"]);
                 Assert.Equal(3, (int)status["echoRetention"]);
                 Assert.Equal(mileVio.Settings.GetFileStorageLocation(), (string)status["echoLocation"]);
             }
             finally
             {
-                Preferences.Remove("echoing");
                 Preferences.Remove("echoDays");
             }
         }

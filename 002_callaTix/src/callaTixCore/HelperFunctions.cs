@@ -29,10 +29,7 @@ namespace callaTix
             return _userName;
         }
 
-        /// <summary>
-        /// Whether echoing is on: the setting as it is now (read on each use, so that a change counts from the next request).
-        /// </summary>
-        public static bool echo => Delegates.Echoing();
+        public static bool echo = Delegates.Echoing();
 
     }
 }
