@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -46,6 +47,8 @@ namespace BackEnd.Tests
             Client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
             {
                 BaseAddress = new Uri("https://127.0.0.1:60500"),
+                DefaultRequestVersion = HttpVersion.Version20, // as a browser offers it
+                DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower,
             };
         }
 

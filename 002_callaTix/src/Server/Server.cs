@@ -86,7 +86,7 @@ namespace callaTix
                 options.Limits.MaxConcurrentConnections = 100;
                 options.Limits.MaxConcurrentUpgradedConnections = 100;
                 options.Listen(IPAddress.Loopback, port, ListenOptions =>
-                { ListenOptions.UseHttps(certificate); });
+                { ListenOptions.Protocols = HttpProtocols.Http1; ListenOptions.UseHttps(certificate); });
             };
         }
 
