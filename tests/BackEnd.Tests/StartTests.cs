@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Microsoft.Maui.Storage;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -33,24 +31,6 @@ namespace BackEnd.Tests
             var answer = await mileVio.Client.GetAsync("https://127.0.0.1:60501/");
 
             Assert.Equal("Missing required headers", answer.ReasonPhrase);
-        }
-
-        [Fact]
-        public async Task DelegatesAnswerFromTheSettingsBehindThem()
-        {
-            Preferences.Set("echoDays", 3);
-            try
-            {
-                var status = JObject.Parse(await (await mileVio.Send(HttpMethod.Get, "/")).Content.ReadAsStringAsync());
-
-                Assert.True((bool)status["echo"]);
-                Assert.Equal(3, (int)status["echoRetention"]);
-                Assert.Equal(mileVio.Settings.GetFileStorageLocation(), (string)status["echoLocation"]);
-            }
-            finally
-            {
-                Preferences.Remove("echoDays");
-            }
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Microsoft.Maui.Storage;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZentaNor.MileVio.Common;
@@ -39,15 +40,26 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public async Task StatusAndInfoAnswerWithWhatTheProgramHolds()
+        public async Task StatusAndInfoAnswerFromTheSettingsAndTheVersionBehindTheirDelegates()
         {
-            var status = JObject.Parse(await (await mileVio.Send(HttpMethod.Get, "/")).Content.ReadAsStringAsync());
-            var info = JObject.Parse(await (await mileVio.Send(HttpMethod.Get, "/mileVioInfo")).Content.ReadAsStringAsync());
+            Preferences.Set("echoDays", 3);
+            try
+            {
+                var status = JObject.Parse(await (await mileVio.Send(HttpMethod.Get, "/")).Content.ReadAsStringAsync());
+                var info = JObject.Parse(await (await mileVio.Send(HttpMethod.Get, "/mileVioInfo")).Content.ReadAsStringAsync());
 
-            Assert.False((bool)status["ndOffice"]);
-            Assert.Empty(status["ndOfficeExtensions"]);
-            Assert.False((bool)status["useMapi"]);
-            Assert.Equal(EnvironmentHelper.AppVersion, (string)info["mileVioVersion"]);
+                Assert.True((bool)status["echo"]);
+                Assert.Equal(3, (int)status["echoRetention"]);
+                Assert.Equal(mileVio.Settings.GetFileStorageLocation(), (string)status["echoLocation"]);
+                Assert.False((bool)status["ndOffice"]);
+                Assert.Empty(status["ndOfficeExtensions"]);
+                Assert.False((bool)status["useMapi"]);
+                Assert.Equal(EnvironmentHelper.AppVersion, (string)info["mileVioVersion"]);
+            }
+            finally
+            {
+                Preferences.Remove("echoDays");
+            }
         }
 
         [Fact]
