@@ -1,8 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.Maui.Storage;
 using Xunit;
 using ZentaNor.MileVio.Client.Common;
+using ZentaNor.MileVio.Client.UI.ViewModels;
 using ZentaNor.MileVio.Common.Enums;
 
 namespace BackEnd.Tests
@@ -90,6 +93,31 @@ namespace BackEnd.Tests
                 {
                     Preferences.Remove(key);
                 }
+            }
+        }
+
+        [Fact]
+        public void TheServerSettingsWindowClosesWithTheHostChosenOrWithNothingWhenTheActiveOneStays()
+        {
+            var settings = new SettingsManager();
+            settings.SetActiveHost("vault.docvault.example");
+            try
+            {
+                object closedWith = "open";
+                var window = new ServerSettingsViewModel(settings) { ClosePopupCommand = new RelayCommand<object>(result => closedWith = result) };
+                Assert.Equal(settings.GetAvailableHosts().Count, window.AvailableHosts.Count);
+                Assert.Equal("US (vault.docvault.example)", window.SelectedHost.HostDisplayName);
+
+                window.AcceptHostChangesCommand.Execute(null);
+                Assert.Null(closedWith);
+
+                window.SelectedHost = window.AvailableHosts.Single(host => host.HostShortName == "UK");
+                window.AcceptHostChangesCommand.Execute(null);
+                Assert.Equal("eu.docvault.example", ((ServerSettingsViewModel.HostDropDownItem)closedWith).HostUrl);
+            }
+            finally
+            {
+                settings.SetActiveHost("localhost");
             }
         }
     }
