@@ -26,7 +26,6 @@ namespace callaTix.Models
         public string FileStorageLocation { get; }
         public ConcurrentDictionary<string, LocalDocument> Documents { get; set; } = new ConcurrentDictionary<string, LocalDocument>();
 
-        [JsonIgnore]
         public string Folder => Path.Combine(FileStorageLocation, DocumentFunctions.CleanDirectoryPath(Host), DocumentFunctions.CleanDirectoryPath(User));
 
         public static LocalDocumentList GetLocalDocumentList(string host, string user)
