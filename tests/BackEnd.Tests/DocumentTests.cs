@@ -560,7 +560,8 @@ namespace BackEnd.Tests
         public static void EditLocally(string path, string text)
         {
             DateTime written = File.GetLastWriteTimeUtc(path);
-            while (DateTime.UtcNow < written.AddTicks(-(written.Ticks % TimeSpan.TicksPerSecond)).AddSeconds(1))
+            // (a margin past the second: the file system stamps writes with a coarser clock than DateTime.UtcNow)
+            while (DateTime.UtcNow < written.AddTicks(-(written.Ticks % TimeSpan.TicksPerSecond)).AddSeconds(1.2))
             {
                 Thread.Sleep(50);
             }
