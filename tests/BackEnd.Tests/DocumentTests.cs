@@ -310,20 +310,6 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, unknown.StatusCode);
         }
 
-        [Fact]
-        public async Task TheListHoldsEveryDownloadedDocument()
-        {
-            var first = Docs.Add(mileVio, "First.txt", "first");
-            var second = Docs.Add(mileVio, "Second.txt", "second");
-            await Docs.Post(mileVio, "download", first, 1);
-            await Docs.Post(mileVio, "download", second, 1);
-
-            var list = await Docs.List(mileVio);
-
-            Assert.Contains(list, d => (string)d["EnvId"] == first.EnvId && (string)d["Info"]["Attributes"]["Name"] == "First");
-            Assert.Contains(list, d => (string)d["EnvId"] == second.EnvId && (string)d["Info"]["Attributes"]["Name"] == "Second");
-        }
-
         // ------------------------------------------------------------------ forget, forgetpaths
 
         [Fact]

@@ -64,7 +64,6 @@ namespace ZentaNor.MileVio.ServerHost
             // ndOffice is not available (ndOfficeAvailable() is false): what only ndOffice would answer gets the plain answer.
             Delegates.CheckLogin = user => false;
             Delegates.OpenWithNdOffice = (envelope, docNum, version, action) => false;
-            Delegates.GetNdOfficeUserName = () => string.Empty;
             Delegates.ShowCustomErrorMessage = errorMessage =>
             {
                 functionality.ShowErrorMessage(errorMessage);

@@ -17,16 +17,10 @@ namespace VallaRel
     /// </summary>
     public class ApiException : WebException
     {
-        public ApiException(string message, Exception innerException, HttpWebResponse response, string responseBody)
+        public ApiException(string message, Exception innerException, HttpWebResponse response)
             : base(message, innerException, WebExceptionStatus.ProtocolError, response)
         {
-            StatusCode = response.StatusCode;
-            ResponseBody = responseBody;
         }
-
-        public HttpStatusCode StatusCode { get; }
-
-        public string ResponseBody { get; }
     }
 
     /// <summary>
@@ -222,7 +216,7 @@ namespace VallaRel
                     string body = await ReadBodyAsync(errorResponse).ConfigureAwait(false);
                     throw new ApiException(
                         $"{method} {target} failed with {(int)errorResponse.StatusCode} {errorResponse.StatusDescription}: {body}",
-                        webException, errorResponse, body);
+                        webException, errorResponse);
                 }
             }
         }

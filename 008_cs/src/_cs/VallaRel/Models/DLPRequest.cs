@@ -8,9 +8,7 @@ namespace VallaRel.Models
     /// </summary>
     public enum DlpObjectTypeEnum
     {
-        Document,
-        Container,
-        Context
+        Document
     }
 
     /// <summary>
