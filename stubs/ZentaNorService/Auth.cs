@@ -16,7 +16,6 @@ public sealed record ErrorResponse(
 public static class Auth
 {
     private const string UserItem = "ZentaNor.User";
-    private const string GrantItem = "ZentaNor.AccessToken";
 
     /// <summary>An error response {"error": code, "error_description": description}.</summary>
     public static IResult Error(int statusCode, string error, string description = null) =>
@@ -94,13 +93,9 @@ public static class Auth
             }
 
             context.Items[UserItem] = user;
-            context.Items[GrantItem] = grant;
             return await next(invocation);
         });
 
     /// <summary>The user of the request's access token (inside endpoints that RequireZentaNorToken).</summary>
     public static ZentaNorUser ZentaNorUser(this HttpContext context) => context.Items[UserItem] as ZentaNorUser;
-
-    /// <summary>The grant of the request's access token (inside endpoints that RequireZentaNorToken).</summary>
-    public static AccessTokenGrant ZentaNorAccessToken(this HttpContext context) => context.Items[GrantItem] as AccessTokenGrant;
 }

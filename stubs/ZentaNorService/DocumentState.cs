@@ -248,16 +248,6 @@ public sealed partial class ServiceState
         return document;
     }
 
-    /// <summary>Stores a document "name.ext" with one version per text (at least one, empty when none given).</summary>
-    public StoredDocument AddDocument(string envId, string fileName, params string[] versionTexts) =>
-        AddDocument(new StoredDocument
-        {
-            EnvId = envId,
-            Name = Path.GetFileNameWithoutExtension(fileName),
-            Extension = Path.GetExtension(fileName),
-            Versions = (versionTexts ?? Array.Empty<string>()).Select((t, i) => new StoredVersion { Number = i + 1, Text = t }).ToList()
-        });
-
     /// <summary>
     /// The stored document (live object) for "{envId or docId}[|{docNum}[|{version}]]", or null.
     /// Without docNum, the one with the lowest docNum.
@@ -275,15 +265,6 @@ public sealed partial class ServiceState
                         && (docNum == null || d.DocNum == docNum))
             .OrderBy(d => d.DocNum)
             .FirstOrDefault();
-    }
-
-    /// <summary>All stored documents.</summary>
-    public IReadOnlyList<StoredDocument> Documents => documents.Values.ToList();
-
-    public bool RemoveDocument(string id)
-    {
-        var document = GetDocument(id);
-        return document != null && documents.TryRemove(DocumentKey(document), out _);
     }
 
     private static string DocumentKey(StoredDocument d) => $"{d.EnvId ?? d.DocId}|{d.DocNum}";
@@ -316,8 +297,6 @@ public sealed partial class ServiceState
     public StoredCabinet GetCabinet(string guid) =>
         !string.IsNullOrWhiteSpace(guid) && cabinets.TryGetValue(guid, out var cabinet) ? cabinet : null;
 
-    public IReadOnlyList<StoredCabinet> Cabinets => cabinets.Values.ToList();
-
     // ---------------------------------------------------------------- DLP rule checks
 
     /// <summary>
@@ -330,8 +309,6 @@ public sealed partial class ServiceState
         ArgumentException.ThrowIfNullOrWhiteSpace(documentId);
         dlpAnswers[DlpKey(ParseDocumentId(documentId).BaseId, ruleId)] = new DlpAnswer(permitted, mipPermitted ?? permitted);
     }
-
-    public void ClearDlpAnswers() => dlpAnswers.Clear();
 
     /// <summary>The answer a test set for any of these ids (rule-specific first), or null.</summary>
     public DlpAnswer FindDlpAnswer(IEnumerable<string> documentIds, string ruleId)

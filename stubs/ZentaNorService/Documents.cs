@@ -2,8 +2,7 @@
 // Documents: the document endpoints as 008's VallaRel (API.Document, API.Cabinet, API.DLP) calls them:
 // info, upload (same version or new), download, attachments, created/modified info, version info,
 // check-in, cabinet settings and DLP rule checks. All need a valid Bearer token. They work on the
-// documents kept in ServiceState (DocumentState.cs); an answer a test set with
-// ServiceState.SetDocumentAnswer(id, ...) comes first. Ids are "{envId or docId}[|{docNum}[|{version}]]".
+// documents kept in ServiceState (DocumentState.cs). Ids are "{envId or docId}[|{docNum}[|{version}]]".
 
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -37,14 +36,9 @@ public static class Documents
     // ---------------------------------------------------------------- endpoints
 
     /// <summary>GET /v2/document/{id}/info[?select=...]: the DocumentModel (always all parts).</summary>
-    private static IResult Info(string id, HttpContext context, ServiceState state)
+    private static IResult Info(string id, ServiceState state)
     {
         var document = state.GetDocument(id);
-        if (TestAnswer(context, state, id, document) is { } answer)
-        {
-            return answer;
-        }
-
         if (document == null)
         {
             return NoDocument(id);
@@ -101,11 +95,6 @@ public static class Documents
     private static async Task<IResult> Upload(string id, string version, HttpContext context, ServiceState state)
     {
         var document = state.GetDocument(id);
-        if (TestAnswer(context, state, id, document) is { } answer)
-        {
-            return answer;
-        }
-
         if (document == null)
         {
             return NoDocument(id);
@@ -197,14 +186,9 @@ public static class Documents
     }
 
     /// <summary>GET /v1/Document/{id}|{docNum}/{version}: the stored content (version 0: the latest).</summary>
-    private static IResult Download(string id, string version, HttpContext context, ServiceState state)
+    private static IResult Download(string id, string version, ServiceState state)
     {
         var document = state.GetDocument(id);
-        if (TestAnswer(context, state, id, document) is { } answer)
-        {
-            return answer;
-        }
-
         if (document == null)
         {
             return NoDocument(id);
@@ -228,14 +212,9 @@ public static class Documents
     /// GET /v2/document/{id}[|{docNum}|{version}]/attachment/{attachmentId}: the attachment's content; with a
     /// version, that version's attachments, without (or version 0) the document's, then the latest version's.
     /// </summary>
-    private static IResult Attachment(string id, string attachmentId, HttpContext context, ServiceState state)
+    private static IResult Attachment(string id, string attachmentId, ServiceState state)
     {
         var document = state.GetDocument(id);
-        if (TestAnswer(context, state, id, document) is { } answer)
-        {
-            return answer;
-        }
-
         if (document == null)
         {
             return NoDocument(id);
@@ -266,11 +245,6 @@ public static class Documents
     private static async Task<IResult> CreModInfo(string id, HttpContext context, ServiceState state)
     {
         var document = state.GetDocument(id);
-        if (TestAnswer(context, state, id, document) is { } answer)
-        {
-            return answer;
-        }
-
         if (document == null)
         {
             return NoDocument(id);
@@ -296,14 +270,9 @@ public static class Documents
     }
 
     /// <summary>GET /v1/document/{id}/{version}/info: the version as NdVersionInfo reads it (version 0: the latest).</summary>
-    private static IResult VersionInfo(string id, string version, HttpContext context, ServiceState state)
+    private static IResult VersionInfo(string id, string version, ServiceState state)
     {
         var document = state.GetDocument(id);
-        if (TestAnswer(context, state, id, document) is { } answer)
-        {
-            return answer;
-        }
-
         if (document == null)
         {
             return NoDocument(id);
@@ -355,11 +324,6 @@ public static class Documents
         string id = form["id"];
         string action = form["action"];
         var document = state.GetDocument(id);
-        if (TestAnswer(context, state, id, document) is { } answer)
-        {
-            return answer;
-        }
-
         if (!string.Equals(action, "checkin", StringComparison.OrdinalIgnoreCase))
         {
             return Auth.Error(StatusCodes.Status400BadRequest, "invalid_request", $"unsupported action \"{action}\"");
@@ -404,11 +368,6 @@ public static class Documents
 
         state.RecordDlpCheck(new DlpCheck(repositoryId, ruleId, objectType, reference));
         var document = state.GetDocument(reference);
-        if (TestAnswer(context, state, reference, document) is { } answer)
-        {
-            return answer;
-        }
-
         if (!string.Equals(objectType, "Document", StringComparison.OrdinalIgnoreCase))
         {
             return Auth.Error(StatusCodes.Status400BadRequest, "invalid_request", $"objectType \"{objectType}\" is not supported");
@@ -443,16 +402,6 @@ public static class Documents
     }
 
     // ---------------------------------------------------------------- helpers
-
-    /// <summary>The answer a test set for this document (by the id as sent, its envId/docId part, or the stored ids).</summary>
-    private static IResult TestAnswer(HttpContext context, ServiceState state, string id, StoredDocument document)
-    {
-        var baseId = ServiceState.ParseDocumentId(id).BaseId;
-        var keys = new[] { id, baseId, baseId.Replace(':', '/'), document?.EnvId, document?.EnvId?.Replace(':', '/'), document?.DocId }
-            .Where(k => !string.IsNullOrEmpty(k))
-            .Distinct(StringComparer.OrdinalIgnoreCase);
-        return keys.Select(k => state.DocumentAnswer(k, context)).FirstOrDefault(a => a != null);
-    }
 
     private static IResult NoDocument(string id) =>
         Auth.Error(StatusCodes.Status404NotFound, "not_found", $"no document {id}");

@@ -21,22 +21,18 @@ public static partial class Program
     }
 
     /// <summary>Builds and starts the service; stop it with <c>await app.StopAsync()</c> and <c>DisposeAsync()</c>.</summary>
-    public static WebApplication Start(params string[] args) => Start(args, null);
-
-    /// <summary>Builds and starts the service with the given state (null: read the data file).</summary>
-    public static WebApplication Start(string[] args, ServiceState state)
+    public static WebApplication Start(params string[] args)
     {
-        var app = BuildApp(args, state);
+        var app = BuildApp(args);
         app.StartAsync().GetAwaiter().GetResult();
         return app;
     }
 
     /// <summary>
-    /// Builds the service without starting it. <paramref name="state"/>: the in-memory state to serve
-    /// (null: read the data file named by ZentaNor:DataFile). After start, <c>app.Urls</c> holds the
-    /// addresses it listens on (useful with --urls https://127.0.0.1:0).
+    /// Builds the service without starting it; it serves the data file named by ZentaNor:DataFile.
+    /// After start, <c>app.Urls</c> holds the addresses it listens on (useful with --urls https://127.0.0.1:0).
     /// </summary>
-    public static WebApplication BuildApp(string[] args, ServiceState state = null)
+    public static WebApplication BuildApp(string[] args)
     {
         var contentRoot = AppContext.BaseDirectory;
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
@@ -51,11 +47,8 @@ public static partial class Program
         settings.ResolveFileProvider();
         builder.Configuration.Sources.Insert(0, settings);
 
-        if (state == null)
-        {
-            var dataFile = builder.Configuration["ZentaNor:DataFile"] ?? "zentanor.json";
-            state = ServiceState.Load(Path.IsPathRooted(dataFile) ? dataFile : Path.Combine(contentRoot, dataFile));
-        }
+        var dataFile = builder.Configuration["ZentaNor:DataFile"] ?? "zentanor.json";
+        var state = ServiceState.Load(Path.IsPathRooted(dataFile) ? dataFile : Path.Combine(contentRoot, dataFile));
 
         builder.Services.AddSingleton(state);
 

@@ -1,6 +1,6 @@
 // Stand-in for the ZentaNor sign-in service and REST API, written for this project.
 // ServiceState: the data read from the data file (clients, users) and everything the service
-// holds in memory (one-time codes, access and refresh tokens, answers that a test sets per document).
+// holds in memory (one-time codes, access and refresh tokens).
 // It is partial: another file (e.g. Documents.cs) can add its own members and stores.
 
 using System.Collections.Concurrent;
@@ -93,16 +93,14 @@ public sealed partial class ServiceState
     private readonly ConcurrentDictionary<string, AuthorizationCodeGrant> codes = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, AccessTokenGrant> accessTokens = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, RefreshTokenGrant> refreshTokens = new(StringComparer.Ordinal);
-    private readonly ConcurrentDictionary<string, Func<HttpContext, IResult>> documentAnswers = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The state of the service built last (BuildApp/Start); for a test's own calls.</summary>
     public static ServiceState Current { get; private set; }
 
-    public ServiceState(ZentaNorData data, JsonObject rawData = null, string dataFilePath = null)
+    public ServiceState(ZentaNorData data, JsonObject rawData = null)
     {
         Data = data ?? throw new ArgumentNullException(nameof(data));
         RawData = rawData ?? new JsonObject();
-        DataFilePath = dataFilePath;
         AccessTokenLifetime = TimeSpan.FromSeconds(data.AccessTokenLifetimeSeconds);
         CodeLifetime = TimeSpan.FromSeconds(data.CodeLifetimeSeconds);
         SignInUserId = data.SignInUser;
@@ -119,7 +117,7 @@ public sealed partial class ServiceState
         var text = File.ReadAllText(dataFilePath);
         var raw = JsonNode.Parse(text, documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true }) as JsonObject;
         var data = JsonSerializer.Deserialize<ZentaNorData>(text, DataFileOptions) ?? new ZentaNorData();
-        return new ServiceState(data, raw, dataFilePath);
+        return new ServiceState(data, raw);
     }
 
     /// <summary>The data file as read (clients, users, lifetimes).</summary>
@@ -127,9 +125,6 @@ public sealed partial class ServiceState
 
     /// <summary>The whole data file as JSON, for sections that other files read (e.g. seed documents).</summary>
     public JsonObject RawData { get; }
-
-    /// <summary>Where the data file was read from (null when built from code).</summary>
-    public string DataFilePath { get; }
 
     /// <summary>Lifetime of new access tokens (data file: accessTokenLifetimeSeconds). Settable by tests.</summary>
     public TimeSpan AccessTokenLifetime { get; set; }
@@ -285,31 +280,4 @@ public sealed partial class ServiceState
             grant.Expires = now;
         }
     }
-
-    // ---------------------------------------------------------------- per-document answers set by tests
-
-    /// <summary>
-    /// From now on, requests about this document are answered with <paramref name="answer"/> instead of
-    /// from the store (the document endpoints ask <see cref="DocumentAnswer"/> first).
-    /// </summary>
-    public void SetDocumentAnswer(string documentId, Func<HttpContext, IResult> answer)
-    {
-        ArgumentException.ThrowIfNullOrEmpty(documentId);
-        ArgumentNullException.ThrowIfNull(answer);
-        documentAnswers[documentId] = answer;
-    }
-
-    /// <summary>From now on, requests about this document get this status code and body.</summary>
-    public void SetDocumentAnswer(string documentId, int statusCode, string body = null, string contentType = "application/json") =>
-        SetDocumentAnswer(documentId, _ => body == null
-            ? Results.StatusCode(statusCode)
-            : Results.Content(body, contentType, System.Text.Encoding.UTF8, statusCode));
-
-    public void ClearDocumentAnswer(string documentId) => documentAnswers.TryRemove(documentId, out _);
-
-    public void ClearDocumentAnswers() => documentAnswers.Clear();
-
-    /// <summary>The answer a test set for this document, or null when the store answers.</summary>
-    public IResult DocumentAnswer(string documentId, HttpContext context) =>
-        !string.IsNullOrEmpty(documentId) && documentAnswers.TryGetValue(documentId, out var answer) ? answer(context) : null;
 }
