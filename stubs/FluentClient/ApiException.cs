@@ -1,6 +1,5 @@
 // Stand-in for Pathoschild.Http.FluentClient, written for this project from its callers in 006_Rest, not from its source.
 using System;
-using System.Net;
 using System.Net.Http;
 
 namespace Pathoschild.Http.Client
@@ -17,9 +16,6 @@ namespace Pathoschild.Http.Client
         {
             this.response = response ?? throw new ArgumentNullException(nameof(response));
         }
-
-        /// <summary>The HTTP status code of the response.</summary>
-        public HttpStatusCode Status => this.response.Status;
 
         /// <summary>The response message.</summary>
         public HttpResponseMessage ResponseMessage => this.response.Message;

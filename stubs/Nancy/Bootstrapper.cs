@@ -63,11 +63,11 @@ namespace Nancy.Bootstrapper
 
 namespace Nancy.TinyIoc
 {
-    /// <summary>Only remembers the registered types; nothing is resolved from it.</summary>
+    /// <summary>Registering does nothing; nothing is resolved from it.</summary>
     public sealed class TinyIoCContainer
     {
-        private readonly List<Type> registered = new List<Type>();
-
-        public void Register<RegisterType>() where RegisterType : class => registered.Add(typeof(RegisterType));
+        public void Register<RegisterType>() where RegisterType : class
+        {
+        }
     }
 }

@@ -17,10 +17,6 @@ namespace Nancy
             set { values[name] = value is DynamicDictionaryValue wrapped ? wrapped.Value : (object)value; }
         }
 
-        public IEnumerable<string> Keys => values.Keys;
-
-        public bool ContainsKey(string name) => values.ContainsKey(name);
-
         public override bool TryGetMember(GetMemberBinder binder, out object result)
         {
             result = this[binder.Name];
@@ -45,8 +41,6 @@ namespace Nancy
         }
 
         public object Value { get; }
-
-        public bool HasValue => Value != null;
 
         public static implicit operator string(DynamicDictionaryValue value)
         {

@@ -29,7 +29,7 @@ namespace Nancy
 
         public Request Request => Context?.Request;
 
-        public ResponseFormatter Response => new ResponseFormatter(Context);
+        public ResponseFormatter Response => new ResponseFormatter();
 
         public void Get(string path, Func<dynamic, object> action, Func<NancyContext, bool> condition = null, string name = null)
             => Add("GET", path, condition, Wrap(action));
@@ -37,26 +37,17 @@ namespace Nancy
         public void Get(string path, Func<dynamic, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null)
             => Add("GET", path, condition, Wrap(action));
 
-        public void Get(string path, Func<dynamic, CancellationToken, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null)
-            => Add("GET", path, condition, action);
-
         public void Post(string path, Func<dynamic, object> action, Func<NancyContext, bool> condition = null, string name = null)
             => Add("POST", path, condition, Wrap(action));
 
         public void Post(string path, Func<dynamic, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null)
             => Add("POST", path, condition, Wrap(action));
 
-        public void Post(string path, Func<dynamic, CancellationToken, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null)
-            => Add("POST", path, condition, action);
-
         public void Delete(string path, Func<dynamic, object> action, Func<NancyContext, bool> condition = null, string name = null)
             => Add("DELETE", path, condition, Wrap(action));
 
         public void Delete(string path, Func<dynamic, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null)
             => Add("DELETE", path, condition, Wrap(action));
-
-        public void Delete(string path, Func<dynamic, CancellationToken, Task<object>> action, Func<NancyContext, bool> condition = null, string name = null)
-            => Add("DELETE", path, condition, action);
 
         private static Func<object, CancellationToken, Task<object>> Wrap(Func<object, object> action)
             => (args, cancel) => Task.FromResult(action(args));

@@ -1,6 +1,5 @@
 // Stand-in for Nancy written for this project: the request side (NancyContext, Request, RequestHeaders, Url).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -68,9 +67,7 @@ namespace Nancy
                     Scheme = Read<string>(env, "owin.RequestScheme") ?? "http",
                     HostName = host.HasValue ? host.Host : "",
                     Port = port,
-                    BasePath = Read<string>(env, "owin.RequestPathBase") ?? "",
                     Path = Read<string>(env, "owin.RequestPath") ?? "/",
-                    Query = queryString.Length == 0 ? "" : "?" + queryString,
                 },
             };
 
@@ -120,7 +117,7 @@ namespace Nancy
     }
 
     /// <summary>Request headers: names as the client sent them, case-insensitive lookup, empty sequence when absent.</summary>
-    public class RequestHeaders : IEnumerable<KeyValuePair<string, IEnumerable<string>>>
+    public class RequestHeaders
     {
         private readonly Dictionary<string, string[]> headers;
 
@@ -135,11 +132,6 @@ namespace Nancy
 
         public IEnumerable<string> this[string name]
             => headers.TryGetValue(name, out string[] values) ? values : Array.Empty<string>();
-
-        public IEnumerator<KeyValuePair<string, IEnumerable<string>>> GetEnumerator()
-            => headers.Select(h => new KeyValuePair<string, IEnumerable<string>>(h.Key, h.Value)).GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Url
@@ -148,9 +140,7 @@ namespace Nancy
         {
             Scheme = "http";
             HostName = "";
-            BasePath = "";
             Path = "/";
-            Query = "";
         }
 
         /// <summary>
@@ -167,7 +157,6 @@ namespace Nancy
             HostName = uri.Host;
             Port = uri.Port;
             Path = uri.AbsolutePath;
-            Query = uri.Query;
         }
 
         public string Scheme { get; set; }
@@ -176,18 +165,8 @@ namespace Nancy
 
         public int? Port { get; set; }
 
-        public string BasePath { get; set; }
-
         public string Path { get; set; }
 
-        public string Query { get; set; }
-
         public bool IsSecure => string.Equals(Scheme, "https", StringComparison.OrdinalIgnoreCase);
-
-        public override string ToString()
-        {
-            bool defaultPort = Port == null || (IsSecure ? Port == 443 : Port == 80);
-            return Scheme + "://" + HostName + (defaultPort ? "" : ":" + Port) + BasePath + Path + Query;
-        }
     }
 }

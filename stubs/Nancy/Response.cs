@@ -11,21 +11,9 @@ namespace Nancy
     public enum HttpStatusCode
     {
         OK = 200,
-        Created = 201,
-        Accepted = 202,
-        NoContent = 204,
-        MovedPermanently = 301,
-        Found = 302,
-        NotModified = 304,
         BadRequest = 400,
-        Unauthorized = 401,
-        Forbidden = 403,
         NotFound = 404,
-        MethodNotAllowed = 405,
-        Conflict = 409,
         InternalServerError = 500,
-        NotImplemented = 501,
-        ServiceUnavailable = 503,
     }
 
     public class Response
@@ -89,12 +77,9 @@ namespace Nancy
     /// <summary>What NancyModule.Response gives: builds responses for a module.</summary>
     public sealed class ResponseFormatter
     {
-        internal ResponseFormatter(NancyContext context)
+        internal ResponseFormatter()
         {
-            Context = context;
         }
-
-        public NancyContext Context { get; }
 
         public Response AsText(string contents, string contentType = null, Encoding encoding = null)
             => new Responses.TextResponse(contents, contentType, encoding);
