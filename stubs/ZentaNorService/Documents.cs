@@ -188,6 +188,13 @@ public static class Documents
     /// <summary>GET /v1/Document/{id}|{docNum}/{version}: the stored content (version 0: the latest).</summary>
     private static IResult Download(string id, string version, ServiceState state)
     {
+        return WithVersion(id, version, state, (document, stored) =>
+            Results.File(stored.Content, "application/octet-stream", FileName(document.Name, document.Extension)));
+    }
+
+    /// <summary>Answers with the document's version (0: the latest), or the error that the service gives for a wrong id or version.</summary>
+    private static IResult WithVersion(string id, string version, ServiceState state, Func<StoredDocument, StoredVersion, IResult> answer)
+    {
         var document = state.GetDocument(id);
         if (document == null)
         {
@@ -204,7 +211,7 @@ public static class Documents
             var stored = document.Version(number);
             return stored == null
                 ? Auth.Error(StatusCodes.Status404NotFound, "not_found", $"document {id} has no version {version}")
-                : Results.File(stored.Content, "application/octet-stream", FileName(document.Name, document.Extension));
+                : answer(document, stored);
         }
     }
 
@@ -272,44 +279,24 @@ public static class Documents
     /// <summary>GET /v1/document/{id}/{version}/info: the version as NdVersionInfo reads it (version 0: the latest).</summary>
     private static IResult VersionInfo(string id, string version, ServiceState state)
     {
-        var document = state.GetDocument(id);
-        if (document == null)
+        return WithVersion(id, version, state, (document, v) => Results.Json(new
         {
-            return NoDocument(id);
-        }
-
-        if (!int.TryParse(version, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number))
-        {
-            return Auth.Error(StatusCodes.Status400BadRequest, "invalid_request", $"version must be a number, not \"{version}\"");
-        }
-
-        lock (document)
-        {
-            var v = document.Version(number);
-            if (v == null)
-            {
-                return Auth.Error(StatusCodes.Status404NotFound, "not_found", $"document {id} has no version {version}");
-            }
-
-            return Results.Json(new
-            {
-                created = v.Created,
-                createdBy = v.CreatedBy,
-                description = v.Description,
-                extension = document.Extension,
-                isLocked = document.IsCheckedOut,
-                modified = v.Modified,
-                modifiedBy = v.ModifiedBy,
-                number = v.Number,
-                verName = v.VerName,
-                isOfficial = v.Number == document.OfficialNumber,
-                flexStoreId = (string)null,
-                createdFrom = 0,
-                createdFromName = (string)null,
-                wopiSrc = (string)null,
-                versionLabel = v.VersionLabel
-            });
-        }
+            created = v.Created,
+            createdBy = v.CreatedBy,
+            description = v.Description,
+            extension = document.Extension,
+            isLocked = document.IsCheckedOut,
+            modified = v.Modified,
+            modifiedBy = v.ModifiedBy,
+            number = v.Number,
+            verName = v.VerName,
+            isOfficial = v.Number == document.OfficialNumber,
+            flexStoreId = (string)null,
+            createdFrom = 0,
+            createdFromName = (string)null,
+            wopiSrc = (string)null,
+            versionLabel = v.VersionLabel
+        }));
     }
 
     /// <summary>POST /v1/document, form action=checkin&amp;id={id}: checks the document in.</summary>
