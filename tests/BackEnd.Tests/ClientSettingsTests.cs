@@ -120,5 +120,20 @@ namespace BackEnd.Tests
                 settings.SetActiveHost("localhost");
             }
         }
+
+        [Fact]
+        public void TheSuspendLoginWindowGivesTheCheckedIntervalsHoursOrNoneAndItsLinkAsksForANewSignIn()
+        {
+            bool closed = false;
+            var window = new SuspendLoginConfirmationViewModel { CloseWindowCommand = new RelayCommand(() => closed = true) };
+            window.SelectedSuspendLoginTimeInterval = window.SuspendLoginTimeIntervals.Single(interval => interval.Value == "4 hours");
+            Assert.Equal(0, window.GetSuspendLoginTime());
+            window.IsSuspendLoginChecked = true;
+            Assert.Equal(4, window.GetSuspendLoginTime());
+            Assert.False(window.ShouldRestartLoginProcess);
+
+            window.RestartLoginProcessCommand.Execute(null);
+            Assert.True(window.ShouldRestartLoginProcess && closed);
+        }
     }
 }

@@ -132,7 +132,7 @@ public partial class App
         this.callaTixController.StartServer();
         this.callaTixController.LoginStateChanged += this.ServerLoginStateChanged;
 
-        Task.Run(() => this.callaTixController.LoginToZentaNor(isManual: false));
+        Task.Run(() => this.callaTixController.LoginToZentaNor(allowLoginFormSuspending: false));
     }
 
     private void OnSettingsTrayMenuItemClicked(object sender, EventArgs e)
@@ -152,7 +152,7 @@ public partial class App
 
     private void OnLoginTrayMenuItemClicked(object sender, EventArgs e)
     {
-        Task.Run(() => this.callaTixController.LoginToZentaNor(isManual: false));
+        Task.Run(() => this.callaTixController.LoginToZentaNor(allowLoginFormSuspending: false));
     }
 
     private void OnLogoutTrayMenuItemClicked(object sender, EventArgs e)

@@ -7,5 +7,8 @@ public enum ProxyOptions
 {
     NoProxy,
     Automatic,
-    Manual
+    Manual,
+    None = NoProxy,
+    Auto = Automatic,
+    Http = Manual
 }
