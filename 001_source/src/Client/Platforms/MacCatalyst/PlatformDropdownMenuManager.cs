@@ -1,7 +1,7 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Platform;
 using ZentaNor.MileVio.Client.Common.Interfaces;
-using ZentaNor.MileVio.Client.UI.Controls;
+using ZentaNor.MileVio.Client.UI.Views.Controls;
 using System;
 using System.Collections;
 using System.Collections.Generic;

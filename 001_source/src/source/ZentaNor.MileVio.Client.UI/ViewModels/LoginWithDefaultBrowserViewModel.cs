@@ -7,6 +7,7 @@ using Microsoft.Maui.Authentication;
 using ZentaNor.MileVio.Client.Helpers;
 using ZentaNor.MileVio.Common;
 using ZentaNor.MileVio.Common.Models;
+using ZentaNor.Login.Contracts.Models;
 
 namespace ZentaNor.MileVio.Client.UI.ViewModels;
 

@@ -4,6 +4,7 @@ using ZentaNor.MileVio.Client.UI.Views;
 using ZentaNor.MileVio.Common;
 using ZentaNor.MileVio.Common.Enums;
 using ZentaNor.MileVio.Common.Models;
+using ZentaNor.Login.Contracts.Models;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Diagnostics.CodeAnalysis;
@@ -133,7 +134,7 @@ namespace ZentaNor.MileVio.Client.Common
                 return false;
             }
 
-            return await oAuthService.ObtainTokensByCodeAsync(loginViewModel.AuthorizationResult.Code, hostInfo, EmbeddedBrowserRedirectUri).ConfigureAwait(false);
+            return await oAuthService.ObtainTokensByCodeAsync(loginViewModel.AuthorizationResult.Code, hostInfo, EmbeddedBrowserRedirectUri, CancellationToken.None).ConfigureAwait(false);
         }
 
         private async Task<bool> LoginUsingSystemBrowser(IOAuthService oAuthService, HostInfo hostInfo, string state)
