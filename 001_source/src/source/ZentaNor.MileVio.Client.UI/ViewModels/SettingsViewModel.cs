@@ -7,6 +7,7 @@ using ZentaNor.MileVio.Client.UI.Views;
 using ZentaNor.MileVio.Common;
 using ZentaNor.MileVio.Common.Enums;
 using ZentaNor.MileVio.ServerHost;
+using ZentaNor.MileVio.ServerHost.Login.ConcreteClasses;
 
 namespace ZentaNor.MileVio.Client.UI.ViewModels;
 
@@ -18,6 +19,7 @@ public partial class SettingsViewModel : WindowBaseViewModel
     private readonly ILoggingConfigurationManager loggingConfigurationManager;
     private readonly ICallaTixController callaTixController;
     private readonly IApplicationWindowsManager applicationWindowsManager;
+    private readonly ProxySettings proxySettings;
 
     [ObservableProperty] private bool isBusy;
     [ObservableProperty] private string accountInfo;
@@ -38,14 +40,15 @@ public partial class SettingsViewModel : WindowBaseViewModel
         this.loggingConfigurationManager = loggingConfigurationManager ?? throw new ArgumentNullException(nameof(loggingConfigurationManager));
         this.callaTixController = callaTixController ?? throw new ArgumentNullException(nameof(callaTixController));
         this.applicationWindowsManager = applicationWindowsManager ?? throw new ArgumentNullException(nameof(applicationWindowsManager));
+        proxySettings = new ProxySettings(settingsManager);
 
         ProxyHost = proxyHost;
         ProxyHost.RegisterValidationRule(proxyHostValidationRule);
-        ProxyHost.Value = settingsManager.GetHTTPProxyHost();
+        ProxyHost.Value = proxySettings.ProxyHost;
         ProxyPort = proxyPort;
         ProxyPort.RegisterValidationRule(proxyPortValidationRule);
-        ProxyPort.Value = settingsManager.GetProxyPort();
-        ProxyOption = Enum.TryParse(settingsManager.GetProxySettings(), true, out ProxyOptions option) ? option : ProxyOptions.NoProxy;
+        ProxyPort.Value = proxySettings.ProxyPort;
+        ProxyOption = proxySettings.ProxyOption;
         OnProxyOptionChanged(ProxyOption);
         SupportLogging = settingsManager.GetSupportLogging();
         UpdateAccountInfo();
@@ -77,11 +80,11 @@ public partial class SettingsViewModel : WindowBaseViewModel
     [RelayCommand]
     private async Task SaveSettings()
     {
-        settingsManager.SetProxySettings(ProxyOption.ToString());
+        proxySettings.ProxyOption = ProxyOption;
         if (ProxyOption == ProxyOptions.Manual)
         {
-            settingsManager.SetHTTPProxyHost(ProxyHost.Value);
-            settingsManager.SetProxyPort(ProxyPort.Value);
+            proxySettings.ProxyHost = ProxyHost.Value;
+            proxySettings.ProxyPort = ProxyPort.Value;
         }
         else
         {
