@@ -66,6 +66,16 @@ namespace BackEnd.Tests
 
             var wrong = await Docs.Post(mileVio, "download", document, 2, new() { ["attachmentId"] = "nothing" });
             Assert.False((bool)wrong["success"]);
+
+            // The copy is gone and the attachment renamed on the service: the list follows the new download.
+            File.Delete(path);
+            lock (document)
+            {
+                document.Version(2).Attachments[0].Name = "Notes, renamed";
+            }
+
+            string renamed = (string)(await Docs.Post(mileVio, "download", document, 2, new() { ["attachmentId"] = "notes-2" }))["value"];
+            Assert.Contains(await Docs.List(mileVio), d => (string)d["Location"] == renamed);
         }
 
         [Fact]
@@ -132,6 +142,8 @@ namespace BackEnd.Tests
             Assert.Equal(path, (string)again["value"]);
             Assert.Equal("plan, edited elsewhere", File.ReadAllText(path));
             Assert.Equal("plan, edited here", File.ReadAllText(path + ".old"));
+            Docs.EditLocally(path, "plan, edited again");
+            Assert.False((bool)(await Docs.Post(mileVio, "upload", document, 1))["newver"]);
         }
 
         // ------------------------------------------------------------------ upload
@@ -199,6 +211,24 @@ namespace BackEnd.Tests
             Assert.Equal("brief, edited here", File.ReadAllText((string)tracked["Location"]));
             var modified = await Docs.Get(mileVio, $"{Docs.Url(document.EnvId)}|1|2/lastmodtime");
             Assert.False((bool)modified["NeedsUpload"]);
+        }
+
+        [Fact]
+        public async Task UploadOfAVersionRemovedOnTheServiceGoesUpAsANewVersion()
+        {
+            var document = Docs.Add(mileVio, "Note.txt", "note v1", "note v2");
+            string path = (string)(await Docs.Post(mileVio, "download", document, 1))["value"];
+            Docs.EditLocally(path, "note, edited here");
+            lock (document)
+            {
+                document.Versions.RemoveAll(v => v.Number == 1);
+            }
+
+            var answer = await Docs.Post(mileVio, "upload", document, 1);
+
+            Assert.True((bool)answer["success"]);
+            Assert.Equal(3, (int)answer["version"]);
+            Assert.Equal("note, edited here", document.Version(3).Text);
         }
 
         [Fact]

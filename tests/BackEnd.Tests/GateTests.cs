@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -42,6 +43,9 @@ namespace BackEnd.Tests
         {
             Assert.Equal(HttpStatusCode.InternalServerError, (await mileVio.Send(HttpMethod.Get, "/", headers: With("eId", "eid-tester-1"))).StatusCode);
             Assert.Equal(HttpStatusCode.InternalServerError, (await mileVio.Send(HttpMethod.Get, "/", headers: With("User", "DUCOT-MV99"))).StatusCode);
+            var otherUsers = await mileVio.Send(HttpMethod.Post, "/document", new Dictionary<string, string> { ["action"] = "createfile", ["ext"] = "txt", ["name"] = "Not for another user" }, With("User", "DUCOT-MV99"));
+            Assert.Equal(HttpStatusCode.InternalServerError, otherUsers.StatusCode);
+            Assert.Empty(Directory.GetFiles(mileVio.Settings.GetFileStorageLocation(), "Not for another user*", SearchOption.AllDirectories));
             try
             {
                 await mileVio.Send(HttpMethod.Get, "/running", headers: With("eId", "eid-tester-1"));
@@ -65,6 +69,7 @@ namespace BackEnd.Tests
             var zentaNor = await mileVio.Send(HttpMethod.Options, "/document", headers: new Dictionary<string, string>(preflight) { ["Origin"] = "https://vault.zentanor.com" });
             var other = await mileVio.Send(HttpMethod.Options, "/document", headers: new Dictionary<string, string>(preflight) { ["Origin"] = "https://zentanor.com.example" });
             var extension = await mileVio.Send(HttpMethod.Options, "/ndofficeext", headers: new Dictionary<string, string> { ["Origin"] = "chrome-extension://ndoffice" });
+            var otherAtExtension = await mileVio.Send(HttpMethod.Options, "/ndofficeext", headers: new Dictionary<string, string> { ["Origin"] = "https://zentanor.com.example" });
 
             Assert.Equal("https://vault.zentanor.com", Header(zentaNor, "Access-Control-Allow-Origin"));
             Assert.Equal("GET, POST, PUT, DELETE, OPTIONS", Header(zentaNor, "Access-Control-Allow-Methods"));
@@ -75,6 +80,7 @@ namespace BackEnd.Tests
             Assert.Equal("chrome-extension://ndoffice", Header(extension, "Access-Control-Allow-Origin"));
             Assert.Equal("GET, POST, OPTIONS", Header(extension, "Access-Control-Allow-Methods"));
             Assert.Null(Header(extension, "Access-Control-Allow-Private-Network"));
+            Assert.Null(Header(otherAtExtension, "Access-Control-Allow-Origin"));
         }
     }
 }

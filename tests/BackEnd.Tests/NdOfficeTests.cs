@@ -69,6 +69,17 @@ namespace BackEnd.Tests
 
             Assert.Equal(HttpStatusCode.InternalServerError, (await Extension("action", "fileContent", "fileName", file)).StatusCode);
             Assert.Equal(EnvironmentHelper.AppVersion, await (await Extension("action", "apiVersion")).Content.ReadAsStringAsync());
+            try
+            {
+                // A user checked in with an eId; the extension sends it, and no API host.
+                await mileVio.Send(HttpMethod.Get, "/running", headers: new Dictionary<string, string> { ["User"] = mileVio.UserId, ["Api-Host"] = MileVioFixture.ApiHost, ["Access-Token"] = "token", ["eId"] = "eid-tester-1" });
+                var withEId = await mileVio.Send(HttpMethod.Post, "/ndofficeext", new Dictionary<string, string> { ["action"] = "apiVersion" }, new Dictionary<string, string> { ["User"] = mileVio.UserId, ["eId"] = "eid-tester-1" });
+                Assert.Equal(EnvironmentHelper.AppVersion, await withEId.Content.ReadAsStringAsync());
+            }
+            finally
+            {
+                await mileVio.Send(HttpMethod.Get, "/running");
+            }
         }
     }
 }

@@ -41,6 +41,7 @@ namespace callaTix
                 }
                 catch (IOException)
                 {
+                    mHost.Dispose();
                     port++;
                 }
                 catch (Exception ex)
@@ -54,6 +55,7 @@ namespace callaTix
                     }
                     catch (IOException)
                     {
+                        mHost.Dispose();
                         port++;
                     }
                 }

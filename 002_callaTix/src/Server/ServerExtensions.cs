@@ -36,6 +36,32 @@ namespace callaTix
                     if (!EnhancedSecurityHelper.IsValidEIdByUserName(userName, eId))
                         throw new AccessViolationException("eId from web is not equal eId from ndOffice");
                 }
+
+                // Extracting couple of common lines for each ifs below
+                string Requestuser =
+                    (ctx.Request.Headers.Keys.Contains("User", StringComparer.Ordinal) && !String.IsNullOrEmpty(ctx.Request.Headers["User"].FirstOrDefault())) ?
+                    (ctx.Request.Headers["User"].FirstOrDefault() as string) : null;
+                
+                // Kind of synchronization mechanism. We do nothing with just requested data if user`s windows session is locked. We just inform requester.
+                if (Delegates.IsSessionLocked() && ctx.Request.Method != "OPTIONS")
+                {
+                    if (!ctx.Request.Path.Contains("running"))
+                    {
+                        if (Delegates.ndOfficeAvailable() && !string.IsNullOrEmpty(Requestuser))
+                        {
+                            if (HelperFunctions.GetUserName() == Requestuser) 
+                                throw new SessionLockedByLocalUser("Server request failed. Local user`s windows session is locked.");
+                        }
+                        else if (!Delegates.ndOfficeAvailable())
+                            throw new SessionLockedByLocalUser("Server request failed. Local user`s windows session is locked.");
+                        
+                        throw new AccessViolationException("Server request failed. User`s windows session is locked.");
+                    }
+                    throw new UnauthorizedAccessException("Server request failed with UnauthorizedAccessException. User`s windows session is locked");
+                }
+                // Server client user verifying
+                if (!ctx.Request.Path.Contains("running") && !String.IsNullOrEmpty(Requestuser) && ctx.Request.Method != "OPTIONS" && HelperFunctions.GetUserName() != Requestuser)
+                    throw new AccessViolationException("Server request failed. The name of the local user and the user from the server do not match or cannot be retrieved.");
                 
                 // if the request have path from ndOffice, the may do not have headers, that cannot be get into NetDocumentAPI client
                 if (ctx.Request.Path.Contains("ndofficeext"))
@@ -107,33 +133,6 @@ namespace callaTix
 
             pipelines.AfterRequest.AddItemToEndOfPipeline(ctx =>
             {
-                // Extracting couple of common lines for each ifs below
-                string Requestuser =
-                    (ctx.Request.Headers.Keys.Contains("User", StringComparer.Ordinal) && !String.IsNullOrEmpty(ctx.Request.Headers["User"].FirstOrDefault())) ?
-                    (ctx.Request.Headers["User"].FirstOrDefault() as string) : null;
-                
-                // Kind of synchronization mechanism. We do nothing with just requested data if user`s windows session is locked. We just inform requester.
-                if (Delegates.IsSessionLocked() && ctx.Request.Method != "OPTIONS")
-                {
-                    if (!ctx.Request.Path.Contains("running"))
-                    {
-                        if (Delegates.ndOfficeAvailable() && !string.IsNullOrEmpty(Requestuser))
-                        {
-                            if (HelperFunctions.GetUserName() == Requestuser) 
-                                throw new SessionLockedByLocalUser("Server request failed. Local user`s windows session is locked.");
-                        }
-                        else if (!Delegates.ndOfficeAvailable())
-                            throw new SessionLockedByLocalUser("Server request failed. Local user`s windows session is locked.");
-                        
-                        throw new AccessViolationException("Server request failed. User`s windows session is locked.");
-                    }
-                    throw new UnauthorizedAccessException("Server request failed with UnauthorizedAccessException. User`s windows session is locked");
-                }
-                // Server client user verifying
-                if (!ctx.Request.Path.Contains("running") && !String.IsNullOrEmpty(Requestuser) && ctx.Request.Method != "OPTIONS" && HelperFunctions.GetUserName() != Requestuser)
-                    throw new AccessViolationException("Server request failed. The name of the local user and the user from the server do not match or cannot be retrieved.");
-
-
                 // Providing the client with Agent info
                 string agentVersion = Delegates.MileVioVersionInfo();
                 ctx.Response.Headers["User-Agent"] = agentVersion ?? "";
@@ -159,7 +158,7 @@ namespace callaTix
                             AddPrivateNetworkHeader(ctx);
                         }
                     }
-                    else if (ctx.Request.Path.EndsWith("ndofficeext") || ctx.Request.Path.EndsWith("ndofficeext%2f"))
+                    else if ((ctx.Request.Path.EndsWith("ndofficeext") || ctx.Request.Path.EndsWith("ndofficeext%2f")) && origin.StartsWith("chrome-extension://"))
                     {
                         ctx.Response.Headers["Access-Control-Allow-Origin"] = origin;
 
@@ -177,7 +176,7 @@ namespace callaTix
                 }
 
                 string eId = ctx.Request.Headers["eId"].FirstOrDefault() as string;
-                if (!String.IsNullOrEmpty(eId))
+                if (!String.IsNullOrEmpty(eId) && !String.IsNullOrEmpty(ctx.Request.Headers["Api-Host"].FirstOrDefault()))
                 {
                     Url apihost = new Url(ctx.Request.Headers["Api-Host"].FirstOrDefault());
                     API api = new API(Delegates.GetStoredAccessToken(), apihost.HostName, Delegates.MileVioVersionInfo(), apihost.IsSecure ? Schema.HTTPS : Schema.HTTP);

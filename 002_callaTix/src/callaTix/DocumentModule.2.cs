@@ -94,6 +94,7 @@ namespace callaTix
                 {
                     Delegates.ShowErrorMessage(ex.Message);
                     Log.Error("Unable to open document {location} with exception: {exception}\nStackTrace: {stack}", value.Location, ex.Message, ex.StackTrace);
+                    return new { success = false };
                 }
             }
 

@@ -97,6 +97,10 @@ namespace callaTix
             {
                 localDoc = await NewDocumentAssociation(localDoc, location, doc, num, ver);
             }
+            else if (localDoc == null)
+            {
+                return new { success = false };
+            }
 
             // Set the DocNum and EnvId attributes
             localDoc.DocNum = num;
@@ -135,7 +139,7 @@ namespace callaTix
                         var remVer = findDoc.Versions.Versions.SingleOrDefault(verNum => verNum.Number == ver);
                         var locVer = localDoc.Info.Versions.Versions.SingleOrDefault(verNum => verNum.Number == ver);
 
-                        if (!remVer.Modified.Equals(locVer.Modified))
+                        if (remVer?.Modified != locVer?.Modified)
                         {
                             newver = true;
                             unexpectedNew = true;
@@ -176,7 +180,7 @@ namespace callaTix
 
                     object mod = "";
                     resp.TryGetValue("modified", out mod);
-                    localDoc.Info.Versions.Versions.SingleOrDefault(verNum => verNum.Number == ver).Modified = Convert.ToDateTime(mod);
+                    localDoc.Info.Versions.Versions.SingleOrDefault(verNum => verNum.Number == ver)?.Modified = Convert.ToDateTime(mod);
 
                     var attrNames = new List<string>();
                     attrNames = attrNames.Concat(OptionNames.ToNames(

@@ -179,7 +179,7 @@ namespace callaTix
                 }
                 catch (Exception ex)
                 {
-                    Log.Error(ex.InnerException.Message.ToString());
+                    Log.Error((ex.InnerException ?? ex).Message);
                     throw new UnauthorizedAccessException("Can not get MileVioSession value");
                 }
             }

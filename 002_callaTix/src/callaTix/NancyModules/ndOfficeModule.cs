@@ -101,15 +101,18 @@ namespace callaTix
         private object CanOpen(object args)
         {
             Log.Debug("ndOffice CanOpen call was made");
-            if(!registryValuesAdded)
+            lock (VALID_EXTENSIONS)
             {
-                foreach(string ext in Delegates.ndOfficeExtensionList())
+                if(!registryValuesAdded)
                 {
-                    VALID_EXTENSIONS.Add(ext);
+                    foreach(string ext in Delegates.ndOfficeExtensionList())
+                    {
+                        VALID_EXTENSIONS.Add(ext);
+                    }
+                    registryValuesAdded = true;
                 }
-                registryValuesAdded = true;
+                return new ValueResponse<object>((object)VALID_EXTENSIONS.Contains(Request.Query.ext));
             }
-            return new ValueResponse<object>((object)VALID_EXTENSIONS.Contains(Request.Query.ext));
         }
         #endregion
 

@@ -75,7 +75,7 @@ namespace callaTix
             File.SetCreationTime(localDoc.Location, DateTime.UtcNow);
             File.SetLastWriteTimeUtc(localDoc.Location, Delegates.GetCreatedTime(localDoc.Location));
             Delegates.WriteExtendedAttributes(localDoc.Location, localDoc.Info.DocId, localDoc.Version.ToString());
-            LocalDocList.Documents.TryAdd(LocalDocumentList.CreateDocumentKey(doc, num, ver), localDoc);
+            LocalDocList.Documents[LocalDocumentList.CreateDocumentKey(doc, num, ver)] = localDoc;
             LocalDocumentList.Save();
 
             Log.Debug("Document Download call succeeded for {name}. {name} was added to the Local Document List", localDoc.Location);
@@ -152,8 +152,8 @@ namespace callaTix
                 {
                     try
                     {
-                        renamed = true;
                         File.Move(oldLocalDoc.Location, newLocalDoc.Location);
+                        renamed = true;
                     }
                     catch (IOException)
                     {
@@ -246,7 +246,7 @@ namespace callaTix
                 else
                 {
                     LocalDocument ignore;
-                    LocalDocList.Documents.TryRemove(LocalDocumentList.CreateDocumentKey(newLocalDoc.EnvId, newLocalDoc.DocNum, newLocalDoc.Version), out ignore);
+                    LocalDocList.Documents.TryRemove(newLocalDoc.IsAttachment ? LocalDocumentList.CreateAttachmentKey(newLocalDoc.EnvId, newLocalDoc.DocNum, newLocalDoc.Version, attachmentId) : LocalDocumentList.CreateDocumentKey(newLocalDoc.EnvId, newLocalDoc.DocNum, newLocalDoc.Version), out ignore);
                     LocalDocumentList.Save();
                 }
             }

@@ -77,7 +77,7 @@ namespace callaTix
                     throw new InvalidNdOfficeUser("InvalidNdOfficeUser");
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is InvalidNdOfficeUser))
             {
                 Log.Error(e, "CourtFile, User from web is not equals to ndOffice`s user.");
                 Delegates.ShowInvalidNdOfficeUserErrorMessage();
@@ -122,7 +122,7 @@ namespace callaTix
                     throw new InvalidNdOfficeUser("InvalidNdOfficeUser");
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is InvalidNdOfficeUser))
             {
                 Log.Error(e, "CourtMultipleFiles, User from web is not equals to ndOffice`s user.");
                 Delegates.ShowInvalidNdOfficeUserErrorMessage();
@@ -143,7 +143,7 @@ namespace callaTix
 		                }
 		            }
 		        }
-                return Response.AsText(string.Join("|", tempPathArray));
+                return Response.AsText(string.Join("|", tempPathArray ?? Array.Empty<string>()));
             }
 		    catch (Exception ex)
             {
