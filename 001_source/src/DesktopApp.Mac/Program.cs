@@ -548,8 +548,8 @@ namespace mileVioMacTray
                 DateTime fileCreationTime = GetCreatedTime(doc.Location);
                 DateTime infoModTime = doc.Info.Attributes.Modified;
                 bool unsavedChanges = false;
-                string createdString = fileModTime.ToString("yyyy-MM-dd hh:mm:ss");
-                string modString = fileCreationTime.ToString("yyyy-MM-dd hh:mm:ss");
+                string createdString = fileModTime.ToString("yyyy-MM-dd HH:mm:ss");
+                string modString = fileCreationTime.ToString("yyyy-MM-dd HH:mm:ss");
                 /*If the file creation time and the last modified time are the same, then
                  * the file has not been saved or changed since downloaded, thus there
                  * can be no unsaved progress.  If they are not the same, then we check
@@ -592,6 +592,10 @@ namespace mileVioMacTray
                     {
                         work.OpenURL(urlPath, NSWorkspaceLaunchOptions.Print, conf, out er);
                     });
+                    if (er != null)
+                    {
+                        return new { success = false, message = er.LocalizedDescription };
+                    }
                 }
                 catch (Exception exc)
                 {
@@ -608,6 +612,7 @@ namespace mileVioMacTray
         // the email subject, and message of the email
         public object Email(List<EmailAttachment> documents, string addresses, string subject, string html, string plainText)
         {
+            string mailtoSubject = subject ?? "", mailtoText = plainText ?? ""; // unescaped, for the mailto link
             if (!string.IsNullOrWhiteSpace(subject))
             {
                 subject = EscapeQuoted(subject);
@@ -658,7 +663,7 @@ namespace mileVioMacTray
                 {
                     Log.Debug("Outlook/Mail are not the default Email app, sending through default app");
 
-                    string emailString = "mailto:" + Uri.EscapeUriString(addresses) + "?subject=" + Uri.EscapeUriString(subject) + "&body=" + Uri.EscapeUriString(plainText);
+                    string emailString = "mailto:" + Uri.EscapeUriString(addresses) + "?subject=" + Uri.EscapeDataString(mailtoSubject) + "&body=" + Uri.EscapeDataString(mailtoText);
                     NSUrl defaultUrl = NSUrl.FromString(emailString);
                     NSWorkspace.SharedWorkspace.OpenUrl(defaultUrl);
                     return new { success = true };
@@ -712,7 +717,13 @@ namespace mileVioMacTray
                 NSFileManager fileManager = new NSFileManager();
                 string[] fullPaths = fileManager.ComponentsToDisplay(callaTix.Delegates.GetFileStorageLocation());
                 msg += "set msg to make new outgoing message with properties {subject:\"" + subject + "\", content:\" " + body + "\", visible:true}\n";
-                msg += "tell msg to make new to recipient at end of every to recipient with properties {address:\"" + EscapeQuoted(addresses) + "\"}\n";
+                foreach (string email in addresses.Split(';')) //add each email to the message string
+                {
+                    if (email != "")
+                    {
+                        msg += "tell msg to make new to recipient at end of every to recipient with properties {address:\"" + EscapeQuoted(email) + "\"}\n";
+                    }
+                }
                 foreach (EmailAttachment emailAttachment in documents ?? new List<EmailAttachment>()) //loop through each document and add it to the message string
                 {
                     string directory = Path.GetDirectoryName(emailAttachment.Path);
@@ -733,7 +744,7 @@ namespace mileVioMacTray
         private string GenerateRenameFileScript(string oldPath, string newPath) // function to generate a rename document applescript command to be added to the message string
         {
             string msg = "tell application \"System Events\"\n";
-            msg += "set name of file \"" + EscapeQuoted(oldPath) + "\" to \"" + EscapeQuoted(newPath) + "\"\n";
+            msg += "set name of file \"" + EscapeQuoted(oldPath) + "\" to \"" + EscapeQuoted(Path.GetFileName(newPath)) + "\"\n";
             msg += "end tell\n";
             return msg;
         }
@@ -880,6 +891,7 @@ namespace mileVioMacTray
                     output += process.StandardOutput.ReadLine();
                 }
                 process.WaitForExit();
+                process.Dispose();
                 Log.Debug("Finished IsOpen process for file {name}", Path.GetFileName(filePath));
                 if (output.Contains(filePath))
                 {
@@ -940,6 +952,7 @@ namespace mileVioMacTray
                     output += process.StandardOutput.ReadLine();
                 }
                 process.WaitForExit();
+                process.Dispose();
             }
         }
 

@@ -123,7 +123,7 @@ public partial class App
         this.trayIconManager.OnLogoutMenuItemClicked += this.OnLogoutTrayMenuItemClicked;
         this.trayIconManager.OnExitMenuItemClicked += this.OnExitTrayMenuItemClicked;
         this.trayIconManager.InitializeTrayIcon();
-        this.trayIconManager.UpdateIsApplicationAuthenticatedState(isAuthenticated: true);
+        this.trayIconManager.UpdateIsApplicationAuthenticatedState(isAuthenticated: false);
         this.trayIconManager.EnableTrayIconMenu();
     }
 

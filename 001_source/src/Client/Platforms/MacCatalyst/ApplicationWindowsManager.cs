@@ -66,15 +66,15 @@ namespace ZentaNor.MileVio.Client.Platforms.MacCatalyst
                 var attempts = 200;
                 while (!isNsWindowFound && attempts > 0)
                 {
-                    var nsWindowHandle = NativeMethods.IntPtrObjcMsgSendIntPtr(hNsApp, Selector.GetHandle("_hostWindowForUIWindow:"), (nint)mauiAppMainwindow.Handle);
+                    var nsWindowHandle = MainThread.InvokeOnMainThreadAsync(() => NativeMethods.IntPtrObjcMsgSendIntPtr(hNsApp, Selector.GetHandle("_hostWindowForUIWindow:"), (nint)mauiAppMainwindow.Handle)).Result;
                     if (nsWindowHandle != IntPtr.Zero)
                     {
-                        ExecuteSafe(() =>
+                        MainThread.InvokeOnMainThreadAsync(() => ExecuteSafe(() =>
                         {
                             NativeMethods.IntPtrObjcMsgSendNfloat(nsWindowHandle, Selector.GetHandle("setAlphaValue:"), 0);
                             NativeMethods.VoidObjcMsgSendBool(nsWindowHandle, Selector.GetHandle("setOpaque:"), false);
                             NativeMethods.VoidObjcMsgSendBool(nsWindowHandle, Selector.GetHandle("setHasShadow:"), false);
-                        });
+                        }));
                         
                         MainThread.InvokeOnMainThreadAsync(() => ExecuteSafe(() =>
                         {

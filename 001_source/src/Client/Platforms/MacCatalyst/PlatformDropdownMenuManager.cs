@@ -88,7 +88,7 @@ namespace ZentaNor.MileVio.Client.Platforms.MacCatalyst
         public void Dispose()
         {
             menuUiButton?.Dispose();
-            platformTargetUiElement?.Dispose();
+            platformTargetUiElement = null;
         }
 
         private string? GetDropdownItemText(object? dropdownItem, string? displayMember)

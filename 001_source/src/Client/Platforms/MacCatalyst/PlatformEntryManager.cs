@@ -45,7 +45,7 @@ namespace ZentaNor.MileVio.Client.Platforms.MacCatalyst
 	    
 	    public void Dispose()
 	    {
-		    platformEntryControl?.Dispose();
+		    platformEntryControl = null;
 	    }
     }
 }

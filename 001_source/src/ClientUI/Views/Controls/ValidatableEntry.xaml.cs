@@ -199,7 +199,10 @@ public partial class ValidatableEntry : ContentView
 	{
 		platformEntryManager = Handler.MauiContext.Services.GetService<IPlatformEntryManager>();
 		platformEntryManager.InitializePlatformManager(EntryControl);
-		platformEntryManager.SetBorderColor(BorderColor);
+		if (BorderColor != null)
+		{
+			platformEntryManager.SetBorderColor(BorderColor);
+		}
 	}
 
 	private void ValidatableEntryControlUnloaded(object sender, EventArgs e)

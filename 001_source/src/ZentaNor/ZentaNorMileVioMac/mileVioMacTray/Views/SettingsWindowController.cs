@@ -64,7 +64,6 @@ namespace mileVioMacTray.Views {
         private void ConfigureUI() {
             var proxySettings = UserDefaultsManager.GetInstance().ProxySettings();
             ProxySettingsMatrix.SelectCell(proxySettings, 0);
-            ProxySettingsChanged(ProxySettingsMatrix);
 
             var portString = UserDefaultsManager.GetInstance().Port().ToString();
             var hostString = UserDefaultsManager.GetInstance().HTTPProxy();
@@ -77,6 +76,8 @@ namespace mileVioMacTray.Views {
             if (!String.IsNullOrEmpty(hostString)) {
                 HostTextField.StringValue = UserDefaultsManager.GetInstance().HTTPProxy();
             }
+
+            ProxySettingsChanged(ProxySettingsMatrix);
 
             if (supportLogging == true) {
                 SupportLoggingMatrix.SelectCell(0, 0);
@@ -130,7 +131,7 @@ namespace mileVioMacTray.Views {
             PortTextField.WantsLayer = true;
             PortTextField.Layer.BorderColor = hidden ? NSColor.Clear.CGColor : NSColor.Red.CGColor;
             PortTextField.Layer.BorderWidth = 1;
-            OkButton.Enabled = hidden ? true : false;
+            OkButton.Enabled = hidden && HostIsNotValidHint.Hidden;
         }
 
         private void UpdateHostHint(bool hidden) {
@@ -138,7 +139,7 @@ namespace mileVioMacTray.Views {
             HostTextField.WantsLayer = true;
             HostTextField.Layer.BorderColor = hidden ? NSColor.Clear.CGColor : NSColor.Red.CGColor;
             HostTextField.Layer.BorderWidth = 1;
-            OkButton.Enabled = hidden ? true : false;
+            OkButton.Enabled = hidden && PortIsNotValidHint.Hidden;
         }
 
         private void SaveState() {
@@ -184,7 +185,7 @@ namespace mileVioMacTray.Views {
         private void ValidateHost(string hostString) {
             var regex = new Regex(HOST_REX, RegexOptions.IgnoreCase);
 
-            if(regex.IsMatch(hostString) || !(hostString.Length < 255)) {
+            if(regex.IsMatch(hostString) && hostString.Length < 255) {
                 UpdateHostHint(true);
             } else {
                 UpdateHostHint(false);
@@ -208,6 +209,7 @@ namespace mileVioMacTray.Views {
             }
             catch (Exception ex) {
                 Log.Debug("Filed to parse pot number ex: " + ex);
+                UpdatePortHint(false);
             }
         }
 
