@@ -130,7 +130,7 @@ namespace ZentaNor.Login.Infrastructure.Request
                     if (be.InnerExceptions[0].InnerException is System.Threading.Tasks.TaskCanceledException)
                         return new OperationResult<T> { Status = OperationStatus.Canceled, Result = default(T) };
                     else
-                        throw new NdException(message, be.InnerExceptions[0], responseTask.Result.RequestMessage.RequestUri.OriginalString, responseTask.Result.StatusCode);
+                        throw new NdException(message, be.InnerExceptions[0], responseTask.IsFaulted ? null : responseTask.Result.RequestMessage.RequestUri.OriginalString, responseTask.IsFaulted ? default : responseTask.Result.StatusCode);
 
                 throw new Exception(message, be);
             }
@@ -162,7 +162,7 @@ namespace ZentaNor.Login.Infrastructure.Request
 
             if (response.StatusCode ==System.Net.HttpStatusCode.Unauthorized
                 || (response.Headers.WwwAuthenticate != null && response.Headers.WwwAuthenticate.Count > 0))
-                return new OperationResult(response.Headers.WwwAuthenticate == null ? response.ReasonPhrase : string.Join("; ", response.Headers.WwwAuthenticate),
+                return new OperationResult(response.Headers.WwwAuthenticate.Count == 0 ? response.ReasonPhrase : string.Join("; ", response.Headers.WwwAuthenticate),
                                            OperationStatus.AuthenticationError,
                                            (int)response.StatusCode);
 

@@ -131,6 +131,7 @@ namespace ZentaNor.Login.Infrastructure.Request
             StringBuilder sb = new StringBuilder();
             switch (version)
             {
+                case Contracts.Enums.ApiVersion.V1_3:
                 case Contracts.Enums.ApiVersion.V1_1:
                 case Contracts.Enums.ApiVersion.V1:
                     sb = new StringBuilder(version.ToString().ToLower());

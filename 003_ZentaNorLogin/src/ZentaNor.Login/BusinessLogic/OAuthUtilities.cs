@@ -110,7 +110,7 @@ namespace ZentaNor.Login.BusinessLogic
             }
 
             var tokens = this.ObtainAccessToken(redirectUri, clientId, clientSecret);
-            return this.oAuth.GetUserInfo(null, tokens.AccessToken).ToResult();
+            return tokens == null ? null : this.oAuth.GetUserInfo(null, tokens.AccessToken).ToResult();
         }
 
         public NdRefreshTokenResponse ObtainTokenByRefreshToken(string refreshToken, string clientId, string clientSecret)

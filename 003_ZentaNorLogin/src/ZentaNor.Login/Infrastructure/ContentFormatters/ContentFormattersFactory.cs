@@ -28,7 +28,7 @@ namespace ZentaNor.Login.Infrastructure.ContentFormatters
 
         public IContentFormatter GetSpecific<TFormatter>() where TFormatter : class, IContentFormatter
         {
-            return new FormUrlEncodedFormatter();
+            return System.Activator.CreateInstance<TFormatter>();
         }
     }
 }
