@@ -92,8 +92,14 @@ public class Document : RestApiBase, IDocument
                 .GetAwaiter()
                 .GetResult();
         }
-        SaveContentToFile(content, file).ConfigureAwait(false).GetAwaiter().GetResult();
-        content.Dispose();
+        try
+        {
+            SaveContentToFile(content, file).ConfigureAwait(false).GetAwaiter().GetResult();
+        }
+        finally
+        {
+            content.Dispose();
+        }
     }
 
     public void DownloadAttachment(string file, string envId, string attachmentId, int? docNum = null,
@@ -101,7 +107,7 @@ public class Document : RestApiBase, IDocument
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(attachmentId, nameof(attachmentId));
 
-        if (version != 0)
+        if (version.GetValueOrDefault() != 0)
         {
             envId = $"{envId}|{docNum}|{version}";
         }
@@ -117,7 +123,7 @@ public class Document : RestApiBase, IDocument
                 .WithBoolArgument("chunkedTransfer", chunkedTransfer.Value, true);
         }
             
-        Stream content = request
+        using Stream content = request
             .WithArgumentsIfAny(additional)
             .AsStream()
             .ConfigureAwait(false)
@@ -144,7 +150,7 @@ public class Document : RestApiBase, IDocument
         var request = GetClient().PutAsync($"/v1/document/{documentId.Replace('/', ':')}/{action}")
             .WithArgumentIfNotNullOrWhiteSpace("version_description", description)
                 .WithArgument("official", isOfficial ? "Y" : "N")
-            .WithBoolArgument("addToRecent", string.IsNullOrWhiteSpace(docLocation), true)
+            .WithBoolArgument("addToRecent", addToRecent, true)
             .WithArgumentIfNotNullOrWhiteSpace("verName", verName)
             .WithBoolArgument("allocatesubversion", isSubVersion, isSubVersion)
             .WithContentServerParameter(settingsManager.GetContentServerSupported(), contentServerSupported, () => true, out var contentServerSucceed);
