@@ -92,6 +92,7 @@ namespace VallaRel
             fileStream = fileStream ?? Stream.Null;
             long start = fileStream.CanSeek ? fileStream.Position : 0;
             string partFileName = fileStream is FileStream fs ? Path.GetFileName(fs.Name) : "file";
+            bool bodyWritten = false;
 
             return SendAsync("PUT", accessToken, uri, userAgent, query, cookies, headers, async request =>
             {
@@ -99,6 +100,11 @@ namespace VallaRel
                 {
                     fileStream.Position = start;
                 }
+                else if (!fileStream.CanSeek && bodyWritten)
+                {
+                    throw new InvalidOperationException("The upload stream was already read and cannot be sent again.");
+                }
+                bodyWritten = true;
 
                 string boundary = "----VallaRel" + Guid.NewGuid().ToString("N");
                 byte[] head = Encoding.UTF8.GetBytes(

@@ -234,7 +234,7 @@ namespace VallaRel.Models
 
                 Value = typeName.Equals(LONG_TYPE_FULLNAME, StringComparison.Ordinal) ? (IList<string>)(values.Select((value) => (value.ToString()))
                             .ToList())
-                            : values.Select((value) => ((DateTime)Convert.ChangeType(value, typeof(DateTime))).ToString("u")).ToList();
+                            : values.Select((value) => ((DateTime)Convert.ChangeType(value, typeof(DateTime))).ToUniversalTime().ToString("u")).ToList();
             }
 
             [JsonProperty(Required = Required.Always, DefaultValueHandling =
