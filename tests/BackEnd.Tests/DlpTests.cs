@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using callaTix.Models;
 using Xunit;
 using ZentaNorService;
 
@@ -56,6 +57,22 @@ namespace BackEnd.Tests
             Assert.Equal("secret v1, edited", document.Version(1).Text);
             Assert.Null(document.CheckedOut);
             await Docs.Eventually(async () => !(await Docs.List(mileVio)).Any(d => (string)d["EnvId"] == document.EnvId));
+        }
+
+        [Fact]
+        public async Task AProhibitedCopyWhoseChangesCannotBeToldIsUploadedBeforeItIsRemoved()
+        {
+            var document = Docs.Add(mileVio, "Unknown.txt", "unknown v1");
+            mileVio.State.SetDlpAnswer(document.EnvId, permitted: false);
+            string path = (string)(await Docs.Post(mileVio, "download", document, 1))["value"];
+            Docs.EditLocally(path, "unknown v1, edited");
+            // A record without the document's attributes: the version's modified time cannot be read.
+            LocalDocumentList.GetLocalDocumentList("api.localhost", mileVio.UserId).GetDocument(document.EnvId, 1, 1).Info.Attributes = null;
+
+            Assert.True((bool)(await Docs.Post(mileVio, "open", document, 1, new() { ["openMode"] = "2" }))["success"]);
+
+            await Docs.Eventually(() => !File.Exists(path), 15);
+            Assert.Equal("unknown v1, edited", document.Version(1).Text);
         }
 
         [Fact]

@@ -159,7 +159,7 @@ namespace callaTix
                 XPathDocument xdoc = new XPathDocument(XmlReader.Create(new System.IO.StringReader(coverSheetData), readerSettings));
 
                 XslCompiledTransform xslt = new XslCompiledTransform();
-                string path = "http://" + hostName + "/neWeb2/templates/";
+                string path = "https://" + hostName + "/neWeb2/templates/";
                 path += "cover.xslt";
                 xslt.Load(path);
 
@@ -221,9 +221,9 @@ namespace callaTix
                 bool needsUpload = false;
 
                 // Compare base datetime strings to ignore discrepancies in ms
-                string baseLastWriteTime = lastWriteTime.ToString("yyyy-MM-dd hh:mm:ss");
+                string baseLastWriteTime = lastWriteTime.ToString("yyyy-MM-dd HH:mm:ss");
 
-                if (createdTime.ToString("yyyy-MM-dd hh:mm:ss").Equals(baseLastWriteTime) == false && lastWriteTime > uploadedTime)
+                if (createdTime.ToString("yyyy-MM-dd HH:mm:ss").Equals(baseLastWriteTime) == false && lastWriteTime > uploadedTime)
                 {
                     needsUpload = true;
                 }
@@ -233,7 +233,7 @@ namespace callaTix
             catch (Exception e)
             {
                 Log.Error("Failed to determine if file needs upload. Exeption:" + e.ToString());
-                return false;
+                return true;
             }
         }
     }   // End of class DocumentFunctions
