@@ -32,6 +32,7 @@ namespace callaTix
         private static LocalDocumentList _localDocumentList;
         private static API _api;
         private static bool _timerIsRunning;
+        private static readonly object _timerLock = new object();
 
         public static void InitDLPManager(DeleteDLPDocument delegateMethod)
         {
@@ -77,17 +78,17 @@ namespace callaTix
                 return;
             }
 
-            if(string.IsNullOrEmpty(envRepo))
-            {
-                Log.Debug("DLP Manager found missed repository ID, will make a call to get it");
-                ICollection<string> standardMetadata = new List<string>();
-                standardMetadata = standardMetadata.Concat(OptionNames.ToNames(OptionalAttributes.StandardAttributes | OptionalAttributes.StatusAttributes | OptionalAttributes.Versions | OptionalAttributes.Locations)).ToList();
-                DocumentModel.LocationsModel locationsModel = api.document.GetDocumentInfo($"{doc.Info.DocId}|{doc.Info.DocNum}", standardMetadata, null).Result.Locations;
-                envRepo = locationsModel?.Repositories.FirstOrDefault()?.Guid;
-            }
-            
             try
             {
+                if(string.IsNullOrEmpty(envRepo))
+                {
+                    Log.Debug("DLP Manager found missed repository ID, will make a call to get it");
+                    ICollection<string> standardMetadata = new List<string>();
+                    standardMetadata = standardMetadata.Concat(OptionNames.ToNames(OptionalAttributes.StandardAttributes | OptionalAttributes.StatusAttributes | OptionalAttributes.Versions | OptionalAttributes.Locations)).ToList();
+                    DocumentModel.LocationsModel locationsModel = api.document.GetDocumentInfo($"{doc.Info.DocId}|{doc.Info.DocNum}", standardMetadata, null).Result.Locations;
+                    envRepo = locationsModel?.Repositories.FirstOrDefault()?.Guid;
+                }
+
                 DLPResponse checkDownload = api.dlp.CheckDLPRule(envId, doc.Info.DocNum, doc.Version, envRepo, "06b5b170-603d-41d1-8f44-f785731ed0b7").Result;
                 DLPResponse checkEcho = api.dlp.CheckDLPRule(envId, doc.Info.DocNum, doc.Version, envRepo, "e8fe4bef-6408-4048-a108-b2ffd7464908").Result;
                 if (!checkDownload.IsRulePermittedByDlpAndMip || !checkEcho.IsRulePermittedByDlpAndMip)
@@ -126,13 +127,16 @@ namespace callaTix
                 Task.Run(() => {
                     Thread.Sleep(2000);
                     Log.Debug("Adding document now - key:{key}", documentKey);
-                    _trackingList.TryAdd(documentKey, doc);
-                    
-                    if (!_timerIsRunning)
+                    lock (_timerLock)
                     {
-                        Log.Debug("DLPManager started timer");
-                        _timer.Start();
-                    }             
+                        _trackingList.TryAdd(documentKey, doc);
+
+                        if (!_timerIsRunning)
+                        {
+                            Log.Debug("DLPManager started timer");
+                            _timer.Start();
+                        }
+                    }
                 });            
             }
         }
@@ -151,37 +155,40 @@ namespace callaTix
             string envID = doc.EnvId;
 
             // Read the file.
-            using (FileStream stream = new FileStream(doc.Location, FileMode.Open, FileAccess.Read))
+            try
             {
-                try
+                using (FileStream stream = new FileStream(doc.Location, FileMode.Open, FileAccess.Read))
                 {
                     var resp = api.document.PutDocument(stream, envID, version, retention, null, contentServerSupported);
                     await Task.WhenAll(resp);
                     Log.Debug("DLPManager uploaded unsaved changes to the web");
                 }
-                catch (Exception e)
-                {
-                    // Upload failed
-                    Log.Debug("DLPManager failed to upload changes before deleting in document: {document}", doc.Location);
-                    Log.Debug(e.ToString());
-                    return false;
-                }
+            }
+            catch (Exception e)
+            {
+                // Upload failed
+                Log.Debug("DLPManager failed to upload changes before deleting in document: {document}", doc.Location);
+                Log.Debug(e.ToString());
+                return false;
             }
             return true;
         }
         
         /// <summary>
         /// This function is called when the timer hits its Elapsed event. It checks to see if any of the Documents that have been given to the DLPManager for
-        /// tracking are still open. Closed documents are handed to HandleClosedDocument. When no documents are tracked, the timer is stopped.
+        /// tracking are still open. Closed documents are taken off the list and handed to HandleClosedDocument. When no documents are tracked, the timer is stopped.
         /// </summary>
         private static void AnalyzeDocumentsState(Object source, ElapsedEventArgs e)
         {
-            if(_trackingList.Count == 0)
+            lock (_timerLock)
             {
-                _timer.Stop();
-                _timerIsRunning = false;
-                Log.Debug("DLPManager stoped timer, there is no documents to track");
-                return;
+                if(_trackingList.Count == 0)
+                {
+                    _timer.Stop();
+                    _timerIsRunning = false;
+                    Log.Debug("DLPManager stoped timer, there is no documents to track");
+                    return;
+                }
             }
 
             ConcurrentDictionary<string, LocalDocument> newCopy = new ConcurrentDictionary<string, LocalDocument>();
@@ -193,7 +200,7 @@ namespace callaTix
             foreach (KeyValuePair<string, LocalDocument> pair in newCopy)
             {
                 LocalDocument doc = pair.Value;
-                if (!DocumentFunctions.FileIsOpen(doc.Location))
+                if (!DocumentFunctions.FileIsOpen(doc.Location) && _trackingList.TryRemove(pair.Key, out _))
                 {
                     HandleClosedDocument(doc, _api, _localDocumentList);
                 }
@@ -207,7 +214,7 @@ namespace callaTix
             // Nothing to do if the file is gone or not restricted by DLP
             if (!File.Exists(document.Location) || !document.DLPProhibited)
             {
-                Log.Debug("DLPManager started delete wrong file, timer will be disposed");
+                Log.Debug("DLPManager stopped tracking a file that is gone or not restricted by DLP");
                 return;
             }
 
@@ -222,6 +229,7 @@ namespace callaTix
             if (!uploaded)
             {
                 Log.Debug("DLPManager failed to upload changes and skiped delete of DLP file: {document} ", document.Location);
+                StartTrackingDocumentState(document, localDocList, api);
                 return;
             }
                     
