@@ -79,9 +79,13 @@ namespace callaTix
             string baseName = Path.GetFileNameWithoutExtension(path);
             GroupCollection groups = regex.Match(baseName).Groups;
 
-            if (groups.Count > 0)
+            if (groups["fileName"].Success)
                 {
                 filePartName = groups["fileName"].Value;
+                }
+            else
+                {
+                filePartName = baseName;
                 }
 
             // Return the local file name if no pattern is used.

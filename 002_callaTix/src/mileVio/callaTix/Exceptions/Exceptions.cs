@@ -11,11 +11,12 @@ namespace callaTix.Exceptions
     }
 
     /// <summary>
-    /// ndOffice is needed but not installed; messageShown tells whether the user was told so.
+    /// ndOffice is needed but not installed; MessageShown tells whether the user was told so.
     /// </summary>
     public class NdOfficeNotinstalledException : Exception
     {
-        public NdOfficeNotinstalledException(bool messageShown) : base("ndOffice is not installed.") { }
+        public NdOfficeNotinstalledException(bool messageShown) : base("ndOffice is not installed.") => MessageShown = messageShown;
+        public bool MessageShown { get; }
     }
 
     /// <summary>
