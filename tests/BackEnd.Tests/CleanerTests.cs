@@ -61,15 +61,16 @@ namespace BackEnd.Tests
             // written after the download and its upload: later than the file's creation and the version's modified time
             File.SetLastWriteTimeUtc(changed.Location, DateTime.UtcNow.AddMinutes(1));
             var fresh = Copy(4, daysOld: 0);
+            var withoutInfo = Copy(5, daysOld: 0, info: false);
             try
             {
                 SignOutAndIn();
-                Assert.Equal(new[] { changed, fresh }, Left());
+                Assert.Equal(new[] { changed, fresh, withoutInfo }, Left());
                 Assert.False(File.Exists(pastThreeDays.Location) || File.Exists(dlp.Location));
 
                 Preferences.Set("echoing", false);
                 SignOutAndIn();
-                Assert.Equal(new[] { changed }, Left());
+                Assert.Equal(new[] { changed, withoutInfo }, Left());
                 Assert.False(File.Exists(fresh.Location));
             }
             finally

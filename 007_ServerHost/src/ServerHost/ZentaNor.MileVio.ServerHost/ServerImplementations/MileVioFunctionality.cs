@@ -237,7 +237,7 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
             callaTixController.LoginToZentaNor(true);
             var foundSettings = hostSettingsProvider.GetCurrentSettings();
 
-            return string.IsNullOrEmpty(oAuthService.GetAccessTokenAsync(foundSettings).GetSyncResult(false));
+            return !string.IsNullOrEmpty(oAuthService.GetAccessTokenAsync(foundSettings).GetSyncResult(false));
         }
 
         /// <inheritdoc/>

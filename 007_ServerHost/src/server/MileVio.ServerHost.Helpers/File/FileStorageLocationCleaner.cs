@@ -171,6 +171,7 @@ namespace ZentaNor.MileVio.ServerHost.Helpers
             catch (Exception ex)
             {
                 logger.LogError(ex, $"Failed to determine if file needs upload. File path: {localDocument.Location}.");
+                result = true;
             }
 
             return result;
