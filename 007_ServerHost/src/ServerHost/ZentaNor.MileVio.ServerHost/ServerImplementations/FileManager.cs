@@ -66,7 +66,7 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
         /// <param name="apiHost">API host.</param>
         public string CreateFile(string extension, string fileName, string user, string apiHost)
         {
-            return operatingSystemSpecificOperationsHelper.CreateFile(extension, fileName, GetFileStorageLocation());
+            return operatingSystemSpecificOperationsHelper.CreateFile(extension, fileName, GetFileStorageLocation(apiHost, user));
         }
 
         /// <inheritdoc/>
