@@ -358,9 +358,9 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
             {
                 File.SetAttributes(localDoc.Location, FileAttributes.Normal);
             }
-            catch (UnauthorizedAccessException)
+            catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
             {
-                // if we cant' set the attribute, it doesn't matter so we'll just continue along.
+                // if we cant' set the attribute (or the file is already gone), it doesn't matter so we'll just continue along.
             }
 
             bool forgotten = localDocList.Documents.TryRemove(key, out _);
@@ -404,9 +404,10 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
                 return new { result = true, version = documentVersion, newVersion = newver };
             }
 
-            if (localDoc != null && helperFunctions.EndsInProhibitedExtension(localDoc.Location))
+            string uploadLocation = localDoc?.Location ?? location;
+            if (uploadLocation != null && helperFunctions.EndsInProhibitedExtension(uploadLocation))
             {
-                logger.Debug("Attempted to upload bad file type.  File " + localDoc.Location);
+                logger.Debug("Attempted to upload bad file type.  File " + uploadLocation);
                 return new { result = false };
             }
 
@@ -414,6 +415,11 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
             {
                 localDoc = await NewDocumentAssociation(location, documentId, documentNum, documentVersion);
                 localDoc.NewDocumentUploaded = true;
+            }
+            else if (localDoc == null)
+            {
+                logger.Debug("Document is not in the local document list");
+                return new { result = false };
             }
 
             localDoc.LastUploadAttempt = DateTime.UtcNow;
@@ -893,9 +899,13 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
             var regex = new Regex(@"^(?<fileName>[\s\S]+) (\d{4}-\d{4}-\d{4})", RegexOptions.IgnoreCase);
             string oldFileName = Path.GetFileNameWithoutExtension(path);
             GroupCollection groups = regex.Match(oldFileName).Groups;
-            if (groups.Count > 0)
+            if (groups["fileName"].Success)
             {
                 fileName = groups["fileName"].Value;
+            }
+            else
+            {
+                fileName = oldFileName;
             }
 
             if (string.IsNullOrEmpty(pattern))
