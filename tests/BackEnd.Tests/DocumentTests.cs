@@ -252,6 +252,10 @@ namespace BackEnd.Tests
             Assert.Equal("letter written here", File.ReadAllText(path));
             var info = await Docs.Get(mileVio, $"{Docs.Url(document.EnvId)}|1|1");
             Assert.Equal(path, (string)info["Location"]);
+
+            string tool = Path.Combine(mileVio.Home, "Tool.exe");
+            File.WriteAllText(tool, "tool");
+            Assert.False((bool)(await Docs.Post(mileVio, "upload", Docs.Add(mileVio, "Tool.exe"), 1, new() { ["location"] = tool }))["success"]);
         }
 
         // ------------------------------------------------------------------ open

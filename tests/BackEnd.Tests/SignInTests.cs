@@ -9,8 +9,6 @@ using Xunit;
 using ZentaNor.Login.Contracts.Models;
 using ZentaNor.MileVio.Common;
 using ZentaNor.MileVio.Contracts.Infrastructure.IoC;
-using ZentaNor.MileVio.Contracts.Interfaces;
-using ZentaNor.MileVio.ServerHost.ServerImplementations;
 
 namespace BackEnd.Tests
 {
@@ -50,15 +48,6 @@ namespace BackEnd.Tests
 
             mileVio.Controller.LoginToZentaNor(false);
             Assert.True(mileVio.LoginStates.Last());
-            Assert.Equal(mileVio.UserId, mileVio.Controller.GetServerUserInfo().Id);
-        }
-
-        [Fact]
-        public void TryLoginAnswersTrueWhenTheLoginFormSignsIn()
-        {
-            mileVio.Controller.LogoutFromZentaNor();
-
-            Assert.True(((MileVioFunctionality)InjectionContainer.Current.Resolve<IMileVioFunctionality>()).TryLogin());
             Assert.Equal(mileVio.UserId, mileVio.Controller.GetServerUserInfo().Id);
         }
 

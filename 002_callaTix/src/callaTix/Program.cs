@@ -86,9 +86,9 @@ namespace callaTix
             }
 
             // Check if this file type is restricted
-            if (localDoc != null && HelperFunctions.EndsInProhibitedExtension(localDoc.Location))
+            if ((localDoc?.Location ?? location) != null && HelperFunctions.EndsInProhibitedExtension(localDoc?.Location ?? location))
             {
-                Log.Error("Attempted to upload bad file type.  File {location}", localDoc.Location);
+                Log.Error("Attempted to upload bad file type.  File {location}", localDoc?.Location ?? location);
                 return new { success = false };
             }
 
