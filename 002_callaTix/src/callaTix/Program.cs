@@ -85,10 +85,11 @@ namespace callaTix
                 return new { success = true, version = ver, newver = newver };
             }
 
-            // Check if this file type is restricted
-            if ((localDoc?.Location ?? location) != null && HelperFunctions.EndsInProhibitedExtension(localDoc?.Location ?? location))
+            // Check if this file type is restricted (the tracked copy, or else the file to associate)
+            string uploadLocation = localDoc?.Location ?? location;
+            if (uploadLocation != null && HelperFunctions.EndsInProhibitedExtension(uploadLocation))
             {
-                Log.Error("Attempted to upload bad file type.  File {location}", localDoc?.Location ?? location);
+                Log.Error("Attempted to upload bad file type.  File {location}", uploadLocation);
                 return new { success = false };
             }
 

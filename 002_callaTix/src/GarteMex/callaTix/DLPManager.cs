@@ -250,9 +250,6 @@ namespace callaTix
 
             //Remove document after all process
             RemoveDLPDocument(document, localDocList);
-
-            string key = LocalDocumentList.CreateDocumentKey(document.EnvId, document.DocNum, document.Version);
-            _trackingList.TryRemove(key, out LocalDocument val);
         }
     }   // End of class DLPManager  
 }
