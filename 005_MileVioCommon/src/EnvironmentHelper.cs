@@ -18,7 +18,7 @@ public static class EnvironmentHelper
         return $"{version}";
     });
 
-    private static readonly Lazy<string> executablePath = new(() =>
+    private static readonly Lazy<string> executableDir = new(() =>
     {
         return Path.GetDirectoryName(Assembly.GetEntryAssembly()!.Location)!;
     });
@@ -62,7 +62,7 @@ public static class EnvironmentHelper
     /// <summary>
     /// Gets the application executable directory.
     /// </summary>
-    public static string ExecutableDir => executablePath.Value;
+    public static string ExecutableDir => executableDir.Value;
 
     /// <summary>
     /// Gets the application user agent value.
