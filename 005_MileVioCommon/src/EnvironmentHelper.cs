@@ -39,9 +39,7 @@ public static class EnvironmentHelper
     private static string GetOsInfo()
     {
         var bit64Info = Environment.Is64BitOperatingSystem ? "x64" : "x32";
-        var os = $"MacOS{Environment.OSVersion.Version} ({bit64Info})";
-
-        return os;
+        return $"MacOS{Environment.OSVersion.Version} ({bit64Info})";
     }
 
     /// <summary>
