@@ -18,7 +18,7 @@ public static class EnvironmentHelper
         return $"{version}";
     });
 
-    private static readonly Lazy<string> executablePath = new(() =>
+    private static readonly Lazy<string> executableDir = new(() =>
     {
         return Path.GetDirectoryName(Assembly.GetEntryAssembly()!.Location)!;
     });
@@ -39,9 +39,7 @@ public static class EnvironmentHelper
     private static string GetOsInfo()
     {
         var bit64Info = Environment.Is64BitOperatingSystem ? "x64" : "x32";
-        var os = $"MacOS{Environment.OSVersion.Version} ({bit64Info})";
-
-        return os;
+        return $"MacOS{Environment.OSVersion.Version} ({bit64Info})";
     }
 
     /// <summary>
@@ -62,7 +60,7 @@ public static class EnvironmentHelper
     /// <summary>
     /// Gets the application executable directory.
     /// </summary>
-    public static string ExecutableDir => executablePath.Value;
+    public static string ExecutableDir => executableDir.Value;
 
     /// <summary>
     /// Gets the application user agent value.
