@@ -105,8 +105,7 @@ namespace ZentaNor.Login.BusinessLogic
 
         public NdUserInfo GetUserInfo(Uri redirectUri, string clientId, string clientSecret)
         {
-            NdUserInfo userInfo = utilities.GetUserInfo(redirectUri, clientId, clientSecret);
-            return userInfo;
+            return utilities.GetUserInfo(redirectUri, clientId, clientSecret);
         }
 
         public void RemoveAccessTokens()

@@ -47,12 +47,11 @@ namespace ZentaNor.Login.Helpers
                     SetProxySettingsToDefault(proxy);
                 }                
             }
-            ProxySettings datadogProxySettings = new ProxySettings
+            return new ProxySettings
             {
                 ProxyOption = proxy.ProxyOption,
                 Address = proxyAddress
             };
-            return datadogProxySettings;
         }
 
         public static bool IsHostNameValid(string proxyHost)
