@@ -192,7 +192,7 @@ namespace ZentaNor.Login.Infrastructure.Request
             switch (response.StatusCode)
             {
                 case System.Net.HttpStatusCode.Redirect: // server either requested the client to redirect to another address or is under maintenance
-                case (System.Net.HttpStatusCode)429: // server requests the client to pause sending new requests for some time
+                case System.Net.HttpStatusCode.TooManyRequests: // server requests the client to pause sending new requests for some time
                 case System.Net.HttpStatusCode.BadGateway: // happens when the content server can't access the net right now
                 case System.Net.HttpStatusCode.ServiceUnavailable: // server is down
                 case System.Net.HttpStatusCode.GatewayTimeout: // content server is probably down
