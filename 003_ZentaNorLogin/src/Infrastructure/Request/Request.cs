@@ -155,7 +155,7 @@ namespace ZentaNor.Login.Infrastructure.Request
                     {
                         responseHandler.Handle(response);
                     }
-                    catch (Exception _) { }
+                    catch (Exception) { }
 
             if (response.IsSuccessStatusCode)
                 return new OperationResult { Status = OperationStatus.Success, HttpStatusCode = (int)response.StatusCode };
