@@ -182,12 +182,12 @@ namespace ZentaNor.Login.BusinessLogic
             try
             {
                 var refreshToken = this.authenticationStorageAdapter.GetRefreshToken();
-                var clientIdForFunciton = clientId;
+                var clientIdForFunction = clientId;
                 return this.oAuthLocker.ExecuteLocked(
                     clientId,
                     () =>
                     {
-                        var result = this.oAuth.ObtainTokensByRefreshToken(refreshToken, clientIdForFunciton, clientSecret);
+                        var result = this.oAuth.ObtainTokensByRefreshToken(refreshToken, clientIdForFunction, clientSecret);
                         if (result.IsSuccessful)
                         {
                             this.authenticationStorageAdapter.SaveTokens(result.Result);
