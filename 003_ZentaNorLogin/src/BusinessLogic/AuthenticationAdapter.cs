@@ -157,9 +157,9 @@ namespace ZentaNor.Login.BusinessLogic
                 try
                 {
                     var tokens = GetAccessAndRefreshTokens(clientId);
-                    NdRevokeTokenResponse ndRevokeTokenResponse = this.utilities.RevokeToken(tokens.Item2, tokens.Item1, isRefreshTokenRevoked: true, host);
-                    NdRevokeTokenResponse revokeTokenResponse = this.utilities.RevokeToken(tokens.Item2, tokens.Item2, isRefreshTokenRevoked: false, host);
-                    if ((ndRevokeTokenResponse != null && !ndRevokeTokenResponse.Revoked) || revokeTokenResponse?.Revoked == false)
+                    NdRevokeTokenResponse refreshTokenRevokeResponse = this.utilities.RevokeToken(tokens.Item2, tokens.Item1, isRefreshTokenRevoked: true, host);
+                    NdRevokeTokenResponse accessTokenRevokeResponse = this.utilities.RevokeToken(tokens.Item2, tokens.Item2, isRefreshTokenRevoked: false, host);
+                    if ((refreshTokenRevokeResponse != null && !refreshTokenRevokeResponse.Revoked) || accessTokenRevokeResponse?.Revoked == false)
                     {
                         return false;
                     }
