@@ -110,7 +110,7 @@ namespace ZentaNor.Login.Infrastructure.Request
             return requestMessage;
         }
 
-        private OperationResult<T> CallService<T>(System.Threading.Tasks.Task<HttpResponseMessage> responseTask, Func<HttpContent, T> contentHandler)
+        private OperationResult<TResult> CallService<TResult>(System.Threading.Tasks.Task<HttpResponseMessage> responseTask, Func<HttpContent, TResult> contentHandler)
         {
             try
             {
@@ -124,11 +124,11 @@ namespace ZentaNor.Login.Infrastructure.Request
                 var message = string.Join(Environment.NewLine, messages);
 
                 if (hasConnectionIssue)
-                    return new OperationResult<T> { Status = OperationStatus.ServerNotResponding, StatusMessage = message, Result = default(T) };
+                    return new OperationResult<TResult> { Status = OperationStatus.ServerNotResponding, StatusMessage = message, Result = default(TResult) };
 
                 if (be.InnerExceptions.Count == 1)
                     if (be.InnerExceptions[0].InnerException is System.Threading.Tasks.TaskCanceledException)
-                        return new OperationResult<T> { Status = OperationStatus.Canceled, Result = default(T) };
+                        return new OperationResult<TResult> { Status = OperationStatus.Canceled, Result = default(TResult) };
                     else
                         throw new NdException(message, be.InnerExceptions[0], responseTask.IsFaulted ? null : responseTask.Result.RequestMessage.RequestUri.OriginalString, responseTask.IsFaulted ? default : responseTask.Result.StatusCode);
 
@@ -225,25 +225,25 @@ namespace ZentaNor.Login.Infrastructure.Request
             return result;
         }
 
-        private static bool TryParseServerError<T>(string content, out T result) where T : class
+        private static bool TryParseServerError<TResult>(string content, out TResult result) where TResult : class
         {
             try
             {
-                result = JsonConvert.DeserializeObject<T>(content);
+                result = JsonConvert.DeserializeObject<TResult>(content);
                 return true;
             }
             catch
             {
-                result = default(T);
+                result = default(TResult);
                 return false;
             }
         }
 
-        private static bool TryParseMultipleServerErrors<T>(string content, out T[] result) where T : class
+        private static bool TryParseMultipleServerErrors<TResult>(string content, out TResult[] result) where TResult : class
         {
             try
             {
-                result = JsonConvert.DeserializeObject<T[]>(content);
+                result = JsonConvert.DeserializeObject<TResult[]>(content);
                 return true;
             }
             catch
