@@ -105,8 +105,7 @@ namespace ZentaNor.Login.BusinessLogic
 
         public NdUserInfo GetUserInfo(Uri redirectUri, string clientId, string clientSecret)
         {
-            NdUserInfo userInfo = utilities.GetUserInfo(redirectUri, clientId, clientSecret);
-            return userInfo;
+            return utilities.GetUserInfo(redirectUri, clientId, clientSecret);
         }
 
         public void RemoveAccessTokens()
@@ -158,9 +157,9 @@ namespace ZentaNor.Login.BusinessLogic
                 try
                 {
                     var tokens = GetAccessAndRefreshTokens(clientId);
-                    NdRevokeTokenResponse ndRevokeTokenResponse = this.utilities.RevokeToken(tokens.Item2, tokens.Item1, isRefreshTokenRevoked: true, host);
-                    NdRevokeTokenResponse revokeTokenResponse = this.utilities.RevokeToken(tokens.Item2, tokens.Item2, isRefreshTokenRevoked: false, host);
-                    if ((ndRevokeTokenResponse != null && !ndRevokeTokenResponse.Revoked) || revokeTokenResponse?.Revoked == false)
+                    NdRevokeTokenResponse refreshTokenRevokeResponse = this.utilities.RevokeToken(tokens.Item2, tokens.Item1, isRefreshTokenRevoked: true, host);
+                    NdRevokeTokenResponse accessTokenRevokeResponse = this.utilities.RevokeToken(tokens.Item2, tokens.Item2, isRefreshTokenRevoked: false, host);
+                    if ((refreshTokenRevokeResponse != null && !refreshTokenRevokeResponse.Revoked) || accessTokenRevokeResponse?.Revoked == false)
                     {
                         return false;
                     }

@@ -110,7 +110,7 @@ namespace ZentaNor.Login.Infrastructure.Request
             return requestMessage;
         }
 
-        private OperationResult<T> CallService<T>(System.Threading.Tasks.Task<HttpResponseMessage> responseTask, Func<HttpContent, T> contentHandler)
+        private OperationResult<TResult> CallService<TResult>(System.Threading.Tasks.Task<HttpResponseMessage> responseTask, Func<HttpContent, TResult> contentHandler)
         {
             try
             {
@@ -124,11 +124,11 @@ namespace ZentaNor.Login.Infrastructure.Request
                 var message = string.Join(Environment.NewLine, messages);
 
                 if (hasConnectionIssue)
-                    return new OperationResult<T> { Status = OperationStatus.ServerNotResponding, StatusMessage = message, Result = default(T) };
+                    return new OperationResult<TResult> { Status = OperationStatus.ServerNotResponding, StatusMessage = message, Result = default(TResult) };
 
                 if (be.InnerExceptions.Count == 1)
                     if (be.InnerExceptions[0].InnerException is System.Threading.Tasks.TaskCanceledException)
-                        return new OperationResult<T> { Status = OperationStatus.Canceled, Result = default(T) };
+                        return new OperationResult<TResult> { Status = OperationStatus.Canceled, Result = default(TResult) };
                     else
                         throw new NdException(message, be.InnerExceptions[0], responseTask.IsFaulted ? null : responseTask.Result.RequestMessage.RequestUri.OriginalString, responseTask.IsFaulted ? default : responseTask.Result.StatusCode);
 
@@ -155,7 +155,7 @@ namespace ZentaNor.Login.Infrastructure.Request
                     {
                         responseHandler.Handle(response);
                     }
-                    catch (Exception _) { }
+                    catch (Exception) { }
 
             if (response.IsSuccessStatusCode)
                 return new OperationResult { Status = OperationStatus.Success, HttpStatusCode = (int)response.StatusCode };
@@ -192,7 +192,7 @@ namespace ZentaNor.Login.Infrastructure.Request
             switch (response.StatusCode)
             {
                 case System.Net.HttpStatusCode.Redirect: // server either requested the client to redirect to another address or is under maintenance
-                case (System.Net.HttpStatusCode)429: // server requests the client to pause sending new requests for some time
+                case System.Net.HttpStatusCode.TooManyRequests: // server requests the client to pause sending new requests for some time
                 case System.Net.HttpStatusCode.BadGateway: // happens when the content server can't access the net right now
                 case System.Net.HttpStatusCode.ServiceUnavailable: // server is down
                 case System.Net.HttpStatusCode.GatewayTimeout: // content server is probably down
@@ -225,25 +225,25 @@ namespace ZentaNor.Login.Infrastructure.Request
             return result;
         }
 
-        private static bool TryParseServerError<T>(string content, out T result) where T : class
+        private static bool TryParseServerError<TResult>(string content, out TResult result) where TResult : class
         {
             try
             {
-                result = JsonConvert.DeserializeObject<T>(content);
+                result = JsonConvert.DeserializeObject<TResult>(content);
                 return true;
             }
             catch
             {
-                result = default(T);
+                result = default(TResult);
                 return false;
             }
         }
 
-        private static bool TryParseMultipleServerErrors<T>(string content, out T[] result) where T : class
+        private static bool TryParseMultipleServerErrors<TResult>(string content, out TResult[] result) where TResult : class
         {
             try
             {
-                result = JsonConvert.DeserializeObject<T[]>(content);
+                result = JsonConvert.DeserializeObject<TResult[]>(content);
                 return true;
             }
             catch
