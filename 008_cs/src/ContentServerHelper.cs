@@ -40,11 +40,11 @@ namespace VallaRel
                 await NetworkHelper.GetFile(accessToken, uri, fileName, userAgent, query, cookies)
                     .ConfigureAwait(false);
             }
-            catch (ContentServerRedirectException responseContentContentServerRedirectException)
+            catch (ContentServerRedirectException contentServerRedirectException)
             {
                 try
                 {
-                    await DownloadContentAsync(responseContentContentServerRedirectException, userAgent, fileName)
+                    await DownloadContentAsync(contentServerRedirectException, userAgent, fileName)
                         .ConfigureAwait(false);
                 }
                 catch
