@@ -139,9 +139,9 @@ namespace VallaRel
             {
                 using (WebResponse contentServerResponse = await contentServerRequest.GetResponseAsync().ConfigureAwait(false))
                 {
-                    using (Stream contentServerRequestStream = contentServerResponse.GetResponseStream())
+                    using (Stream contentServerResponseStream = contentServerResponse.GetResponseStream())
                     {
-                        await contentServerRequestStream.CopyToAsync(fs).ConfigureAwait(false);
+                        await contentServerResponseStream.CopyToAsync(fs).ConfigureAwait(false);
                     }
                 }
             }
