@@ -40,11 +40,11 @@ namespace VallaRel
                 await NetworkHelper.GetFile(accessToken, uri, fileName, userAgent, query, cookies)
                     .ConfigureAwait(false);
             }
-            catch (ContentServerRedirectException responseContentContentServerRedirectException)
+            catch (ContentServerRedirectException contentServerRedirectException)
             {
                 try
                 {
-                    await DownloadContentAsync(responseContentContentServerRedirectException, userAgent, fileName)
+                    await DownloadContentAsync(contentServerRedirectException, userAgent, fileName)
                         .ConfigureAwait(false);
                 }
                 catch
@@ -139,9 +139,9 @@ namespace VallaRel
             {
                 using (WebResponse contentServerResponse = await contentServerRequest.GetResponseAsync().ConfigureAwait(false))
                 {
-                    using (Stream contentServerRequestStream = contentServerResponse.GetResponseStream())
+                    using (Stream contentServerResponseStream = contentServerResponse.GetResponseStream())
                     {
-                        await contentServerRequestStream.CopyToAsync(fs).ConfigureAwait(false);
+                        await contentServerResponseStream.CopyToAsync(fs).ConfigureAwait(false);
                     }
                 }
             }
