@@ -34,11 +34,11 @@ public class AuthorizedFluentClientFactory : FluentClientFactory, IAuthorizedFlu
 
         lock (restClientCreationLocker)
         {
-            var previousRestClientKey = GenerateKeyForRestClient(baseUri, proxySettings);
-            if (!string.Equals(restClientKey, previousRestClientKey, StringComparison.OrdinalIgnoreCase))
+            var newRestClientKey = GenerateKeyForRestClient(baseUri, proxySettings);
+            if (!string.Equals(restClientKey, newRestClientKey, StringComparison.OrdinalIgnoreCase))
             {
                 restClient = InitializeRestClient(baseUri);
-                restClientKey = previousRestClientKey;
+                restClientKey = newRestClientKey;
             }
 
             return restClient;
