@@ -88,7 +88,7 @@ public sealed class AuthorizedRestPolicyProvider : IAuthorizedPolicyProvider, ID
         return new RetryStrategyOptions<HttpResponseMessage>
         {
             ShouldHandle = new PredicateBuilder<HttpResponseMessage>()
-                .HandleResult(ex => ex.StatusCode == HttpStatusCode.Unauthorized),
+                .HandleResult(response => response.StatusCode == HttpStatusCode.Unauthorized),
             MaxRetryAttempts = policyOptions.OAuthMaxRetries,
             MaxDelay = TimeSpan.Zero,
             OnRetry = OnRetry
