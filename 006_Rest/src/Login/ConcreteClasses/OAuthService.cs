@@ -233,10 +233,10 @@ public class OAuthService : IOAuthService
             return refreshTokenResponse is not null;
         }
         /*Client should re-login if Unauthorized.*/
-        catch (HttpRequestException aex) when (aex.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized)
+        catch (HttpRequestException ex) when (ex.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized)
         {
             tokenStorage.SaveTokens(null);
-            logger.LogDebug("Refresh session token failed. Refresh token removed: " + aex.Message);
+            logger.LogDebug("Refresh session token failed. Refresh token removed: " + ex.Message);
         }
         catch (Exception ex)
         {
