@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using ZentaNor.MileVio.Common;
+using ZentaNor.MileVio.Common.Enums;
 using ZentaNor.MileVio.Common.Extensions;
 using ZentaNor.MileVio.Rest.Contracts;
 using ZentaNor.Rest.ContentServerHandler;
@@ -54,7 +55,7 @@ public class FluentClientFactory : IFluentClientFactory
             UseCookies = false,
             AllowAutoRedirect = false,
             Proxy = hostSettingsProvider.ProxySettings.GetWebProxyFromSettings(),
-            UseProxy = hostSettingsProvider.ProxySettings.ProxyOption != 0
+            UseProxy = hostSettingsProvider.ProxySettings.ProxyOption != ProxyOptions.NoProxy
         };
 
         var clientPolicyHandler = new PolicyHttpMessageHandler(restApiPolicyProvider.GetPolicy());
