@@ -67,11 +67,10 @@ public class Document : RestApiBase, IDocument
         {
             try
             {
-                var content_server_succeed = false;
                 content = RequestFactory()
                     .WithContentServerParameter(settingsManager.GetContentServerSupported(),
                         string.IsNullOrWhiteSpace(attachmentId),
-                        () => true, out content_server_succeed)
+                        () => true, out _)
                     .AsStream()
                     .ConfigureAwait(false)
                     .GetAwaiter()
@@ -153,7 +152,7 @@ public class Document : RestApiBase, IDocument
             .WithBoolArgument("addToRecent", addToRecent, true)
             .WithArgumentIfNotNullOrWhiteSpace("verName", verName)
             .WithBoolArgument("allocatesubversion", isSubVersion, isSubVersion)
-            .WithContentServerParameter(settingsManager.GetContentServerSupported(), contentServerSupported, () => true, out var contentServerSucceed);
+            .WithContentServerParameter(settingsManager.GetContentServerSupported(), contentServerSupported, () => true, out _);
 
         if (modified.HasValue)
         {
