@@ -158,7 +158,7 @@ public class OAuthService : IOAuthService
 
         try
         {
-            logger.LogDebug("Attempting to get sesson tokens by authorization code.");
+            logger.LogDebug("Attempting to get session tokens by authorization code.");
             var bodyArguments = new Dictionary<string, string>
             {
                 { GrantType, AuthorizationCode },
