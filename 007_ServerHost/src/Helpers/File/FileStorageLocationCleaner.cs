@@ -158,11 +158,11 @@ namespace ZentaNor.MileVio.ServerHost.Helpers
             try
             {
                 DateTime fileLastWriteTime = fileInfoHelper.GetLastWriteTimeUtc(localDocument.Location);
-                DateTime fileAccessTimeUtc = mileVioFunctionality.GetCreatedTime(localDocument.Location);
+                DateTime fileCreatedTime = mileVioFunctionality.GetCreatedTime(localDocument.Location);
                 DateTime upModifiedDate = localDocument.Info.Attributes.Modified;
 
-                //if the last write time is different from access so the file may have unsaved changes
-                if (!DateTime.Equals(fileLastWriteTime.TrimMilliseconds(), fileAccessTimeUtc.TrimMilliseconds()) &&
+                //if the last write time is different from the created time so the file may have unsaved changes
+                if (!DateTime.Equals(fileLastWriteTime.TrimMilliseconds(), fileCreatedTime.TrimMilliseconds()) &&
                     fileLastWriteTime.TrimMicroseconds() > upModifiedDate)
                 {
                     result = true;
