@@ -122,7 +122,7 @@ namespace ZentaNor.MileVio.ServerHost.Helpers
         {
             try
             {
-                localDocumentList.Documents.TryRemove(documentManager.CreateDocumentKey(localDocument.EnvId, localDocument.DocNum, localDocument.Version), out LocalDocument currDocument);
+                localDocumentList.Documents.TryRemove(documentManager.CreateDocumentKey(localDocument.EnvId, localDocument.DocNum, localDocument.Version), out _);
                 logger.LogDebug($"File exists in the local doc list but not exists on the file system, record in db was deleted. File path: {localDocument.Location}.");
             }
             catch (Exception ex)
@@ -140,7 +140,7 @@ namespace ZentaNor.MileVio.ServerHost.Helpers
                 {
                     fileInfoHelper.SetAttributes(localDocument.Location, FileAttributes.Normal);
                     fileInfoHelper.Delete(localDocument.Location);
-                    localDocumentList.Documents.TryRemove(documentManager.CreateDocumentKey(localDocument.EnvId, localDocument.DocNum, localDocument.Version), out LocalDocument currDocument);
+                    localDocumentList.Documents.TryRemove(documentManager.CreateDocumentKey(localDocument.EnvId, localDocument.DocNum, localDocument.Version), out _);
 
                     logger.LogDebug($"Local file successfully deleted. File path: {localDocument.Location}.");
                 }
