@@ -89,7 +89,7 @@ namespace ZentaNor.MileVio.ServerHost.Helpers
 
                         if (CheckDocumentHasUnsavedChanges(localDocument))
                         {
-                            logger.LogDebug($"File is eligible for deletion, but has unsavedd changes. File path: {localDocument.Location}.");
+                            logger.LogDebug($"File is eligible for deletion, but has unsaved changes. File path: {localDocument.Location}.");
                             continue;
                         }
 
