@@ -135,7 +135,7 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
         public object SelectForImport(bool selectFolder, bool jsonFormat)
         {
             var files = fileManager.SelectForImport(selectFolder, jsonFormat);
-            var result = (JsonConvert.SerializeObject((List<object>)files));
+            var result = JsonConvert.SerializeObject(files);
             logger.Debug("SelectForImport call succeeded, selectFolder: " + selectFolder);
             return result;
         }
