@@ -592,14 +592,14 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
             DocumentModel newInfo;
             try
             {
-                var info = new List<OptionalAttributes>() 
+                var optionalAttributes = new List<OptionalAttributes>() 
                 {
                        OptionalAttributes.Validity // 256
                       ,OptionalAttributes.Status   // 16384
                       ,OptionalAttributes.Versions // 512
                 };
 
-                newInfo = await apiClient.Document.GetDocumentInfo($"{documentId}|{documentNum}", info);
+                newInfo = await apiClient.Document.GetDocumentInfo($"{documentId}|{documentNum}", optionalAttributes);
             }
             catch (Exception e)
             {
@@ -834,7 +834,7 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
             DocumentModel documentInfo;
             try
             {
-                var info = new List<OptionalAttributes>() 
+                var optionalAttributes = new List<OptionalAttributes>() 
                 {
                     OptionalAttributes.Validity,                     // 256
                     OptionalAttributes.Status,                       // 16384
@@ -844,15 +844,15 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
 
                 if (isAttachment)
                 {
-                    info.Add(OptionalAttributes.Attachments);                // 1
-                    info.Add(OptionalAttributes.Attributes_FileAttachments); // 131072
+                    optionalAttributes.Add(OptionalAttributes.Attachments);                // 1
+                    optionalAttributes.Add(OptionalAttributes.Attributes_FileAttachments); // 131072
                 }
                 if (echo)
                 {
-                    info.Add(OptionalAttributes.CreateInWorkspace);             // 4096
+                    optionalAttributes.Add(OptionalAttributes.CreateInWorkspace);             // 4096
                 }
 
-                documentInfo = await apiClient.Document.GetDocumentInfo($"{documentId}|{documentNum}", info);
+                documentInfo = await apiClient.Document.GetDocumentInfo($"{documentId}|{documentNum}", optionalAttributes);
 
                 if (documentVersion != 0 && !isAttachment)
                 {
