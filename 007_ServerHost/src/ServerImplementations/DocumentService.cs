@@ -263,10 +263,10 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
                 .Contains(Path.GetExtension(localDoc.Location)?.Replace(".","")))
             {
                 int tries = 20; // 10 seconds
-                int amountOfWaitedSeconds = 0;
+                int attempt = 0;
                 int delay = 500;
 
-                for (; amountOfWaitedSeconds < tries; amountOfWaitedSeconds++)
+                for (; attempt < tries; attempt++)
                 {
                     System.Threading.Thread.Sleep(delay);
 
