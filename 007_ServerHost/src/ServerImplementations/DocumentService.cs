@@ -371,21 +371,21 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
 
         public object ForgetPaths(string body)
         {
-            dynamic myObj = JsonConvert.DeserializeObject(body);
-            var files = JArray.FromObject(myObj.files);
+            dynamic request = JsonConvert.DeserializeObject(body);
+            var files = JArray.FromObject(request.files);
             if (files != null)
             {
-                foreach (string myPath in files)
+                foreach (string filePath in files)
                 {
                     try
                     {
-                        documentManager.GetCurrentDocumentList().Documents.TryRemove(documentManager.GetCurrentDocumentList().CreateDocumentKey(myPath), out _);
+                        documentManager.GetCurrentDocumentList().Documents.TryRemove(documentManager.GetCurrentDocumentList().CreateDocumentKey(filePath), out _);
                         documentManager.Save();
-                        logger.Debug(myPath + " was removed from the Local Document List");
+                        logger.Debug(filePath + " was removed from the Local Document List");
                     }
                     catch (Exception ex)
                     {
-                        logger.Error(ex, "Failure to remove " + myPath + " from list.");
+                        logger.Error(ex, "Failure to remove " + filePath + " from list.");
                     }
                 }
             }
