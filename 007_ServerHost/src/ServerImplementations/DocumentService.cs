@@ -135,7 +135,7 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
         public object SelectForImport(bool selectFolder, bool jsonFormat)
         {
             var files = fileManager.SelectForImport(selectFolder, jsonFormat);
-            var result = (JsonConvert.SerializeObject((List<object>)files));
+            var result = JsonConvert.SerializeObject(files);
             logger.Debug("SelectForImport call succeeded, selectFolder: " + selectFolder);
             return result;
         }
@@ -263,10 +263,10 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
                 .Contains(Path.GetExtension(localDoc.Location)?.Replace(".","")))
             {
                 int tries = 20; // 10 seconds
-                int amountOfWaitedSeconds = 0;
+                int attempt = 0;
                 int delay = 500;
 
-                for (; amountOfWaitedSeconds < tries; amountOfWaitedSeconds++)
+                for (; attempt < tries; attempt++)
                 {
                     System.Threading.Thread.Sleep(delay);
 
@@ -371,21 +371,21 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
 
         public object ForgetPaths(string body)
         {
-            dynamic myObj = JsonConvert.DeserializeObject(body);
-            var files = JArray.FromObject(myObj.files);
+            dynamic request = JsonConvert.DeserializeObject(body);
+            var files = JArray.FromObject(request.files);
             if (files != null)
             {
-                foreach (string myPath in files)
+                foreach (string filePath in files)
                 {
                     try
                     {
-                        documentManager.GetCurrentDocumentList().Documents.TryRemove(documentManager.GetCurrentDocumentList().CreateDocumentKey(myPath), out _);
+                        documentManager.GetCurrentDocumentList().Documents.TryRemove(documentManager.GetCurrentDocumentList().CreateDocumentKey(filePath), out _);
                         documentManager.Save();
-                        logger.Debug(myPath + " was removed from the Local Document List");
+                        logger.Debug(filePath + " was removed from the Local Document List");
                     }
                     catch (Exception ex)
                     {
-                        logger.Error(ex, "Failure to remove " + myPath + " from list.");
+                        logger.Error(ex, "Failure to remove " + filePath + " from list.");
                     }
                 }
             }
@@ -592,14 +592,14 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
             DocumentModel newInfo;
             try
             {
-                var info = new List<OptionalAttributes>() 
+                var optionalAttributes = new List<OptionalAttributes>() 
                 {
                        OptionalAttributes.Validity // 256
                       ,OptionalAttributes.Status   // 16384
                       ,OptionalAttributes.Versions // 512
                 };
 
-                newInfo = await apiClient.Document.GetDocumentInfo($"{documentId}|{documentNum}", info);
+                newInfo = await apiClient.Document.GetDocumentInfo($"{documentId}|{documentNum}", optionalAttributes);
             }
             catch (Exception e)
             {
@@ -834,7 +834,7 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
             DocumentModel documentInfo;
             try
             {
-                var info = new List<OptionalAttributes>() 
+                var optionalAttributes = new List<OptionalAttributes>() 
                 {
                     OptionalAttributes.Validity,                     // 256
                     OptionalAttributes.Status,                       // 16384
@@ -844,15 +844,15 @@ namespace ZentaNor.MileVio.ServerHost.ServerImplementations
 
                 if (isAttachment)
                 {
-                    info.Add(OptionalAttributes.Attachments);                // 1
-                    info.Add(OptionalAttributes.Attributes_FileAttachments); // 131072
+                    optionalAttributes.Add(OptionalAttributes.Attachments);                // 1
+                    optionalAttributes.Add(OptionalAttributes.Attributes_FileAttachments); // 131072
                 }
                 if (echo)
                 {
-                    info.Add(OptionalAttributes.CreateInWorkspace);             // 4096
+                    optionalAttributes.Add(OptionalAttributes.CreateInWorkspace);             // 4096
                 }
 
-                documentInfo = await apiClient.Document.GetDocumentInfo($"{documentId}|{documentNum}", info);
+                documentInfo = await apiClient.Document.GetDocumentInfo($"{documentId}|{documentNum}", optionalAttributes);
 
                 if (documentVersion != 0 && !isAttachment)
                 {

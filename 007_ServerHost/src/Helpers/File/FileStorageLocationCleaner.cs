@@ -89,7 +89,7 @@ namespace ZentaNor.MileVio.ServerHost.Helpers
 
                         if (CheckDocumentHasUnsavedChanges(localDocument))
                         {
-                            logger.LogDebug($"File is eligible for deletion, but has unsavedd changes. File path: {localDocument.Location}.");
+                            logger.LogDebug($"File is eligible for deletion, but has unsaved changes. File path: {localDocument.Location}.");
                             continue;
                         }
 
@@ -122,7 +122,7 @@ namespace ZentaNor.MileVio.ServerHost.Helpers
         {
             try
             {
-                localDocumentList.Documents.TryRemove(documentManager.CreateDocumentKey(localDocument.EnvId, localDocument.DocNum, localDocument.Version), out LocalDocument currDocument);
+                localDocumentList.Documents.TryRemove(documentManager.CreateDocumentKey(localDocument.EnvId, localDocument.DocNum, localDocument.Version), out _);
                 logger.LogDebug($"File exists in the local doc list but not exists on the file system, record in db was deleted. File path: {localDocument.Location}.");
             }
             catch (Exception ex)
@@ -140,7 +140,7 @@ namespace ZentaNor.MileVio.ServerHost.Helpers
                 {
                     fileInfoHelper.SetAttributes(localDocument.Location, FileAttributes.Normal);
                     fileInfoHelper.Delete(localDocument.Location);
-                    localDocumentList.Documents.TryRemove(documentManager.CreateDocumentKey(localDocument.EnvId, localDocument.DocNum, localDocument.Version), out LocalDocument currDocument);
+                    localDocumentList.Documents.TryRemove(documentManager.CreateDocumentKey(localDocument.EnvId, localDocument.DocNum, localDocument.Version), out _);
 
                     logger.LogDebug($"Local file successfully deleted. File path: {localDocument.Location}.");
                 }
@@ -158,11 +158,11 @@ namespace ZentaNor.MileVio.ServerHost.Helpers
             try
             {
                 DateTime fileLastWriteTime = fileInfoHelper.GetLastWriteTimeUtc(localDocument.Location);
-                DateTime fileAccessTimeUtc = mileVioFunctionality.GetCreatedTime(localDocument.Location);
+                DateTime fileCreatedTime = mileVioFunctionality.GetCreatedTime(localDocument.Location);
                 DateTime upModifiedDate = localDocument.Info.Attributes.Modified;
 
-                //if the last write time is different from access so the file may have unsaved changes
-                if (!DateTime.Equals(fileLastWriteTime.TrimMilliseconds(), fileAccessTimeUtc.TrimMilliseconds()) &&
+                //if the last write time is different from the created time so the file may have unsaved changes
+                if (!DateTime.Equals(fileLastWriteTime.TrimMilliseconds(), fileCreatedTime.TrimMilliseconds()) &&
                     fileLastWriteTime.TrimMicroseconds() > upModifiedDate)
                 {
                     result = true;
