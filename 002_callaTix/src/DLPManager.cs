@@ -56,7 +56,7 @@ namespace callaTix
             }
         }
 
-        public static void StarTrackingChangesIfNeeded(LocalDocument doc, LocalDocumentList localDocList, API api)
+        public static void StartTrackingChangesIfNeeded(LocalDocument doc, LocalDocumentList localDocList, API api)
         {
             new Task(() => { CheckDLPRules(doc, localDocList, api); }).Start();
         }

@@ -100,7 +100,7 @@ namespace callaTix
 
             DLPManager.InitDLPManager(new DLPManager.DeleteDLPDocument(DeleteDLPDocument));
 
-            DLPManager.StarTrackingChangesIfNeeded(value, LocalDocList, Api);
+            DLPManager.StartTrackingChangesIfNeeded(value, LocalDocList, Api);
 
             Log.Debug("Document Open call succeeded");
 
