@@ -13,7 +13,7 @@ namespace callaTix
         private object Open(dynamic arg)
         {
             Log.Debug("Document Open call was received");
-            string location = ((string)Request.Form.doc).Trim();
+            string doc = ((string)Request.Form.doc).Trim();
             string attachmentId = Request.Form.attachmentId;
 
             int docNumber = int.Parse(Request.Form.num);
@@ -24,7 +24,7 @@ namespace callaTix
             if (string.IsNullOrWhiteSpace(attachmentId))
             {
                 int ver = int.Parse(Request.Form.ver);
-                key = LocalDocumentList.CreateDocumentKey(location, docNumber, ver);
+                key = LocalDocumentList.CreateDocumentKey(doc, docNumber, ver);
             }
             else
             {
@@ -32,13 +32,13 @@ namespace callaTix
                 if (Request.Form.ver == null)
                 {
                     key = LocalDocumentList
-                        .CreateAttachmentKey(location, docNumber, 0, attachmentId);
+                        .CreateAttachmentKey(doc, docNumber, 0, attachmentId);
                 }
                 else
                 {
                     int ver = int.Parse(Request.Form.ver);
                     key = LocalDocumentList
-                        .CreateAttachmentKey(location, docNumber, ver, attachmentId);
+                        .CreateAttachmentKey(doc, docNumber, ver, attachmentId);
                 }
             }
 
