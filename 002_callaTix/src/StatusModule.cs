@@ -107,9 +107,9 @@ namespace callaTix
 
         object EchoLocation(dynamic args)
         {
-            string action = Request.Form.path;
+            string path = Request.Form.path;
 
-            return new DefaultJsonResponse<bool>(Delegates.SetEchoLocation(action));
+            return new DefaultJsonResponse<bool>(Delegates.SetEchoLocation(path));
         }
 
         object UseMapi(dynamic args)
