@@ -28,7 +28,7 @@ namespace callaTix
                 }
                 else
                 {
-                    string docKey = (string)LocalDocumentList.CreateDocumentKey(docEnv, args.num, args.ver);
+                    string docKey = LocalDocumentList.CreateDocumentKey(docEnv, args.num, args.ver);
                     removeResult = LocalDocListObject.Documents.TryRemove(docKey, out removedDoc);
                 }
                 LocalDocumentList.Save();

@@ -33,7 +33,7 @@ namespace callaTix
                 documentNumber = int.Parse(Request.Form.num);
                 docKey = LocalDocumentList.CreateAttachmentKey(docId, documentNumber, versionId, attachmentId);
             }
-            var localDoc = LocalDocList.GetDocument(docId, documentNumber, (int) versionId, attachmentId);
+            var localDoc = LocalDocList.GetDocument(docId, documentNumber, versionId, attachmentId);
             if (localDoc == null)
             {
                 Log.Error("Document is not in the local document list, nothing to forget.");

@@ -40,7 +40,7 @@ namespace callaTix
                 // Extracting couple of common lines for each ifs below
                 string Requestuser =
                     (ctx.Request.Headers.Keys.Contains("User", StringComparer.Ordinal) && !String.IsNullOrEmpty(ctx.Request.Headers["User"].FirstOrDefault())) ?
-                    (ctx.Request.Headers["User"].FirstOrDefault() as string) : null;
+                    ctx.Request.Headers["User"].FirstOrDefault() : null;
                 
                 // Kind of synchronization mechanism. We do nothing with just requested data if user`s windows session is locked. We just inform requester.
                 if (Delegates.IsSessionLocked() && ctx.Request.Method != "OPTIONS")
@@ -139,7 +139,7 @@ namespace callaTix
                 // CORS support
                 if (ctx.Request.Headers.Keys.Contains("Origin"))
                 {
-                    var origin = (ctx.Request.Headers["Origin"].FirstOrDefault() as string);
+                    var origin = ctx.Request.Headers["Origin"].FirstOrDefault();
                     if (origin.EndsWith(".zentanor.com") || origin.EndsWith(".netvoyage.com") ||  origin.EndsWith(".zentanor.us"))
                     {
                         // If User-Agent is not from supported domain list then browser must block this request
@@ -175,7 +175,7 @@ namespace callaTix
                     }
                 }
 
-                string eId = ctx.Request.Headers["eId"].FirstOrDefault() as string;
+                string eId = ctx.Request.Headers["eId"].FirstOrDefault();
                 if (!String.IsNullOrEmpty(eId) && !String.IsNullOrEmpty(ctx.Request.Headers["Api-Host"].FirstOrDefault()))
                 {
                     Url apihost = new Url(ctx.Request.Headers["Api-Host"].FirstOrDefault());
@@ -192,7 +192,7 @@ namespace callaTix
 
         private static void AddPrivateNetworkHeader(NancyContext ctx)
         {
-            if ((ctx.Request.Headers["Access-Control-Request-Private-Network"].FirstOrDefault() as string)?.ToLower() == "true")
+            if (ctx.Request.Headers["Access-Control-Request-Private-Network"].FirstOrDefault()?.ToLower() == "true")
             {
                 ctx.Response.Headers["Access-Control-Allow-Private-Network"] = "true";
             }
