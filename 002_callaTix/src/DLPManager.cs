@@ -159,8 +159,7 @@ namespace callaTix
             {
                 using (FileStream stream = new FileStream(doc.Location, FileMode.Open, FileAccess.Read))
                 {
-                    var resp = api.document.PutDocument(stream, envID, version, retention, null, contentServerSupported);
-                    await Task.WhenAll(resp);
+                    await api.document.PutDocument(stream, envID, version, retention, null, contentServerSupported);
                     Log.Debug("DLPManager uploaded unsaved changes to the web");
                 }
             }

@@ -66,8 +66,7 @@ namespace callaTix
             ldoc.IsAttachment = isAttachment;
 
 
-            string displayName = LocalDocList.GetFileLocation(ldoc);
-            ldoc.Location = displayName;
+            ldoc.Location = LocalDocList.GetFileLocation(ldoc);
 
             return ldoc;
         }

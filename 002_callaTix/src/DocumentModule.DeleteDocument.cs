@@ -19,7 +19,7 @@ namespace callaTix
             {
                 File.SetAttributes(doc.Location, FileAttributes.Normal);
                 File.Delete(doc.Location);
-                LocalDocument removedDoc = new LocalDocument();
+                LocalDocument removedDoc;
 
                 bool removeResult;
                 if (doc.IsAttachment)

@@ -174,10 +174,7 @@ namespace callaTix
                     nv.Add("allocatesubversion", allocatesubversion.ToString());
 
                     // Call the API to upload the document
-                    var putTask = Api.document.PutDocument(stream, uploadId, ver, newver, nv, ContentServerSupported);
-                    await Task.WhenAll(putTask);
-
-                    resp = putTask.Result;
+                    resp = await Api.document.PutDocument(stream, uploadId, ver, newver, nv, ContentServerSupported);
 
                     object mod = "";
                     resp.TryGetValue("modified", out mod);

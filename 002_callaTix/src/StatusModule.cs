@@ -171,8 +171,6 @@ namespace callaTix
             }
             if (!string.IsNullOrEmpty(eId))
             {
-                NdSessionValueInfo valueFromHeader = new NdSessionValueInfo();
-
                 try
                 {
                     callaTix.Infrastructure.EnhancedSecurityHelper.GetSessionValueByEid(Api, eId);
