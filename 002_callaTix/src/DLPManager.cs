@@ -150,7 +150,7 @@ namespace callaTix
         private static async Task<Boolean> HandleUnsavedChanges(LocalDocument doc, API api)
         {
             bool contentServerSupported = doc.Info.Status?.ContentServerSupported ?? false;
-            bool retention = false;
+            bool newVersion = false;
             int version = doc.Version;
             string envID = doc.EnvId;
 
@@ -159,7 +159,7 @@ namespace callaTix
             {
                 using (FileStream stream = new FileStream(doc.Location, FileMode.Open, FileAccess.Read))
                 {
-                    await api.document.PutDocument(stream, envID, version, retention, null, contentServerSupported);
+                    await api.document.PutDocument(stream, envID, version, newVersion, null, contentServerSupported);
                     Log.Debug("DLPManager uploaded unsaved changes to the web");
                 }
             }
