@@ -34,11 +34,11 @@ namespace callaTix
             //Use web post method to send an array of path {"files":[path1,path2,path3]}
 
             var files = JsonConvert.DeserializeObject<dynamic>(Request.Body.AsString());
-            dynamic path = JArray.FromObject(files.files);
+            dynamic paths = JArray.FromObject(files.files);
 
-            if (path != null)
+            if (paths != null)
             {
-                foreach (var f in path)
+                foreach (var f in paths)
                 {
                     string filePath = (string)f;
                     try
