@@ -150,7 +150,7 @@ namespace callaTix
         /// <returns>Filepath of the cover sheet</returns>
         internal static string FormatCoverSheet(string coverSheetData, string hostName, string username, string envUrl)
         {
-            string dir = null;
+            string coverSheetPath = null;
             FileStream fs = null;
             try
             {
@@ -164,9 +164,9 @@ namespace callaTix
 
                 string resolvedPath = Path.Combine(Delegates.GetFileStorageLocation(), CleanDirectoryPath(hostName), CleanDirectoryPath(username));
 
-                dir = $"{resolvedPath}\\cover{envUrl.GetHashCode()}.html";
+                coverSheetPath = $"{resolvedPath}\\cover{envUrl.GetHashCode()}.html";
 
-                fs = File.Open(dir, FileMode.Create, FileAccess.Write, FileShare.None);
+                fs = File.Open(coverSheetPath, FileMode.Create, FileAccess.Write, FileShare.None);
                 TextWriter writer = new StreamWriter(fs);
 
                 writer.WriteLine("<!DOCTYPE html>\r\n<html><head><base href=\"{0}\"/></head>", path);
@@ -191,7 +191,7 @@ namespace callaTix
                 }
             }
 
-            return dir;
+            return coverSheetPath;
         }
 
         /// <returns>The cleaned path.</returns>
