@@ -94,9 +94,9 @@ namespace callaTix
                 Log.Debug("Document PrintFile call failed, the document was not in the local document list");
                 return new { success=false, message="The document wasn't found in the local document list" };
             }
-            dynamic dyn = Delegates.PrintFile(ldoc.Location, copies, batch);
+            dynamic result = Delegates.PrintFile(ldoc.Location, copies, batch);
             Log.Debug("Document PrintFile call succeeded");
-            return dyn;
+            return result;
         }
 
         object Email(dynamic args)
