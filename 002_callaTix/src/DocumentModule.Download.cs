@@ -235,8 +235,8 @@ namespace callaTix
                             string newFileName = LocalDocList.GetFileLocation(oldLocalDoc) + ".old";
                             File.Move(oldLocalDoc.Location, newFileName);
 
-                            string ex = "This document was edited on this workstation in offline mode and was also edited on another workstation.  The version edited on this workstation has been moved to " + newFileName + " The official version will be opened.";
-                            Delegates.ShowErrorMessage(ex);
+                            string message = "This document was edited on this workstation in offline mode and was also edited on another workstation.  The version edited on this workstation has been moved to " + newFileName + " The official version will be opened.";
+                            Delegates.ShowErrorMessage(message);
 
                             return false;
                         }
