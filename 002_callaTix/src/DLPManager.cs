@@ -56,7 +56,7 @@ namespace callaTix
             }
         }
 
-        public static void StarTrackingChangesIfNeeded(LocalDocument doc, LocalDocumentList localDocList, API api)
+        public static void StartTrackingChangesIfNeeded(LocalDocument doc, LocalDocumentList localDocList, API api)
         {
             new Task(() => { CheckDLPRules(doc, localDocList, api); }).Start();
         }
@@ -150,7 +150,7 @@ namespace callaTix
         private static async Task<Boolean> HandleUnsavedChanges(LocalDocument doc, API api)
         {
             bool contentServerSupported = doc.Info.Status?.ContentServerSupported ?? false;
-            bool retention = false;
+            bool newVersion = false;
             int version = doc.Version;
             string envID = doc.EnvId;
 
@@ -159,8 +159,7 @@ namespace callaTix
             {
                 using (FileStream stream = new FileStream(doc.Location, FileMode.Open, FileAccess.Read))
                 {
-                    var resp = api.document.PutDocument(stream, envID, version, retention, null, contentServerSupported);
-                    await Task.WhenAll(resp);
+                    await api.document.PutDocument(stream, envID, version, newVersion, null, contentServerSupported);
                     Log.Debug("DLPManager uploaded unsaved changes to the web");
                 }
             }

@@ -107,9 +107,9 @@ namespace callaTix
 
         object EchoLocation(dynamic args)
         {
-            string action = Request.Form.path;
+            string path = Request.Form.path;
 
-            return new DefaultJsonResponse<bool>(Delegates.SetEchoLocation(action));
+            return new DefaultJsonResponse<bool>(Delegates.SetEchoLocation(path));
         }
 
         object UseMapi(dynamic args)
@@ -171,8 +171,6 @@ namespace callaTix
             }
             if (!string.IsNullOrEmpty(eId))
             {
-                NdSessionValueInfo valueFromHeader = new NdSessionValueInfo();
-
                 try
                 {
                     callaTix.Infrastructure.EnhancedSecurityHelper.GetSessionValueByEid(Api, eId);
