@@ -18,5 +18,5 @@ values["activeHost"] = "localhost"
 json.dump(values, open(path, "w"), indent=2)
 PY
 PATH="$top/stubs/MacHost:$PATH"; export PATH
-cd "$top/001_source/src/source/Client/mileVio/mileVio.Start"
+cd "$top/001_source/src/mileVio.Start"
 dotnet run --no-build
