@@ -66,7 +66,7 @@ namespace ZentaNor.MileVio.Client.Platforms.MacCatalyst
                 var attempts = 200;
                 while (!isNsWindowFound && attempts > 0)
                 {
-                    var nsWindowHandle = MainThread.InvokeOnMainThreadAsync(() => NativeMethods.IntPtrObjcMsgSendIntPtr(hNsApp, Selector.GetHandle("_hostWindowForUIWindow:"), (nint)mauiAppMainwindow.Handle)).Result;
+                    var nsWindowHandle = MainThread.InvokeOnMainThreadAsync(() => NativeMethods.IntPtrObjcMsgSendIntPtr(hNsApp, Selector.GetHandle("_hostWindowForUIWindow:"), mauiAppMainwindow.Handle)).Result;
                     if (nsWindowHandle != IntPtr.Zero)
                     {
                         MainThread.InvokeOnMainThreadAsync(() => ExecuteSafe(() =>
@@ -128,7 +128,7 @@ namespace ZentaNor.MileVio.Client.Platforms.MacCatalyst
                 NativeMethods.IntPtrObjcMsgSendIntPtr(alert.Handle, Selector.GetHandle("setMessageText:"), CoreFoundation.CFString.CreateNative(title).Handle);
                 NativeMethods.IntPtrObjcMsgSendIntPtr(alert.Handle, Selector.GetHandle("setInformativeText:"), CoreFoundation.CFString.CreateNative(messageText).Handle);
                 NativeMethods.IntPtrObjcMsgSendIntPtr(alert.Handle, Selector.GetHandle("setAlertStyle:"), (nint)messageBoxType);
-                NativeMethods.IntObjcMsgSend((nint)alert.Handle, Selector.GetHandle("runModal"));
+                NativeMethods.IntObjcMsgSend(alert.Handle, Selector.GetHandle("runModal"));
             });
         }
 
