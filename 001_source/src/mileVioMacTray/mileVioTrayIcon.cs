@@ -548,8 +548,8 @@ namespace mileVioMacTray
                 DateTime fileCreationTime = GetCreatedTime(doc.Location);
                 DateTime infoModTime = doc.Info.Attributes.Modified;
                 bool unsavedChanges = false;
-                string createdString = fileModTime.ToString("yyyy-MM-dd HH:mm:ss");
-                string modString = fileCreationTime.ToString("yyyy-MM-dd HH:mm:ss");
+                string modString = fileModTime.ToString("yyyy-MM-dd HH:mm:ss");
+                string createdString = fileCreationTime.ToString("yyyy-MM-dd HH:mm:ss");
                 /*If the file creation time and the last modified time are the same, then
                  * the file has not been saved or changed since downloaded, thus there
                  * can be no unsaved progress.  If they are not the same, then we check
@@ -572,9 +572,8 @@ namespace mileVioMacTray
         {
             NSFileManager fm = NSFileManager.DefaultManager;
             NSFileAttributes attrs = fm.GetAttributes(filePath);
-            NSDate modTime = attrs.CreationDate;
-            DateTime modTimed = (DateTime)modTime;
-            return modTimed;
+            NSDate creationDate = attrs.CreationDate;
+            return (DateTime)creationDate;
         }
 
         public static object PrintFile(string filepath, int copies, string batch)
