@@ -53,7 +53,7 @@ namespace mileVioMacTray
         private Server mServer;
         NSStatusItem statusIcon;
         NSMenu menu;
-        private static System.Timers.Timer aTimer;
+        private static System.Timers.Timer echoCleanupTimer;
         private static string HelpURL = "https://help.example/neWeb2/helpRedirect.aspx?topic=milevio";
         public static SimpleInjector.Container container { get; set; }
 
@@ -247,12 +247,12 @@ namespace mileVioMacTray
         {
             echoDays = callaTix.Delegates.EchoRetention();
             echoing = callaTix.Delegates.Echoing();
-            aTimer = new System.Timers.Timer();
-            aTimer.Interval = 3600000;
+            echoCleanupTimer = new System.Timers.Timer();
+            echoCleanupTimer.Interval = 3600000;
             // Hook up the Elapsed event for the timer. 
-            aTimer.Elapsed += EchoCleanup;
-            aTimer.Enabled = true;
-            EchoCleanup(aTimer, null); //trigger initial cleanup
+            echoCleanupTimer.Elapsed += EchoCleanup;
+            echoCleanupTimer.Enabled = true;
+            EchoCleanup(echoCleanupTimer, null); //trigger initial cleanup
             statusIcon = NSStatusBar.SystemStatusBar.CreateStatusItem(30);
             statusIcon.Image = NSImage.ImageNamed("mileVioIcon");
             menu = new NSMenu();
