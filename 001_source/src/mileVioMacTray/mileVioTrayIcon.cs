@@ -384,9 +384,8 @@ namespace mileVioMacTray
             SettingsWindow currWindow = (SettingsWindow)CheckIfWindowExist<SettingsWindow>();
             if (currWindow == null)
             {
-                var tray = this;
-                string userDr = authenticationAdapter.GetAuthenticatedUserName();
-                var controller = new SettingsWindowController(tray, globalEvents, userDr);
+                string userName = authenticationAdapter.GetAuthenticatedUserName();
+                var controller = new SettingsWindowController(this, globalEvents, userName);
                 controller.Window.Level = NSWindowLevel.Floating;
                 controller.Window.ReleasedWhenClosed = true;
                 controller.Window.Display();
