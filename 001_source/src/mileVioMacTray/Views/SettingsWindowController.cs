@@ -150,8 +150,8 @@ namespace mileVioMacTray.Views {
             var logginLevel = (int)SupportLoggingMatrix.SelectedColumn;
 
             if (!String.IsNullOrEmpty(portString)) {
-                int  ph = (int)Int64.Parse(portString);
-                UserDefaultsManager.GetInstance().SetPort(ph);
+                int  port = (int)Int64.Parse(portString);
+                UserDefaultsManager.GetInstance().SetPort(port);
             } else {
                 UserDefaultsManager.GetInstance().RemovePortFromDefaults();
             }
@@ -254,10 +254,10 @@ namespace mileVioMacTray.Views {
 
         [Action("ChangeServerPressed:")]
         void ChangeServerPressed(AppKit.NSButton sender) {
-            var g = new mileVioMacTray.Views.Settings.ChooseServer.ChooseServerWindowController(this);
+            var chooseServerController = new mileVioMacTray.Views.Settings.ChooseServer.ChooseServerWindowController(this);
             var action = new Action<nint>(HandleClosedServersPopup);
-            g.NSWindow.Level = NSWindowLevel.PopUpMenu;
-            Window.BeginSheet(g.NSWindow, action);
+            chooseServerController.NSWindow.Level = NSWindowLevel.PopUpMenu;
+            Window.BeginSheet(chooseServerController.NSWindow, action);
         }
 
         [Action("OkPressed:")]
