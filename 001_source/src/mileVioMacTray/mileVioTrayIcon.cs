@@ -102,13 +102,11 @@ namespace mileVioMacTray
             });
             callaTix.Delegates.EchoRetention = new EchoRetention(() =>
             {
-                int time = (int)NSUserDefaults.StandardUserDefaults.IntForKey("echoDays");
-                return time;
+                return (int)NSUserDefaults.StandardUserDefaults.IntForKey("echoDays");
             });
             callaTix.Delegates.Echoing = new Echoing(() =>
             {
-                bool echo = NSUserDefaults.StandardUserDefaults.BoolForKey("echoing");
-                return echo;
+                return NSUserDefaults.StandardUserDefaults.BoolForKey("echoing");
             });
             callaTix.Delegates.GetFileStorageLocation = new GetFileStorageLocation(() =>
             {
@@ -119,8 +117,7 @@ namespace mileVioMacTray
             });
             callaTix.Delegates.Version = new callaTix.Version(() =>
             {
-                var version = NSBundle.MainBundle.InfoDictionary["CFBundleShortVersionString"].ToString();
-                return version;
+                return NSBundle.MainBundle.InfoDictionary["CFBundleShortVersionString"].ToString();
             });
             callaTix.Delegates.MileVioVersionInfo = new callaTix.Version(() =>
             {
@@ -128,8 +125,7 @@ namespace mileVioMacTray
             });
             callaTix.Delegates.GetCert = new GetCert(() =>
             {
-                X509Certificate2 cert = new X509Certificate2("./mileVio.pfx", "<certificate-password>");
-                return cert;
+                return new X509Certificate2("./mileVio.pfx", "<certificate-password>");
             });
             callaTix.Delegates.PrintFile = new PrintFile(PrintFile);
             callaTix.Delegates.Email = new Email(Email);
@@ -503,8 +499,7 @@ namespace mileVioMacTray
                                     {
                                         File.SetAttributes(doc.Location, FileAttributes.Normal);
                                         File.Delete(doc.Location);
-                                        LocalDocument dummy;
-                                        updatedList.Documents.TryRemove(LocalDocumentList.CreateDocumentKey(doc.EnvId, doc.DocNum, doc.Version), out dummy);
+                                        updatedList.Documents.TryRemove(LocalDocumentList.CreateDocumentKey(doc.EnvId, doc.DocNum, doc.Version), out _);
                                         Log.Debug("Echo cleanup for {document} succeeded", doc.Location);
                                     }
                                 }
@@ -520,8 +515,7 @@ namespace mileVioMacTray
                     {
                         try
                         {
-                            LocalDocument dummy;
-                            updatedList.Documents.TryRemove(LocalDocumentList.CreateDocumentKey(doc.EnvId, doc.DocNum, doc.Version), out dummy);
+                            updatedList.Documents.TryRemove(LocalDocumentList.CreateDocumentKey(doc.EnvId, doc.DocNum, doc.Version), out _);
                             Log.Debug("{document} was in the local doc list, but not on the machine.", doc.Location);
                         }
                         catch (Exception exc)
