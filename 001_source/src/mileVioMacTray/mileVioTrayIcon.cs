@@ -53,7 +53,7 @@ namespace mileVioMacTray
         private Server mServer;
         NSStatusItem statusIcon;
         NSMenu menu;
-        private static System.Timers.Timer aTimer;
+        private static System.Timers.Timer echoCleanupTimer;
         private static string HelpURL = "https://help.example/neWeb2/helpRedirect.aspx?topic=milevio";
         public static SimpleInjector.Container container { get; set; }
 
@@ -102,13 +102,11 @@ namespace mileVioMacTray
             });
             callaTix.Delegates.EchoRetention = new EchoRetention(() =>
             {
-                int time = (int)NSUserDefaults.StandardUserDefaults.IntForKey("echoDays");
-                return time;
+                return (int)NSUserDefaults.StandardUserDefaults.IntForKey("echoDays");
             });
             callaTix.Delegates.Echoing = new Echoing(() =>
             {
-                bool echo = NSUserDefaults.StandardUserDefaults.BoolForKey("echoing");
-                return echo;
+                return NSUserDefaults.StandardUserDefaults.BoolForKey("echoing");
             });
             callaTix.Delegates.GetFileStorageLocation = new GetFileStorageLocation(() =>
             {
@@ -119,8 +117,7 @@ namespace mileVioMacTray
             });
             callaTix.Delegates.Version = new callaTix.Version(() =>
             {
-                var version = NSBundle.MainBundle.InfoDictionary["CFBundleShortVersionString"].ToString();
-                return version;
+                return NSBundle.MainBundle.InfoDictionary["CFBundleShortVersionString"].ToString();
             });
             callaTix.Delegates.MileVioVersionInfo = new callaTix.Version(() =>
             {
@@ -128,8 +125,7 @@ namespace mileVioMacTray
             });
             callaTix.Delegates.GetCert = new GetCert(() =>
             {
-                X509Certificate2 cert = new X509Certificate2("./mileVio.pfx", "<certificate-password>");
-                return cert;
+                return new X509Certificate2("./mileVio.pfx", "<certificate-password>");
             });
             callaTix.Delegates.PrintFile = new PrintFile(PrintFile);
             callaTix.Delegates.Email = new Email(Email);
@@ -247,12 +243,12 @@ namespace mileVioMacTray
         {
             echoDays = callaTix.Delegates.EchoRetention();
             echoing = callaTix.Delegates.Echoing();
-            aTimer = new System.Timers.Timer();
-            aTimer.Interval = 3600000;
+            echoCleanupTimer = new System.Timers.Timer();
+            echoCleanupTimer.Interval = 3600000;
             // Hook up the Elapsed event for the timer. 
-            aTimer.Elapsed += EchoCleanup;
-            aTimer.Enabled = true;
-            EchoCleanup(aTimer, null); //trigger initial cleanup
+            echoCleanupTimer.Elapsed += EchoCleanup;
+            echoCleanupTimer.Enabled = true;
+            EchoCleanup(echoCleanupTimer, null); //trigger initial cleanup
             statusIcon = NSStatusBar.SystemStatusBar.CreateStatusItem(30);
             statusIcon.Image = NSImage.ImageNamed("mileVioIcon");
             menu = new NSMenu();
@@ -384,9 +380,8 @@ namespace mileVioMacTray
             SettingsWindow currWindow = (SettingsWindow)CheckIfWindowExist<SettingsWindow>();
             if (currWindow == null)
             {
-                var tray = this;
-                string userDr = authenticationAdapter.GetAuthenticatedUserName();
-                var controller = new SettingsWindowController(tray, globalEvents, userDr);
+                string userName = authenticationAdapter.GetAuthenticatedUserName();
+                var controller = new SettingsWindowController(this, globalEvents, userName);
                 controller.Window.Level = NSWindowLevel.Floating;
                 controller.Window.ReleasedWhenClosed = true;
                 controller.Window.Display();
@@ -504,8 +499,7 @@ namespace mileVioMacTray
                                     {
                                         File.SetAttributes(doc.Location, FileAttributes.Normal);
                                         File.Delete(doc.Location);
-                                        LocalDocument dummy;
-                                        updatedList.Documents.TryRemove(LocalDocumentList.CreateDocumentKey(doc.EnvId, doc.DocNum, doc.Version), out dummy);
+                                        updatedList.Documents.TryRemove(LocalDocumentList.CreateDocumentKey(doc.EnvId, doc.DocNum, doc.Version), out _);
                                         Log.Debug("Echo cleanup for {document} succeeded", doc.Location);
                                     }
                                 }
@@ -521,8 +515,7 @@ namespace mileVioMacTray
                     {
                         try
                         {
-                            LocalDocument dummy;
-                            updatedList.Documents.TryRemove(LocalDocumentList.CreateDocumentKey(doc.EnvId, doc.DocNum, doc.Version), out dummy);
+                            updatedList.Documents.TryRemove(LocalDocumentList.CreateDocumentKey(doc.EnvId, doc.DocNum, doc.Version), out _);
                             Log.Debug("{document} was in the local doc list, but not on the machine.", doc.Location);
                         }
                         catch (Exception exc)
@@ -548,8 +541,8 @@ namespace mileVioMacTray
                 DateTime fileCreationTime = GetCreatedTime(doc.Location);
                 DateTime infoModTime = doc.Info.Attributes.Modified;
                 bool unsavedChanges = false;
-                string createdString = fileModTime.ToString("yyyy-MM-dd HH:mm:ss");
-                string modString = fileCreationTime.ToString("yyyy-MM-dd HH:mm:ss");
+                string modString = fileModTime.ToString("yyyy-MM-dd HH:mm:ss");
+                string createdString = fileCreationTime.ToString("yyyy-MM-dd HH:mm:ss");
                 /*If the file creation time and the last modified time are the same, then
                  * the file has not been saved or changed since downloaded, thus there
                  * can be no unsaved progress.  If they are not the same, then we check
@@ -572,9 +565,8 @@ namespace mileVioMacTray
         {
             NSFileManager fm = NSFileManager.DefaultManager;
             NSFileAttributes attrs = fm.GetAttributes(filePath);
-            NSDate modTime = attrs.CreationDate;
-            DateTime modTimed = (DateTime)modTime;
-            return modTimed;
+            NSDate creationDate = attrs.CreationDate;
+            return (DateTime)creationDate;
         }
 
         public static object PrintFile(string filepath, int copies, string batch)
